@@ -1,0 +1,54 @@
+#region Using
+
+using Newtonsoft.Json.Linq;
+using System;
+using System.Threading.Tasks;
+
+#endregion
+
+namespace NVXTool
+{
+    public class NvxDevice : DiscoveredDevice, IErrorLog
+    {
+        #region Public Methods
+
+        /// <summary>
+        /// Registers EdidName as a key with an empty body under Device.EdidMgmnt.CustomEdidList, so
+        /// the device knows the name before an output refers to it.
+        /// </summary>
+        public async Task<bool> HttpNvxSelfLogin(string EdidName, string Username, string Password)
+        {
+            dynamic EmptyData = new JObject();
+            EmptyData.Device = new JObject();
+            EmptyData.Device.EdidMgmnt = new JObject();
+            EmptyData.Device.EdidMgmnt.CustomEdidList = new JObject(new JProperty(EdidName, new JObject()));
+            await HttpSetObject(this, Username, Password, EmptyData);
+            QueryPath(Username, Password, "AudioVideoInputOutput");
+            return HttpLoggedIn;
+        }
+
+        public async Task<bool> HttpNvxEdidAssign(int Port, NvxDevice.Edid NewEdid, string Username, string Password)
+        {
+            NvxDevice.ProgramLog.LogMessageBusy("Assigning EDID at Port " + Port.ToString() + ".");
+            // The name must be in the custom list before the output below points at it; this
+            // result is ignored and only HttpLoggedIn is returned.
+            await HttpNvxSelfLogin(NewEdid.Name, Username, Password);              // Login before updating EDID name list
+            dynamic insertJson = new JObject();
+            insertJson.Device = new JObject();
+            insertJson.Device.AudioVideoInputOutput = new JArray();
+            insertJson.Device.AudioVideoInputOutput.Add(new JObject());
+            insertJson.Device.AudioVideoInputOutput[0].Outputs = new JArray();
+            insertJson.Device.AudioVideoInputOutput[0].Outputs.Add(new JObject());          // Create a port to write
+            insertJson.Device.AudioVideoInputOutput[0].Outputs[0].Edid = NewEdid.Name;      // By Name
+            await HttpSetObject(this, Username, Password, insertJson);              // Send it
+            NvxDevice.ProgramLog.LogMessageNotBusy();
+            // Reflects the session state after both writes.
+            return HttpLoggedIn;
+        }
+        #endregion // Public Methods
+
+        #region Private Methods
+
+        #endregion // Private Methods
+    }
+}

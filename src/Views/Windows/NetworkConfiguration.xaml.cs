@@ -1,0 +1,15 @@
+using System.Windows;
+using System.Windows.Controls;
+using NVXTool.Views.Windows;
+using NVXTool.General_Types;
+
+namespace NVXTool.Views.Windows
+{
+    /// <summary>
+    /// Interaction logic for NetworkConfiguration.xaml
+    /// </summary>
+    public partial class NetworkConfiguration : Window
+    {
+
+    }
+}
