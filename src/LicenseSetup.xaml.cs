@@ -17,7 +17,7 @@ public partial class LicenseSetup
     {
         var checkKey = ActivationKeyTxt.Text;
 
-        if(Licensing.ValidateLicenseKey(checkKey, out _) == Licensing.KeyValidationResult.Success)
+        if(Licensing.ValidateLicenseKey(checkKey, out _) == Licensing.KeyValidationResult.Valid)
         {
             Licensing.WriteLicenseKey(checkKey);
             MessageBox.Show(this, "License Key Accepted");

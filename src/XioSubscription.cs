@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Timers;
 using Newtonsoft.Json;
-using NVXTool.XioControl;
 using NVXTool;
 
 namespace NVXTool

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using NVXTool.Views.Windows;
-using NVXTool.General_Types;
 
 namespace NVXTool.Views.Windows
 {

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using NVXTool.General_Types;
 
 namespace NVXTool.Views.Windows
 {
