@@ -14,6 +14,8 @@ namespace NVXTool
 
 		public const int iterations = 1042;
 
+		public const int saltSize = 16;
+
 		// warning: includes built-in verify step
 		public static void DecryptFileChunks(string sourceFilename, string destinationFilename,
 			string password, int salt, int iterations,
@@ -185,6 +187,11 @@ namespace NVXTool
 				ProgressCallback(AesEncryptTask.Complete, 0, 1);
 		}
 
+		public static bool DecryptChunks(Stream source, ref Stream destination, string password)
+		{
+			return DecryptChunks(source, ref destination, password, saltSize, iterations, null, CancellationToken.None);
+		}
+
 		public static bool DecryptChunks(Stream source, ref Stream destination,
 			string password, int salt, int iterations,
 			Action<AesEncryptTask, long, long> ProgressCallback,
@@ -298,6 +305,11 @@ namespace NVXTool
 			Failed,
 			Complete,
 			Canceled
+		}
+
+		public static void EncryptChunks(Stream source, ref Stream destination, string password)
+		{
+			EncryptChunks(source, ref destination, password, saltSize, iterations, null, CancellationToken.None);
 		}
 
 		public static void EncryptChunks(Stream source, ref Stream destination,

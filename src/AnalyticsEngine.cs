@@ -478,7 +478,16 @@ namespace NVXTool
             {
                 var inputArchive = new FileStream(TempDataFile, FileMode.Open, FileAccess.Read);
                 Stream outputJson = new MemoryStream();
-                var isValid = AesEncryption.DecryptChunks(inputArchive, ref outputJson, GetUserId());
+                bool isValid;
+                try
+                {
+                    isValid = AesEncryption.DecryptChunks(inputArchive, ref outputJson, GetUserId());
+                }
+                catch (IOException)
+                {
+                    // Shorter than its salt and HMAC, e.g. cut off by a crash during a write.
+                    isValid = false;
+                }
                 if (isValid)
                 {
                     // Rewind so reading starts at the first decrypted byte, wherever writing left
