@@ -384,6 +384,88 @@ namespace NVXTool
         PC_5120x2880p25 = 120,
         [Description("5120x2880@30")]
         PC_5120x2880p30 = 121,
+        // The AutoScale values are numbered from 200 on, clear of every value above; their
+        // descriptions do not read "WxH@rate", so the refresh-rate filters leave them out.
+        [Description("AutoScale Native")]
+        AutoScaleNative = 200,
+        [Description("AutoScale 720x480p")]
+        AutoScale720x480P = 201,
+        [Description("AutoScale 720x480i")]
+        AutoScale720x480I = 202,
+        [Description("AutoScale 720x576p")]
+        AutoScale720x576P = 203,
+        [Description("AutoScale 720x576i")]
+        AutoScale720x576I = 204,
+        [Description("AutoScale 1280x720 24Hz")]
+        AutoScale1280x720_24 = 205,
+        [Description("AutoScale 1280x720 25Hz")]
+        AutoScale1280x720_25 = 206,
+        [Description("AutoScale 1280x720 30Hz")]
+        AutoScale1280x720_30 = 207,
+        [Description("AutoScale 1280x720 50Hz")]
+        AutoScale1280x720_50 = 208,
+        [Description("AutoScale 1280x720 60Hz")]
+        AutoScale1280x720_60 = 209,
+        [Description("AutoScale 1344x756")]
+        AutoScale1344x756 = 210,
+        [Description("AutoScale 1360x768 25Hz")]
+        AutoScale1360x768_25 = 211,
+        [Description("AutoScale 1360x768 30Hz")]
+        AutoScale1360x768_30 = 212,
+        [Description("AutoScale 1360x768 50Hz")]
+        AutoScale1360x768_50 = 213,
+        [Description("AutoScale 1360x768 60Hz")]
+        AutoScale1360x768_60 = 214,
+        [Description("AutoScale 1366x768 25Hz")]
+        AutoScale1366x768_25 = 215,
+        [Description("AutoScale 1366x768 30Hz")]
+        AutoScale1366x768_30 = 216,
+        [Description("AutoScale 1366x768 50Hz")]
+        AutoScale1366x768_50 = 217,
+        [Description("AutoScale 1366x768 60Hz")]
+        AutoScale1366x768_60 = 218,
+        [Description("AutoScale 1024x768 25Hz")]
+        AutoScale1024x768_25 = 219,
+        [Description("AutoScale 1024x768 30Hz")]
+        AutoScale1024x768_30 = 220,
+        [Description("AutoScale 1024x768 50Hz")]
+        AutoScale1024x768_50 = 221,
+        [Description("AutoScale 1024x768 60Hz")]
+        AutoScale1024x768_60 = 222,
+        [Description("AutoScale 1280x800 24Hz")]
+        AutoScale1280x800_24 = 223,
+        [Description("AutoScale 1280x800 25Hz")]
+        AutoScale1280x800_25 = 224,
+        [Description("AutoScale 1280x800 30Hz")]
+        AutoScale1280x800_30 = 225,
+        [Description("AutoScale 1280x800 50Hz")]
+        AutoScale1280x800_50 = 226,
+        [Description("AutoScale 1280x800 60Hz")]
+        AutoScale1280x800_60 = 227,
+        [Description("AutoScale 1280x800 23Hz RB")]
+        AutoScale1280x800_RB5023 = 228,
+        [Description("AutoScale 1280x800 24Hz RB")]
+        AutoScale1280x800_RB5024 = 229,
+        [Description("AutoScale 1280x800 30Hz RB")]
+        AutoScale1280x800_RB5030 = 230,
+        [Description("AutoScale 1280x800 50Hz RB")]
+        AutoScale1280x800_RB5050 = 231,
+        [Description("AutoScale 1280x800 60Hz RB")]
+        AutoScale1280x800_RB5060 = 232,
+        [Description("AutoScale 1400x1050 25Hz")]
+        AutoScale1400x1050_25 = 233,
+        [Description("AutoScale 1400x1050 30Hz")]
+        AutoScale1400x1050_30 = 234,
+        [Description("AutoScale 1400x1050 50Hz")]
+        AutoScale1400x1050_50 = 235,
+        [Description("AutoScale 1400x1050 60Hz")]
+        AutoScale1400x1050_60 = 236,
+        [Description("AutoScale 1440x900 24Hz RB")]
+        AutoScale1440x900_RB5024 = 237,
+        [Description("AutoScale 1440x900 25Hz")]
+        AutoScale1440x900_25 = 238,
+        [Description("AutoScale 1440x900 30Hz")]
+        AutoScale1440x900_30 = 239,
     }
 
     public enum eNvxEdidType

@@ -9,7 +9,7 @@ namespace NVXTool
         /// Port is zero-based in both layouts; the result is whatever HttpSetObject returns for
         /// this request.
         /// </summary>
-        public async Task<bool> SetHdcpReceiverCapability(string Username, string Password, int Port, HdcpCapability Hdcp)
+        public async Task<bool> SetHdcpReceiverCapability(string Username, string Password, int Port, eNvxHdcpCapability Hdcp)
         {
             dynamic json;
             if (UsesAvioV2)

@@ -31,7 +31,7 @@ namespace NVXTool
         //**********************  LONGPOLL  ***************************
         //*************************************************************
         #region LONGPOLL
-        public async void StartLongpoll(string Username, string Password)
+        public async void StartLongpollAfterLogin(string Username, string Password)
         {
             // Want to wait until HttpLoggedIn is True before we start the loop
             await Task.Run(() => SpinWait.SpinUntil(() => this.HttpLoggedIn, 5000));

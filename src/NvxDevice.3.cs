@@ -464,6 +464,11 @@ namespace NVXTool
 
         #region Settings
 
+        public static Task<bool> HttpSetObject(NvxDevice Device, string Username, string Password, JObject Value)
+        {
+            return Device.HttpSetObject(Username, Password, Value);
+        }
+
         /// <summary>
         /// Value is posted whole to /Device, so it must carry the full path from the Device root.
         /// The return value is the login state, not whether the device accepted the change.
@@ -859,13 +864,13 @@ namespace NVXTool
 
             string curVal = "";
             // An enum value not listed here leaves curVal empty and sends "HdcpSupport":"". For
-            // example, Hdcp2 produces {"HdmiOutput":{"HdcpSupport":"Hdcp2x"}}.
+            // example, HDCP22 produces {"HdmiOutput":{"HdcpSupport":"Hdcp2x"}}.
             switch (Hdcp)
             {
-                case eNvxHdcpCapability.Hdcp1:
+                case eNvxHdcpCapability.HDCP14:
                     curVal = "Hdcp1x";
                     break;
-                case eNvxHdcpCapability.Hdcp2:
+                case eNvxHdcpCapability.HDCP22:
                     curVal = "Hdcp2x";
                     break;
                 case eNvxHdcpCapability.Auto:

@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 
 using Microsoft.ApplicationInsights;
 
-using NVXTool.Crestron_Utility_Layer_Code__CUL;
 
 using Renci.SshNet;
 

@@ -42,6 +42,8 @@ namespace NVXTool
 
          public ComparableIPAddress OldAddress { get; set; }
          public ComparableIPAddress NewAddress { get; set; }
+         public NvxDevice Transmitter { get; set; }
+         public NvxDevice Receiver { get; set; }
       }
 
       public class ActionResultEventArgs : EventArgs
@@ -184,6 +186,14 @@ namespace NVXTool
          public static Edid CreateEdid()
          {
             return Edid.CreateEdid("Unknown", eNvxEdidType.Unknown);
+         }
+
+         /// <summary>
+         /// The EDID's name as a JSON string, the value EdidPreferredTimingString takes.
+         /// </summary>
+         public string GetTimingCommandString()
+         {
+            return Newtonsoft.Json.JsonConvert.ToString(this.Name);
          }
 
          public static string GetNameFromFile(string Filename)
@@ -784,7 +794,7 @@ namespace NVXTool
          // Check if certificate is self signed.
          if (certificate.Issuer == certificate.Subject)
          {
-            if (GlobalVars.AllowedCerts == CertType.IdentityCert)
+            if (GlobalVars.AllowedCerts == CertType.OnlyCA)
             {
                err_dev?.ErrorLog.Add(new Exception(), "Self-signed certificate presented. Application not configured to allow self-signed certificates.");
                GlobalVars.SelfSignedErrors = true;

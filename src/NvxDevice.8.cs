@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace NVXTool
 {
-    public class NvxDevice : DiscoveredDevice, IErrorLog
+    public partial class NvxDevice : DiscoveredDevice, IErrorLog
     {
         #region Public Methods
 

@@ -13,7 +13,7 @@ namespace NVXTool
 		/// Sends the profile held in NewEdid to one video input in whichever JSON layout the device
 		/// uses, and returns whether HttpSetObject reports it accepted. Port is zero-based.
 		/// </summary>
-		private async Task<bool> UpdateHttpFailover(string Name, int Port, eNvxEdidType Type)
+		private async Task<bool> UpdateHttpFailover(string Username, string Password, int Port, Edid NewEdid)
 		{
 			bool result;
 			dynamic obj;
@@ -84,10 +84,10 @@ namespace NVXTool
 				obj.Device.AudioVideoInputOutput.Inputs[Port].Ports.Add(new JObject());
 				obj.Device.AudioVideoInputOutput.Inputs[Port].Ports[0].Edid = new JObject();
 				obj.Device.AudioVideoInputOutput.Inputs[Port].Ports[0].Edid.ApplyEdid = new JObject();
-				obj.Device.AudioVideoInputOutput.Inputs[Port].Ports[0].Edid.ApplyEdid.Name = this.NewEdid.Name;
-				obj.Device.AudioVideoInputOutput.Inputs[Port].Ports[0].Edid.ApplyEdid.Type = this.NewEdid.Type.ToString();
+				obj.Device.AudioVideoInputOutput.Inputs[Port].Ports[0].Edid.ApplyEdid.Name = NewEdid.Name;
+				obj.Device.AudioVideoInputOutput.Inputs[Port].Ports[0].Edid.ApplyEdid.Type = NewEdid.Type.ToString();
 			}
-			bool flag = await HttpSetObject(obj, Username, Password);
+			bool flag = await HttpSetObject(Username, Password, obj);
 			result = flag;
 			return result;
 		}

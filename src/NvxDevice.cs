@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -24,6 +25,275 @@ namespace NVXTool
 {
 	public partial class NvxDevice : DiscoveredDevice, IErrorLog
 	{
+		#region Properties
+
+		public ErrorLogger ErrorLog { get; } = new ErrorLogger();
+
+		public static ProgramLog ProgramLog { get; } = new ProgramLog();
+
+		public event EventHandler<ErrorEventArgs> OnError;
+		public event EventHandler<RebootEventArgs> OnReboot;
+		public event EventHandler<ActionResultEventArgs> OnActionResult;
+		public event EventHandler OnIpTableUpdate;
+		public event EventHandler<MulticastChangeEventArgs> OnMulticastChange;
+		public event EventHandler MulticastMacChanged;
+
+		// HTTP session
+		public static JsonLoadSettings JsonLoadSettings = new JsonLoadSettings();
+		public HttpClient HttpClient { get; private set; }
+		public HttpClientHandler Handler { get; private set; }
+		public bool HttpLoggedIn { get { return _HttpLoggedIn; } set { SetValue(ref _HttpLoggedIn, value); } }
+		private bool _HttpLoggedIn;
+		public bool RequiresUserSetup { get { return _RequiresUserSetup; } set { SetValue(ref _RequiresUserSetup, value); } }
+		private bool _RequiresUserSetup;
+		public bool IsHttpsEnabled { get; set; } = true;
+		public string CrestXsrfToken { get; private set; }
+		public string TrackId { get; private set; }
+		public string Namespace { get; } = typeof(NvxDevice).Namespace;
+		public NvxWebSocket WebSocket { get; private set; }
+		private Timer IdleTimer;
+		private static Random IdleRandom = new Random();
+		// Seconds between keep-alive reads.
+		private int IdleTimerMin = 30;
+		private int IdleTimerMax = 60;
+		private BlockingCollection<JObject> RxQueue = new BlockingCollection<JObject>();
+		public DateTime LastUpdated { get { return _LastUpdated; } set { SetValue(ref _LastUpdated, value); } }
+		private DateTime _LastUpdated;
+		public bool EnableLongpolling { get { return _EnableLongpolling; } set { SetValue(ref _EnableLongpolling, value); } }
+		private bool _EnableLongpolling;
+		private CancellationTokenSource LongpollCancelSource;
+		private Thread PollingThread;
+		private int LongpollTimeouts;
+
+		// SSH console
+		public bool WasOffline { get; set; } = true;
+		private Mutex SshClientMutex = new Mutex();
+		private Mutex BackgroundImageMutex = new Mutex();
+		private static Regex CmdDelayRegex = new Regex(@"^CMDDELAY=(\d+)$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+		private IEnumerable<string> DelayCommand = new[] { "CMDDELAY=1000" };
+		// Read-backs sent after a secondary audio change; the replies are not parsed.
+		private List<string> SecondaryAudioCommandList = new List<string>();
+
+		// Capabilities, from the model name and firmware
+		public bool IsSoftwareBased { get { return _IsSoftwareBased; } set { SetValue(ref _IsSoftwareBased, value); } }
+		private bool _IsSoftwareBased;
+		public bool IsCard { get { return _IsCard; } set { SetValue(ref _IsCard, value); } }
+		private bool _IsCard;
+		public bool IsModeLocked { get { return _IsModeLocked; } set { SetValue(ref _IsModeLocked, value); } }
+		private bool _IsModeLocked;
+		public bool HasScaler { get { return _HasScaler; } set { SetValue(ref _HasScaler, value); } }
+		private bool _HasScaler;
+		public bool SupportsUsb { get { return _SupportsUsb; } set { SetValue(ref _SupportsUsb, value); } }
+		private bool _SupportsUsb;
+		public bool SupportsAnalogMode { get { return _SupportsAnalogMode; } set { SetValue(ref _SupportsAnalogMode, value); } }
+		private bool _SupportsAnalogMode;
+		public bool SupportsDante { get { return _SupportsDante; } set { SetValue(ref _SupportsDante, value); } }
+		private bool _SupportsDante;
+		public bool FirmwareVersionNotSupported { get { return _FirmwareVersionNotSupported; } set { SetValue(ref _FirmwareVersionNotSupported, value); } }
+		private bool _FirmwareVersionNotSupported;
+		public bool SupportsSecondaryAudio { get { return _SupportsSecondaryAudio; } set { SetValue(ref _SupportsSecondaryAudio, value); } }
+		private bool _SupportsSecondaryAudio;
+		public bool SupportsTestGen { get { return _SupportsTestGen; } set { SetValue(ref _SupportsTestGen, value); } }
+		private bool _SupportsTestGen;
+		public bool SupportsBackgroundImage { get { return _SupportsBackgroundImage; } set { SetValue(ref _SupportsBackgroundImage, value); } }
+		private bool _SupportsBackgroundImage;
+		public bool SupportsPreview { get { return _SupportsPreview; } set { SetValue(ref _SupportsPreview, value); } }
+		private bool _SupportsPreview;
+		public bool SupportsVBR { get { return _SupportsVBR; } set { SetValue(ref _SupportsVBR, value); } }
+		private bool _SupportsVBR;
+		public bool IsReadOnly { get { return _IsReadOnly; } set { SetValue(ref _IsReadOnly, value); } }
+		private bool _IsReadOnly;
+		public bool UsesAvioV2 { get { return _UsesAvioV2; } set { SetValue(ref _UsesAvioV2, value); } }
+		private bool _UsesAvioV2;
+		public int MaxScalerRefresh { get { return _MaxScalerRefresh; } set { SetValue(ref _MaxScalerRefresh, value); } }
+		private int _MaxScalerRefresh = 60;
+		public int NumberOfDmInputs { get { return _NumberOfDmInputs; } set { SetValue(ref _NumberOfDmInputs, value); } }
+		private int _NumberOfDmInputs;
+		public int NumberOfHdmiInputs { get { return _NumberOfHdmiInputs; } set { SetValue(ref _NumberOfHdmiInputs, value); } }
+		private int _NumberOfHdmiInputs;
+		public int NumberOfHdmiOutputs { get { return _NumberOfHdmiOutputs; } set { SetValue(ref _NumberOfHdmiOutputs, value); } }
+		private int _NumberOfHdmiOutputs;
+		public int NumberOfUsbCInputs { get { return _NumberOfUsbCInputs; } set { SetValue(ref _NumberOfUsbCInputs, value); } }
+		private int _NumberOfUsbCInputs;
+		public eNvxSupportedCodecs SupportedCodecs { get { return _SupportedCodecs; } set { SetValue(ref _SupportedCodecs, value); } }
+		private eNvxSupportedCodecs _SupportedCodecs;
+		public IEnumerable<KeyValuePair<Enum, string>> ScalerResolutionValues { get { return _ScalerResolutionValues; } set { SetValue(ref _ScalerResolutionValues, value); } }
+		private IEnumerable<KeyValuePair<Enum, string>> _ScalerResolutionValues;
+		public IEnumerable<KeyValuePair<Enum, string>> StreamEncodingValues { get { return _StreamEncodingValues; } set { SetValue(ref _StreamEncodingValues, value); } }
+		private IEnumerable<KeyValuePair<Enum, string>> _StreamEncodingValues;
+		public IEnumerable<KeyValuePair<Enum, string>> BitrateModeValues { get { return _BitrateModeValues; } set { SetValue(ref _BitrateModeValues, value); } }
+		private IEnumerable<KeyValuePair<Enum, string>> _BitrateModeValues;
+
+		// Status, from the device's reports
+		public eNvxMode NvxMode { get { return _NvxMode; } set { SetValue(ref _NvxMode, value); } }
+		private eNvxMode _NvxMode = eNvxMode.Unknown;
+		public eNvxScalerResolution ScalerResolution { get { return _ScalerResolution; } set { SetValue(ref _ScalerResolution, value); } }
+		private eNvxScalerResolution _ScalerResolution = eNvxScalerResolution.NotApplicable;
+		public bool AutoInitiation { get { return _AutoInitiation; } set { SetValue(ref _AutoInitiation, value); } }
+		private bool _AutoInitiation;
+		public bool AutomaticRouting { get { return _AutomaticRouting; } set { SetValue(ref _AutomaticRouting, value); } }
+		private bool _AutomaticRouting;
+		public bool IsDhcpEnabled { get { return _IsDhcpEnabled; } set { SetValue(ref _IsDhcpEnabled, value); } }
+		private bool _IsDhcpEnabled;
+		public bool NaxRxAutoInitiation { get { return _NaxRxAutoInitiation; } set { SetValue(ref _NaxRxAutoInitiation, value); } }
+		private bool _NaxRxAutoInitiation;
+		public bool NaxTxAutoInitiation { get { return _NaxTxAutoInitiation; } set { SetValue(ref _NaxTxAutoInitiation, value); } }
+		private bool _NaxTxAutoInitiation;
+		public bool AdaptiveBitrate { get { return _AdaptiveBitrate; } set { SetValue(ref _AdaptiveBitrate, value); } }
+		private bool _AdaptiveBitrate;
+		public eNvxVideoSource VideoSource { get { return _VideoSource; } set { SetValue(ref _VideoSource, value); } }
+		private eNvxVideoSource _VideoSource = eNvxVideoSource.Unknown;
+		public eNvxAudioSourceMode AudioSourceMode { get { return _AudioSourceMode; } set { SetValue(ref _AudioSourceMode, value); } }
+		private eNvxAudioSourceMode _AudioSourceMode = eNvxAudioSourceMode.Unknown;
+		public eNvxAudioSource AudioSource { get { return _AudioSource; } set { SetValue(ref _AudioSource, value); } }
+		private eNvxAudioSource _AudioSource = eNvxAudioSource.Unknown;
+		public eNvxAudioMode AudioMode { get { return _AudioMode; } set { SetValue(ref _AudioMode, value); } }
+		private eNvxAudioMode _AudioMode = eNvxAudioMode.Unknown;
+		public string NaxStreamId { get { return _NaxStreamId; } set { SetValue(ref _NaxStreamId, value); } }
+		private string _NaxStreamId;
+		public string FriendlyName { get { return _FriendlyName; } set { SetValue(ref _FriendlyName, value); } }
+		private string _FriendlyName;
+		public string BuildDate { get { return _BuildDate; } set { SetValue(ref _BuildDate, value); } }
+		private string _BuildDate;
+		public string ParentTsid { get { return _ParentTsid; } set { SetValue(ref _ParentTsid, value); } }
+		private string _ParentTsid;
+		public string ParentSerialNumber { get { return _ParentSerialNumber; } set { SetValue(ref _ParentSerialNumber, value); } }
+		private string _ParentSerialNumber;
+		public string DefaultGateway { get { return _DefaultGateway; } set { SetValue(ref _DefaultGateway, value); } }
+		private string _DefaultGateway;
+		public string StaticDefaultGateway { get { return _StaticDefaultGateway; } set { SetValue(ref _StaticDefaultGateway, value); } }
+		private string _StaticDefaultGateway;
+		public string NaxTxSessionNameRequested { get { return _NaxTxSessionNameRequested; } set { SetValue(ref _NaxTxSessionNameRequested, value); } }
+		private string _NaxTxSessionNameRequested;
+		public string StreamLocation { get { return _StreamLocation; } set { SetValue(ref _StreamLocation, value); } }
+		private string _StreamLocation;
+		public int SlotInParent { get { return _SlotInParent; } set { SetValue(ref _SlotInParent, value); } }
+		private int _SlotInParent;
+		public int IpTableMax { get { return _IpTableMax; } set { SetValue(ref _IpTableMax, value); } }
+		private int _IpTableMax;
+		public int TargetBitrate { get { return _TargetBitrate; } set { SetValue(ref _TargetBitrate, value); } }
+		private int _TargetBitrate;
+		public int ActiveBitrate { get { return _ActiveBitrate; } set { SetValue(ref _ActiveBitrate, value); } }
+		private int _ActiveBitrate;
+		public int MulticastTTL { get { return _MulticastTTL; } set { SetValue(ref _MulticastTTL, value); } }
+		private int _MulticastTTL;
+		public eNvxIgmpVersion IgmpVersion { get { return _IgmpVersion; } set { SetValue(ref _IgmpVersion, value); } }
+		private eNvxIgmpVersion _IgmpVersion = eNvxIgmpVersion.Unknown;
+		public eNvxIpTableState IpTableState { get { return _IpTableState; } set { SetValue(ref _IpTableState, value); } }
+		private eNvxIpTableState _IpTableState = eNvxIpTableState.Unknown;
+		public eNvxSecondaryStreamMode NaxTxMode { get { return _NaxTxMode; } set { SetValue(ref _NaxTxMode, value); } }
+		private eNvxSecondaryStreamMode _NaxTxMode = eNvxSecondaryStreamMode.Unknown;
+		public eNvxSecondaryStreamMode NaxRxMode { get { return _NaxRxMode; } set { SetValue(ref _NaxRxMode, value); } }
+		private eNvxSecondaryStreamMode _NaxRxMode = eNvxSecondaryStreamMode.Unknown;
+		public eNvxSteamStatus NaxRxStreamStatus { get { return _NaxRxStreamStatus; } set { SetValue(ref _NaxRxStreamStatus, value); } }
+		private eNvxSteamStatus _NaxRxStreamStatus = eNvxSteamStatus.Unknown;
+		public eNvxSteamStatus NaxTxStreamStatus { get { return _NaxTxStreamStatus; } set { SetValue(ref _NaxTxStreamStatus, value); } }
+		private eNvxSteamStatus _NaxTxStreamStatus = eNvxSteamStatus.Unknown;
+		public eNvxSteamStatus StreamStatus { get { return _StreamStatus; } set { SetValue(ref _StreamStatus, value); } }
+		private eNvxSteamStatus _StreamStatus = eNvxSteamStatus.Unknown;
+		public ComparableIPAddress NaxRxIp { get { return _NaxRxIp; } set { SetValue(ref _NaxRxIp, value); } }
+		private ComparableIPAddress _NaxRxIp;
+		public eNvxBitrateMode BitrateMode { get { return _BitrateMode; } set { SetValue(ref _BitrateMode, value); } }
+		private eNvxBitrateMode _BitrateMode;
+		public eNvxStreamEncodingType StreamEncoding { get { return _StreamEncoding; } set { SetValue(ref _StreamEncoding, value); } }
+		private eNvxStreamEncodingType _StreamEncoding;
+		public Guid Uuid { get { return _Uuid; } set { SetValue(ref _Uuid, value); } }
+		private Guid _Uuid;
+		public eNvxTestPattern TestPattern { get { return _TestPattern; } set { SetValue(ref _TestPattern, value); } }
+		private eNvxTestPattern _TestPattern = eNvxTestPattern.Unknown;
+		public eNvxTestResolution TestResolution { get { return _TestResolution; } set { SetValue(ref _TestResolution, value); } }
+		private eNvxTestResolution _TestResolution;
+		public XioSubscription SelectedXioSubscription { get { return _SelectedXioSubscription; } set { SetValue(ref _SelectedXioSubscription, value); } }
+		private XioSubscription _SelectedXioSubscription;
+		public NvxPreview Preview { get { return _Preview; } set { SetValue(ref _Preview, value); } }
+		private NvxPreview _Preview = new NvxPreview();
+		public bool SavePreviewEnabled { get; set; }
+		public string SavePreviewPath { get; set; }
+		public string BackgroundPreviewHash { get { return _BackgroundPreviewHash; } set { SetValue(ref _BackgroundPreviewHash, value); } }
+		private string _BackgroundPreviewHash;
+
+		// Multicast addresses and the Ethernet addresses they map to
+		public ComparableIPAddress PrimaryMulticastIp
+		{
+			get { return _PrimaryMulticastIp; }
+			set
+			{
+				ComparableIPAddress Old = _PrimaryMulticastIp;
+				SetValue(ref _PrimaryMulticastIp, value);
+				if (Equals(Old, value)) return;
+				PrimaryMulticastMac = value == null ? null : StaticUtils.GetMulticastMac(value.Address);
+				MulticastMacChanged?.Invoke(this, EventArgs.Empty);
+				// A receiver now taking a transmitter's stream tells of the pair.
+				NvxDevice Transmitter = value == null || NvxMode != eNvxMode.Receiver ? null :
+					GlobalVars.Instance.DiscoveredNvxDevices.ToList().FirstOrDefault(d => d != this && d.NvxMode == eNvxMode.Transmitter && value.Equals(d.PrimaryMulticastIp));
+				if (Transmitter != null)
+				{
+					OnMulticastChange?.Invoke(this, new MulticastChangeEventArgs(Old, value) { Transmitter = Transmitter, Receiver = this });
+				}
+			}
+		}
+		private ComparableIPAddress _PrimaryMulticastIp;
+		public ComparableIPAddress NaxTxIp
+		{
+			get { return _NaxTxIp; }
+			set
+			{
+				bool Changed = !Equals(_NaxTxIp, value);
+				SetValue(ref _NaxTxIp, value);
+				if (!Changed) return;
+				NaxTxMac = value == null ? null : StaticUtils.GetMulticastMac(value.Address);
+				MulticastMacChanged?.Invoke(this, EventArgs.Empty);
+			}
+		}
+		private ComparableIPAddress _NaxTxIp;
+		public PhysicalAddress PrimaryMulticastMac { get { return _PrimaryMulticastMac; } set { SetValue(ref _PrimaryMulticastMac, value); } }
+		private PhysicalAddress _PrimaryMulticastMac;
+		public PhysicalAddress NaxTxMac { get { return _NaxTxMac; } set { SetValue(ref _NaxTxMac, value); } }
+		private PhysicalAddress _NaxTxMac;
+
+		// Collections, created with the device
+		public ObservableCollection<HdmiInput> HdmiInputs { get; } = new ObservableCollection<HdmiInput>();
+		public ObservableCollection<HdmiOutput> HdmiOutputs { get; } = new ObservableCollection<HdmiOutput>();
+		public ObservableCollection<XioSubscription> XioSubscriptions { get { return _XioSubscriptions; } set { SetValue(ref _XioSubscriptions, value); } }
+		private ObservableCollection<XioSubscription> _XioSubscriptions = new ObservableCollection<XioSubscription>();
+		public NvxCertificateStore CertificateStore { get; } = new NvxCertificateStore();
+		public ObservableCollection<IpTableEntry> IpTable { get; } = new ObservableCollection<IpTableEntry>();
+		public ObservableCollection<string> DnsServers { get; } = new ObservableCollection<string>();
+		public ObservableCollection<string> StaticDns { get; } = new ObservableCollection<string>();
+		public IpAddressMask Addresses { get; } = new IpAddressMask();
+		public IpAddressMask StaticAddresses { get; } = new IpAddressMask();
+		public NvxUsbPort UsbSettings { get; } = new NvxUsbPort();
+		public NvxImageStore ImageManagement { get; } = new NvxImageStore();
+		public NvxBackgroundSettings BackgroundSettings { get; } = new NvxBackgroundSettings();
+
+		#endregion // Properties
+
+		#region Constructor
+
+		public NvxDevice(DiscoveredDevice Device) : base(Device)
+		{
+			for (int i = 0; i < 4; i++)
+			{
+				HdmiInputs.Add(new HdmiInput());
+			}
+			HdmiOutputs.Add(new HdmiOutput());
+
+			Handler = new HttpClientHandler() { CookieContainer = new CookieContainer() };
+			// Mono honours only the handler's own callback, so the check is set here.
+			Handler.ServerCertificateCustomValidationCallback = (Request, Certificate, Chain, Errors) => ServerVerification(Request, Certificate, Chain, Errors);
+			// Absolute addresses are used throughout; the base address serves device paths such as
+			// the preview images.
+			HttpClient = new HttpClient(Handler) { BaseAddress = new Uri(String.Format("https://{0}/", this.IpAddress)) };
+			WebSocket = new NvxWebSocket(this);
+
+			ImageManagement.BackgroundChanged += ImageManagement_BackgroundChanged;
+			new Thread(DequeueJson) { IsBackground = true }.Start();
+
+			SetDeviceCapabilites();
+		}
+
+		#endregion // Constructor
+
 		#region Private Methods
 
 		private void SetDeviceCapabilites()
@@ -350,7 +620,7 @@ namespace NVXTool
 			return String.Empty;
 		}
 
-		public async void Reboot(String Username, String Password)
+		public async void RebootViaSsh(String Username, String Password)
 		{
 			await Task.Run(() =>
 			{
