@@ -25,7 +25,9 @@ ip netns exec $ns sh -c 'ip link set lo up && ip link add nvx0 type veth peer na
 
 export MONO_IOMAP=all
 out=$(mktemp)
-ip netns exec $ns mono "$runner" tests/NVXTool.Tests/bin/Debug/net48/NVXTool.Tests.dll -noshadow -nocolor 2>&1 | tee "$out"
+ip netns exec $ns mono "$runner" tests/NVXTool.Tests/bin/Debug/net48/NVXTool.Tests.dll -noshadow -nocolor >"$out" 2>&1
+ip netns pids $ns | xargs -r kill 2>/dev/null
+cat "$out"
 total=$(sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$out" | tail -1)
 rm -f "$out"
 read -r t e f s <<<"${total:-0 1 0 0}"

@@ -321,14 +321,22 @@ namespace NVXTool
                 catch (NullReferenceException) { }
                 catch (Exception Ex)
                 {
-                    // Unexpected errors come from a pool thread, so the dialog has to be created
-                    // on the WPF dispatcher.
-                    Application.Current.Dispatcher.Invoke(() =>
-                    {
-                        ErrorViewer Viewer = new ErrorViewer(new Error(Ex, "Error in ReceiveDataAsync"));
-                        Viewer.ShowDialog();
-                    });
+                    ShowReceiveError(Ex);
                 }
+            });
+        }
+
+        /// <summary>
+        /// Kept out of the receive loop, so the loop itself needs no WPF to run.
+        /// </summary>
+        private static void ShowReceiveError(Exception Ex)
+        {
+            // Unexpected errors come from a pool thread, so the dialog has to be created
+            // on the WPF dispatcher.
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                ErrorViewer Viewer = new ErrorViewer(new Error(Ex, "Error in ReceiveDataAsync"));
+                Viewer.ShowDialog();
             });
         }
 
