@@ -76,7 +76,8 @@ namespace NVXTool
             NvxDevice S = sender as NvxDevice;
             PasswordTask T = PasswordTasks.Where(P => (P.Device as DiscoveredDevice) == (S as DiscoveredDevice)).FirstOrDefault();
 
-            if ((T != null) && (e.Path == "Device.Authentication.CurrentUser"))
+            // HttpSetPassword writes Device.Users.User.<name>.Password, and its result names that path.
+            if ((T != null) && (e.Path == "Device.Users.User." + GV.Username))
             {
                 T.Status = e.StatusInfo.ToTitleCase();
             }

@@ -1019,7 +1019,7 @@ namespace NVXTool
             }
             catch (Exception ex)
             {
-                ErrorLog.Add(ex, "Error Applying EDID");
+                ErrorLog.Add(ex, "Error Stopping Stream");
             }
 
             finally

@@ -247,7 +247,7 @@ namespace NVXTool
             {
                 if (HaveMutex == true)
                 {
-                    BackgroundImageMutex.ReleaseMutex();
+                    BackgroundImageMutex.Release();
                 }
             }
             // True means only that the device answered with a success status. The outcome in the
@@ -305,7 +305,7 @@ namespace NVXTool
                         content.Headers.ContentDisposition.Name = "\"UploadImage\"";
                         content.Headers.ContentDisposition.FileName = "\"" + filename + "\"";
                         content.Headers.ContentDisposition.FileNameStar = null;
-                        content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/" + Path.GetExtension(Filename));
+                        content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/" + Path.GetExtension(Filename).TrimStart('.'));
                         using (HttpResponseMessage Response = await this.HttpClient.PostAsync(Url, Content))
                         {
                             if (Response.IsSuccessStatusCode)
@@ -343,7 +343,7 @@ namespace NVXTool
             {
                 if (HaveMutex == true)
                 {
-                    BackgroundImageMutex.ReleaseMutex();
+                    BackgroundImageMutex.Release();
                 }
             }
             // As with clearing, this reflects the HTTP status and login state, not the result
@@ -393,7 +393,7 @@ namespace NVXTool
                         content.Headers.ContentDisposition.FileName = "\"" + filename + "\"";
                         content.Headers.ContentDisposition.FileNameStar = null;
 
-                        content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/" + Path.GetExtension(Filename));
+                        content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/" + Path.GetExtension(Filename).TrimStart('.'));
 
                         using (HttpResponseMessage Response = await this.HttpClient.PostAsync(Url, Content))
                         {

@@ -92,8 +92,6 @@ namespace NVXTool
                                                 {
                                                     return;
                                                 }
-
-                                                Attempts++;
                                             }
                                         }
                                     }
@@ -103,6 +101,9 @@ namespace NVXTool
 
                                 }
                             }
+
+                            // A reply without the expected result counts as a failed attempt too.
+                            Attempts++;
                         }
                         else
                         {

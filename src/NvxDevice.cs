@@ -68,7 +68,8 @@ namespace NVXTool
 		// SSH console
 		public bool WasOffline { get; set; } = true;
 		private Mutex SshClientMutex = new Mutex();
-		private Mutex BackgroundImageMutex = new Mutex();
+		// A semaphore, not a mutex: uploads release it on whichever thread their await resumes.
+		private Semaphore BackgroundImageMutex = new Semaphore(1, 1);
 		private static Regex CmdDelayRegex = new Regex(@"^CMDDELAY=(\d+)$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 		private IEnumerable<string> DelayCommand = new[] { "CMDDELAY=1000" };
 		// Read-backs sent after a secondary audio change; the replies are not parsed.

@@ -126,7 +126,7 @@ namespace NVXTool
                     {
                         if (t.Device.HttpLoggedIn)
                         {
-                            t.Device.Restore("", "");
+                            t.Device.restore("", "");
                         }
                         else t.Enable = false;
                     }

@@ -8,7 +8,7 @@ A plain-HTTP control port on 127.0.0.1 lets a test read a device's state back or
 the device's side: GET /state/<ip>, POST /state/<ip> with {"Device": {...}}.
 
 Usage: nvx_device.py CONFIG.json CONTROL_PORT. CONFIG: {"devices": [{"ip", "model", "firmware",
-"hostname", "tsid", "mac", "username", "password", "new", "broadcast", "tree": {...}}]}
+"hostname", "tsid", "mac", "username", "password", "new", "broadcast", "tree": {...}, "files": {path: text}}]}
 """
 import base64, copy, json, os, secrets, socket, ssl, subprocess, sys, tempfile, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -20,21 +20,67 @@ ThreadingHTTPServer.handle_error = lambda self, request, address: None
 
 
 def merge(target, change):
-    """Merges change into target. An empty object deletes the key it names, as a device reports a
-    removed entry; a list of objects merges item by item, any other list is replaced."""
+    """Merges change into target: objects key by key, a list of objects item by item; any other
+    value, list or empty object replaces what was there."""
     for key, value in change.items():
         if isinstance(target, list):
             key = int(key)
             target.extend({} for _ in range(key + 1 - len(target)))
         current = target[key] if isinstance(target, list) else target.get(key)
-        if value == {} and isinstance(target, dict):
-            target.pop(key, None)
-        elif isinstance(value, dict) and isinstance(current, (dict, list)):
+        if isinstance(value, dict) and value and isinstance(current, (dict, list)):
             merge(current, value)
         elif isinstance(value, list) and isinstance(current, list) and all(isinstance(v, dict) for v in value):
             merge(current, dict(enumerate(value)))
         else:
             target[key] = copy.deepcopy(value)
+
+
+def commands(d, change, uploads):
+    """Carries out the writes a device acts on rather than stores: what they remove goes from the
+    tree, and the returned report tells of it the way a device does, with an empty entry."""
+    report = {}
+    table = change.pop("IpTable", {})
+    entries = d.tree.setdefault("IpTable", {}).setdefault("Entries", [])
+    for e in table.pop("RemoveEntries", []):
+        entries[:] = [x for x in entries if not (x.get("IpId", "").lower() == e.get("IpId", "").lower() and x.get("Address") == e.get("Address"))]
+    for e in table.pop("AddEntries", []):
+        entries.append(dict(e, Status="OFFLINE"))
+    if table:
+        change["IpTable"] = table
+    if change.get("XioSubscription", {}).pop("ClearSubscriptions", False):
+        d.tree.setdefault("XioSubscription", {})["Subscriptions"] = {}
+        report["XioSubscription"] = {"Subscriptions": {}}
+    for name in change.get("AudioVideoInputOutput", {}).get("EdidMgmnt", {}).pop("RemoveEdids", []):
+        d.tree.get("EdidMgmnt", {}).get("CustomEdidList", {}).pop(name, None)
+        report.setdefault("EdidMgmnt", {}).setdefault("CustomEdidList", {})[name] = {}
+    change.get("EdidMgmnt", {}).pop("UploadFile", None)
+    for name, (filename, content) in uploads.items():
+        if name == "UploadEdid":
+            change.setdefault("EdidMgmnt", {}).setdefault("CustomEdidList", {})[filename] = {"Name": filename}
+    for slot, image in change.get("ImageMgmnt", {}).get("LocalImages", {}).items():
+        if "DeleteFile" in image:
+            d.tree.get("ImageMgmnt", {}).get("LocalImages", {}).pop(slot, None)
+            image.clear()
+            report.setdefault("ImageMgmnt", {}).setdefault("LocalImages", {})[slot] = {}
+        elif "UploadFile" in image:
+            change["ImageMgmnt"]["LocalImages"][slot] = {"Name": image["UploadFile"], "Path": "/" + image["UploadFile"]}
+    for name, store in change.get("CertificateStore", {}).items():
+        removed = store.pop("RemoveCertificate", None) if isinstance(store, dict) else None
+        certs = d.tree.get("CertificateStore", {}).get(name, {}).get("Certificates", {})
+        for key in [k for k, c in certs.items() if removed and c.get("Name") == removed.get("Name") and c.get("Uuid") == removed.get("Uuid")]:
+            del certs[key]
+    auth = change.get("Authentication", {})
+    if "Password" in auth.get("CurrentUser", {}) and auth.pop("CurrentPassword", None) == d.conf["password"]:
+        d.conf["password"] = auth["CurrentUser"].pop("Password")
+    for name, user in change.get("Users", {}).get("User", {}).items():
+        if name == d.conf.get("username", "admin") and "Password" in user:
+            d.conf["password"] = user.pop("Password")
+    for operation in ("Reboot", "Restore"):
+        if change.get("DeviceOperations", {}).get(operation):
+            d.operations.append(operation)
+    if change.get("DeviceReset", {}).get("RebootAppliance"):
+        d.operations.append("Reboot")
+    return report
 
 
 def results(change, path="Device"):
@@ -51,6 +97,13 @@ def results(change, path="Device"):
     return out
 
 
+def prune(change):
+    """Drops the objects that commands emptied."""
+    for key in [k for k, v in change.items() if isinstance(v, dict) and not prune(v)]:
+        del change[key]
+    return change
+
+
 def nest(segments, value):
     for segment in reversed(segments):
         value = {segment: value}
@@ -62,7 +115,7 @@ class Device:
         self.conf = conf
         self.ip = conf["ip"]
         self.tree = conf.get("tree", {})
-        self.files = {}
+        self.files = {path: text.encode() for path, text in conf.get("files", {}).items()}
         self.sessions = {}
         self.logins = 0
         self.new = conf.get("new", False)
@@ -70,6 +123,7 @@ class Device:
         self.version = 0
         self.last_change = {}
         self.requests = []
+        self.operations = []
 
     def change(self, device_change):
         with self.changes:
@@ -187,11 +241,12 @@ class Handler(BaseHTTPRequestHandler):
     def create_user(self):
         state = json.loads(self.body()).get("Device", {}).get("Authentication", {}).get("AuthenticationState", {})
         d = self.device
-        if state.get("AdminUsername") and state.get("AdminPassword") and state.get("IsEnabled"):
+        d.requests.append({"method": "POST", "path": "/Device/Authentication"})
+        accepted = bool(state.get("AdminUsername") and state.get("AdminPassword") and state.get("IsEnabled"))
+        if accepted:
             d.conf["username"], d.conf["password"], d.new = state["AdminUsername"], state["AdminPassword"], False
-            return self.reply(200, {"Device": {}, "Actions": [{"Results": [{"Path": "Device.Authentication.AuthenticationState",
-                                                                             "Property": "IsEnabled", "StatusId": "0"}]}]})
-        self.reply(400, {"Error": "Bad Request"})
+        self.reply(200, {"Device": {}, "Actions": [{"Results": [{"Path": "Device.Authentication.AuthenticationState",
+                                                                 "Property": "IsEnabled", "StatusId": "0" if accepted else "-1"}]}]})
 
     def multipart(self, data):
         boundary = self.headers.get("Content-Type").split("boundary=")[1].strip().strip('"').encode()
@@ -199,7 +254,8 @@ class Handler(BaseHTTPRequestHandler):
         for chunk in data.split(b"--" + boundary)[1:]:
             if chunk.startswith(b"--"):
                 break
-            head, _, content = chunk.strip(b"\r\n").partition(b"\r\n\r\n")
+            chunk = chunk[2:-2]
+            head, _, content = (b"", b"", chunk[2:]) if chunk.startswith(b"\r\n") else chunk.partition(b"\r\n\r\n")
             disposition = {}
             for line in head.decode().split("\r\n"):
                 if line.lower().startswith("content-disposition"):
@@ -217,26 +273,49 @@ class Handler(BaseHTTPRequestHandler):
         content_type = self.headers.get("Content-Type", "")
         d = self.device
         d.requests.append({"method": self.command, "path": urlparse(self.path).path, "type": content_type})
+        uploads = {}
         if content_type.startswith("multipart/form-data"):
             parts = self.multipart(data)
             payload = parts.pop("RequestPayload", (None, None))[1] or parts.pop("", (None, b"{}"))[1]
             change = json.loads(payload or b"{}")
             for name, (filename, content) in parts.items():
                 if filename is not None:
-                    d.files[f"{urlparse(self.path).path}/{name}/{filename}"] = content
+                    uploads[name] = (filename, content)
                     d.files["/" + filename] = content
+                    d.files[f"{urlparse(self.path).path}/{name}"] = content
+            d.requests[-1]["parts"] = {name: filename or content.decode(errors="replace") for name, (filename, content) in parts.items()}
         else:
             if content_type.startswith("application/json") and self.headers.get("X-CREST-XSRF-TOKEN") != d.sessions[session]:
                 return self.reply(403, {"Error": "Bad XSRF token"})
             change = json.loads(data or b"{}")
         segments = self.segments()
-        if segments and isinstance(change, dict) and len(change) == 1 and segments[-1] in change:
-            segments = segments[:-1]
-        if segments:
+        if segments and segments[-1] == "AddCertificate":
+            return self.add_certificate(segments[1], parts)
+        if change and segments:
+            # A body that repeats the last part of the address ({"IsEnabled": ...} sent to .../IsEnabled)
+            # applies at the level above it.
+            if isinstance(change, dict) and len(change) == 1 and next(iter(change)) in segments:
+                segments = segments[:len(segments) - 1 - segments[::-1].index(next(iter(change)))]
             change = {"Device": nest(segments, change)}
         device_change = change.get("Device", {}) if isinstance(change, dict) else {}
-        d.change(device_change)
-        self.reply(200, {"Device": device_change, "Actions": [{"Results": results(device_change)}]})
+        asked = copy.deepcopy(device_change)
+        report = commands(d, device_change, uploads)
+        d.change(prune(device_change))
+        merge(report, device_change)
+        self.reply(200, {"Device": report, "Actions": [{"Results": results(asked)}]})
+
+    def add_certificate(self, store, parts):
+        d = self.device
+        filename, content = parts.get("Name", (None, None))
+        accepted = content is not None and (store not in ("Machine", "WebServer") or parts.get("Password", (None, b""))[1])
+        change = {}
+        if accepted:
+            certs = d.tree.get("CertificateStore", {}).get(store, {}).get("Certificates", {})
+            change = {"CertificateStore": {store: {"Certificates": {str(len(certs) + 1): {
+                "Name": filename, "StartDate": "Jan 1 00:00:00 2024", "Expiration": "Jan 1 00:00:00 2034", "Uuid": secrets.token_hex(8)}}}}}
+            d.change(change)
+        self.reply(200, {"Device": change, "Actions": [{"Results": [{"Path": "Device.CertificateStore.AddCertificate", "Property": store,
+                                                                     "StatusId": 0 if accepted else -1}]}]})
 
 
 class Control(BaseHTTPRequestHandler):
@@ -248,7 +327,7 @@ class Control(BaseHTTPRequestHandler):
     def do_GET(self):
         d = self.server.devices[self.path.split("/")[2]]
         body = json.dumps({"Device": d.tree, "files": {k: base64.b64encode(v).decode() for k, v in d.files.items()},
-                           "logins": d.logins, "requests": d.requests, "conf": d.conf, "new": d.new}).encode()
+                           "logins": d.logins, "requests": d.requests, "conf": d.conf, "new": d.new, "operations": d.operations}).encode()
         self.send_response(200)
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()

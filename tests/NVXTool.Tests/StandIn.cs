@@ -26,6 +26,8 @@ namespace NVXTool.Tests
             new object[] { "127.0.0.6", "DM-NVX-360", "4.3.0.10", "NVX-OLD-E", false, false },
             new object[] { "127.0.0.7", "DM-NVX-360", "6.1.0.123", "NVX-RX-F", false, false },
             new object[] { "127.0.0.8", "DM-NVX-E30", "6.1.0.123", "NVX-TX-G", false, false },
+            new object[] { "127.0.0.9", "DM-NVX-360", "6.1.0.123", "NVX-RX-H", false, false },
+            new object[] { "127.0.0.10", "DM-NVX-360", "6.1.0.123", "NVX-NEW-I", false, true },
         };
 
         public static NvxDevice Device(string Address, string Username = "admin", string Password = Password)
@@ -51,6 +53,7 @@ namespace NVXTool.Tests
                     {
                         ["ip"] = (string)d[0], ["model"] = (string)d[1], ["firmware"] = (string)d[2], ["hostname"] = (string)d[3],
                         ["broadcast"] = (bool)d[4], ["new"] = (bool)d[5], ["username"] = "admin", ["password"] = Password,
+                        ["files"] = new JObject { ["/edid/sink.cedid"] = $"<edid name=\"{d[3]} sink\"/>", ["/preview/1.jpg"] = $"{d[3]} preview 1" },
                         ["tree"] = JObject.Parse(@"{'DeviceInfo':{'DeviceVersion':'" + d[2] + @"'},
                             'DeviceSpecific':{'DeviceMode':'" + (((string)d[1]).Contains("-E") ? "Transmitter" : "Receiver") + @"','AutoInitiationMode':false},
                             'Ethernet':{'HostName':'" + d[3] + @"','IgmpVersion':'v2','Adapters':[{'IPv4':{'IsDhcpEnabled':false,

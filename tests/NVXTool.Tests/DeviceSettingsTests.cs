@@ -1,0 +1,225 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static NVXTool.Tests.TestDevices;
+
+namespace NVXTool.Tests
+{
+    /// <summary>
+    /// Each dialog's device call, made as its window makes it, read back from the stand-in's own state.
+    /// </summary>
+    public class DeviceSettingsTests
+    {
+        const string User = "admin", Pass = StandIn.Password;
+
+        static string TempFile(string Name, string Text)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Name);
+            File.WriteAllText(path, Text);
+            return path;
+        }
+
+        static JToken Tree(string Address) => StandIn.State(Address)["Device"];
+
+        [Fact]
+        public async Task EdidIsUploadedDeletedAppliedAndDownloadedInBothFirmwareForms()
+        {
+            var v5 = StandIn.Device("127.0.0.2");
+            Assert.True(await v5.SendEdid(User, Pass, TempFile("Wall5.cedid", "<edid name=\"Wall5\"/>")));
+            Assert.NotNull(Tree("127.0.0.2")["EdidMgmnt"]["CustomEdidList"]["Wall5.cedid"]["Name"]);
+            Assert.True(WaitFor(() => v5.HdmiInputs[0].EdidList.Any(e => e.Name == "Wall5.cedid")));
+            Assert.True(await v5.DeleteEdid(User, Pass, "Wall5.cedid"));
+            Assert.Null(Tree("127.0.0.2")["EdidMgmnt"]["CustomEdidList"]["Wall5.cedid"]);
+
+            var v4 = StandIn.Device("127.0.0.6");
+            Assert.True(await v4.SendEdid(User, Pass, TempFile("Wall4.cedid", "<edid name=\"Wall4\"/>")));
+            Assert.Equal("<edid name=\"Wall4\"/>", Encoding.UTF8.GetString(Convert.FromBase64String(
+                (string)StandIn.State("127.0.0.6")["files"]["/Wall4.cedid"])));
+            StandIn.Change("127.0.0.6", "{'AudioVideoInputOutput':{'Inputs':[{'Ports':{'Edid':{'Old.cedid':{'Name':'Old.cedid'}}}}]}}");
+            Assert.True(await v4.DeleteEdid(User, Pass, "Old.cedid"));
+            Assert.Null(Tree("127.0.0.6")["AudioVideoInputOutput"]["Inputs"][0]["Ports"]["Edid"]["Old.cedid"]);
+
+            Assert.True(await v5.ApplyEdid(User, Pass, 1, NvxDevice.Edid.CreateEdid("Wall5.cedid", eNvxEdidType.Custom)));
+            Assert.Equal("Wall5.cedid", (string)Tree("127.0.0.2")["AudioVideoInputOutput"]["Outputs"]["0"]["OutputPorts"]["1"]["State"]["EdidPreferredTimingString"]);
+
+            string sink = Path.Combine(Path.GetTempPath(), "sink.cedid");
+            Assert.True(await v5.DownloadOutputEdid(User, Pass, sink));
+            Assert.Equal("<edid name=\"NVX-RX-A sink\"/>", File.ReadAllText(sink));
+        }
+
+        [Fact]
+        public async Task HdcpCapabilityIsSentAsTheDeviceNamesIt()
+        {
+            var device = StandIn.Device("127.0.0.2");
+            Assert.True(await device.SetHdcpCapability(User, Pass, 0, eNvxHdcpCapability.HDCP22));
+            Assert.Equal("Hdcp2x", (string)Tree("127.0.0.2")["AudioVideoInputOutput"]["Outputs"]["0"]["OutputPorts"]["0"]["State"]["HdmiOutput"]["HdcpSupport"]);
+            Assert.True(await device.SetHdcpCapability(User, Pass, 0, eNvxHdcpCapability.HDCP14));
+            Assert.Equal("Hdcp1x", (string)Tree("127.0.0.2")["AudioVideoInputOutput"]["Outputs"]["0"]["OutputPorts"]["0"]["State"]["HdmiOutput"]["HdcpSupport"]);
+        }
+
+        [Fact]
+        public async Task StreamStartsAndStops()
+        {
+            var device = StandIn.Device("127.0.0.3");
+            Assert.True(await device.StartStream(User, Pass));
+            Assert.Equal("true", (string)Tree("127.0.0.3")["StreamTransmit"]["Config"]["IsEnabled"]);
+            Assert.True(await device.StopStream(User, Pass));
+            Assert.Equal("false", (string)Tree("127.0.0.3")["StreamTransmit"]["Config"]["IsEnabled"]);
+        }
+
+        [Fact]
+        public async Task CertificatesLoadIntoEachStoreAreRemovedAndAWebServerChangeReboots()
+        {
+            var device = StandIn.Device("127.0.0.9");
+            string file = TempFile("site.pfx", "certificate bytes");
+            foreach (eNvxCertificateType store in Enum.GetValues(typeof(eNvxCertificateType)))
+            {
+                Assert.True(await device.UploadCertificate(User, Pass, file, store, "pfx-password"));
+                Assert.Equal("site.pfx", (string)Tree("127.0.0.9")["CertificateStore"][store.ToString()]["Certificates"]["1"]["Name"]);
+            }
+            Assert.False(await device.UploadCertificate(User, Pass, file, eNvxCertificateType.Machine, ""));
+
+            var cert = Tree("127.0.0.9")["CertificateStore"]["Root"]["Certificates"]["1"];
+            await device.HttpSetObject(User, Pass, JObject.Parse("{'Device':{'CertificateStore':{'Root':{'RemoveCertificate':{'Name':'site.pfx','Uuid':'" + cert["Uuid"] + "'}}}}}"));
+            Assert.False(((JObject)Tree("127.0.0.9")["CertificateStore"]["Root"]["Certificates"]).HasValues);
+
+            device.RebootViaHttp(User, Pass);
+            Assert.True(WaitFor(() => StandIn.State("127.0.0.9")["operations"].Any(o => (string)o == "Reboot")));
+        }
+
+        [Fact]
+        public async Task BackgroundImagesUploadFromFileAndBytesClearAndPreview()
+        {
+            var device = StandIn.Device("127.0.0.9");
+            Assert.True(await device.QueryAll(User, Pass));
+            byte[] image = Encoding.ASCII.GetBytes("jpeg bytes");
+            File.WriteAllBytes(Path.Combine(Path.GetTempPath(), "lobby.jpg"), image);
+
+            Assert.True(await Task.Run(() => device.UploadBackgroundImage(User, Pass, 3, Path.Combine(Path.GetTempPath(), "lobby.jpg"))));
+            Assert.True(await Task.Run(() => device.UploadBackgroundImage(User, Pass, 4, "copy.jpg", image)));
+            var state = StandIn.State("127.0.0.9");
+            Assert.Equal("lobby.jpg", (string)state["Device"]["ImageMgmnt"]["LocalImages"]["Image03"]["Name"]);
+            Assert.Equal("copy.jpg", (string)state["Device"]["ImageMgmnt"]["LocalImages"]["Image04"]["Name"]);
+            Assert.Equal(image, Convert.FromBase64String((string)state["files"]["/copy.jpg"]));
+            Assert.Contains(state["requests"], r => ((string)r["path"]) == "/Device" && r["parts"]?["UploadImage"] != null);
+
+            Assert.True(WaitFor(() => device.ImageManagement.LocalImages[3].ImageHash != null));
+            device.UpdateBackgroundPreview(eNvxBackgroundSource.Local, "lobby.jpg");
+            Assert.True(WaitFor(() => device.BackgroundPreviewHash == StaticUtils.GetSha256(image)));
+
+            Assert.True(await Task.Run(() => device.ClearBackgroundImage(User, Pass, 3)));
+            Assert.Null(Tree("127.0.0.9")["ImageMgmnt"]["LocalImages"]["Image03"]);
+        }
+
+        [Fact]
+        public async Task SubscriptionsDownloadToXmlUploadAndClear()
+        {
+            var device = StandIn.Device("127.0.0.2");
+            StandIn.Change("127.0.0.2", "{'XioSubscription':{'Subscriptions':{'abc':{'Position':1,'UniqueId':'abc','Address':'127.0.0.3'}}}}");
+            string file = Path.Combine(Path.GetTempPath(), "subs.xml");
+            Assert.True(await device.DownloadSubscriptions(User, Pass, file));
+            Assert.Contains("<Unique-abc>", File.ReadAllText(file));
+
+            await device.UploadSubscriptions(User, Pass, JObject.Parse("{'Device':{'XioSubscription':{'Subscriptions':{'def':{'Position':1,'UniqueId':'def'}}}}}"));
+            var subs = (JObject)Tree("127.0.0.2")["XioSubscription"]["Subscriptions"];
+            Assert.Equal(new[] { "def" }, subs.Properties().Select(p => p.Name));
+
+            Assert.True(await device.ClearSubscriptions(User, Pass));
+            Assert.False(Tree("127.0.0.2")["XioSubscription"]["Subscriptions"].HasValues);
+        }
+
+        [Fact]
+        public async Task IgmpAndPasswordArePatchedAndThePasswordResultArrives()
+        {
+            var device = StandIn.Device("127.0.0.9");
+            Assert.True(await device.AuthenticateHttps(User, Pass));
+            device.HttpSetIgmp(User, Pass, eNvxIgmpVersion.v3);
+            Assert.True(WaitFor(() => (string)Tree("127.0.0.9")["XioDiscovery"]?["EnableIgmpQuery"] == "v3"));
+
+            NvxDevice.ActionResultEventArgs result = null;
+            device.OnActionResult += (s, e) => { if (e.Path == "Device.Users.User." + User) result = e; };
+            device.HttpSetPassword(User, Pass, "n3w-Passw0rd");
+            Assert.True(WaitFor(() => result != null));
+            Assert.Equal("n3w-Passw0rd", (string)StandIn.State("127.0.0.9")["conf"]["password"]);
+            device.HttpSetPassword(User, "n3w-Passw0rd", Pass);
+            Assert.True(WaitFor(() => (string)StandIn.State("127.0.0.9")["conf"]["password"] == Pass));
+        }
+
+        [Fact]
+        public async Task FirstAdminAccountIsCreatedAndARefusedReplyEndsTheResends()
+        {
+            var refused = StandIn.Device("127.0.0.10");
+            refused.HttpSetInitialPassword("", "");
+            await Task.Delay(1500);
+            Assert.Equal(5, StandIn.State("127.0.0.10")["requests"].Count(r => (string)r["path"] == "/Device/Authentication"));
+
+            var device = StandIn.Device("127.0.0.10");
+            device.HttpSetInitialPassword("installer", "F1rst-Passw0rd");
+            Assert.True(WaitFor(() => device.HttpLoggedIn));
+            var state = StandIn.State("127.0.0.10");
+            Assert.False((bool)state["new"]);
+            Assert.Equal("installer", (string)state["conf"]["username"]);
+        }
+
+        [Fact]
+        public async Task RebootRaisesOnRebootAndRestoreReachesTheDevice()
+        {
+            var device = StandIn.Device("127.0.0.7");
+            Assert.True(await device.AuthenticateHttps(User, Pass));
+            bool rebooted = false;
+            device.OnReboot += (s, e) => rebooted = true;
+            device.Reboot(User, Pass);
+            Assert.True(WaitFor(() => rebooted));
+
+            // As the Reboot/Restore dialog calls it: on a logged-in device, with no credentials.
+            device.restore("", "");
+            Assert.True(WaitFor(() => StandIn.State("127.0.0.7")["operations"].Any(o => (string)o == "Restore")));
+            Assert.True(WaitFor(() => !device.HttpLoggedIn));
+        }
+
+        [Fact]
+        public async Task IpTableEntriesAreRemovedAndAddedThenReRead()
+        {
+            var device = StandIn.Device("127.0.0.8");
+            Assert.True(await device.QueryIpTable(User, Pass));
+            Assert.True(WaitFor(() => device.IpTable.Count == 1));
+
+            await device.HttpSetObject(User, Pass, JObject.Parse("{'Device':{'IpTable':{'RemoveEntries':[{'Address':'127.0.0.1','IpId':'3'}]}}}"));
+            await device.HttpSetObject(User, Pass, JObject.Parse("{'Device':{'IpTable':{'AddEntries':[{'Address':'127.0.0.20','IpId':'1A'}]}}}"));
+            Assert.True(await device.QueryIpTable(User, Pass));
+            Assert.True(WaitFor(() => device.IpTable.Count == 1 && device.IpTable[0].Address == "127.0.0.20"));
+        }
+
+        [Fact]
+        public async Task EthernetSettingsAreAppliedThenTheDeviceRebootsAndIsReRead()
+        {
+            var device = StandIn.Device("127.0.0.8");
+            var adapter = JObject.Parse("{'IPv4':{'IsDhcpEnabled':false,'StaticAddresses':[{'Address':'127.0.0.8','SubnetMask':'255.255.0.0'}],'StaticDefaultGateway':'127.0.0.1','StaticDns':['127.0.0.53','']}}");
+            var body = new JObject { ["Device"] = new JObject { ["Ethernet"] = new JObject { ["Adapters"] = new JArray(adapter), ["HostName"] = "NVX-TX-RENAMED" } } };
+            Assert.True(await device.HttpSetObject(User, Pass, body));
+            device.Reboot(User, Pass);
+
+            device.QueryEthernet(User, Pass);
+            Assert.True(WaitFor(() => device.StaticAddresses.SubnetMask == "255.255.0.0" && device.Hostname == "NVX-TX-RENAMED"));
+            Assert.Equal("127.0.0.53", device.StaticDns[0]);
+            Assert.True((bool)Tree("127.0.0.8")["DeviceOperations"]["Reboot"]);
+        }
+
+        [Fact]
+        public async Task PreviewImagesAreFetchedWhilePreviewOutputIsOn()
+        {
+            var device = StandIn.Device("127.0.0.7");
+            StandIn.Change("127.0.0.7", "{'Preview':{'IsPreviewOutputEnabled':true,'ImageList':{'Image1':{'Url':'/preview/1.jpg'}}}}");
+            Assert.True(await device.QueryAll(User, Pass));
+            Assert.True(WaitFor(() => device.Preview.IsPreviewOutputEnabled));
+
+            var image = await device.GetImageData(1);
+            Assert.Equal("NVX-RX-F preview 1", Encoding.ASCII.GetString(image.ToArray()));
+            Assert.Null(await device.GetImageData(2));
+        }
+    }
+}
