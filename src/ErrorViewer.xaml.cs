@@ -78,15 +78,16 @@ namespace NVXTool
             DataContext = this;
             Device = D;
             ErrorLog = D.ErrorLog;
-            // An empty log leaves CurrentError null and closes the window instead of selecting an
-            // error.
+            // An empty log leaves CurrentError null and closes the window as soon as it is shown,
+            // instead of selecting an error.
             if (ErrorLog.NumberOfErrors>=CurrentErrorNumber)
             {
                 CurrentError = ErrorLog.ErrorList[CurrentErrorNumber - 1];
             }
             else
             {
-                Close();
+                // Closed once shown: a window closed here could not be shown by its caller.
+                Loaded += (s, e) => Close();
             }
 
         }
@@ -103,7 +104,7 @@ namespace NVXTool
             }
             else
             {
-                Close();
+                Loaded += (s, e) => Close();
             }
 
         }

@@ -14,7 +14,6 @@ using Microsoft.ApplicationInsights;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using NvxToolRestLib;
 using Microsoft.Win32;
 using System.Security.AccessControl;
 

@@ -33,7 +33,6 @@ using Formatting = Newtonsoft.Json.Formatting;
 using ListBox = System.Windows.Controls.ListBox;
 using Path = System.IO.Path;
 using ProgressBar = System.Windows.Controls.ProgressBar;
-using static NVXTool.TemperatureControl;
 
 
 namespace NVXTool

@@ -1,5 +1,3 @@
-using ATEMStatusCore;
-using FirmwareAutomation;
 using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.DataContracts;
 using Newtonsoft.Json;
@@ -17,7 +15,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using static NVXTool.FirmwareUpdateModule;
 using Application = System.Windows.Forms.Application;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.ApplicationInsights;
 using Newtonsoft.Json.Linq;
-using NVXTool.Models;
 using Renci.SshNet;
 using WinForms = System.Windows.Forms;
 

@@ -8,7 +8,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;
-using static NVXTool.ConditionConverters;
 
 namespace NVXTool
 {

@@ -1,11 +1,9 @@
-using CrestronXPanelBuildTool.Interfaces;
 using System;
 using System.Windows.Controls;
 using System.Net.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Microsoft.Win32;
-using EnumHelpers;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;

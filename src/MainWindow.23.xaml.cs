@@ -12,8 +12,6 @@ using System.Xml.XPath;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using Rectangle = System.Drawing.Rectangle;
-using DiscoveredDevice = NVXTool.General_Types.DiscoveredDevice;
-using NvxDevice = NVXTool.General_Types.NvxDevice;
 using ProgressBar = System.Windows.Controls.ProgressBar;
 using System.Net.Http;
 using Newtonsoft.Json;
@@ -22,7 +20,6 @@ using System.IO.Compression;
 using System.Net.NetworkInformation;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.Logging;
-using NVXTool.General_Types;
 using Microsoft.VisualBasic.FileIO;
 using Microsoft.VisualBasic.Devices;
 using Microsoft.Win32;
@@ -37,7 +34,6 @@ using Timer = System.Timers.Timer;
 using System.Drawing.Printing;
 using System.Windows.Forms.VisualStyles;
 using System.ComponentModel;
-using NVXTool.Views.UserControls;
 
 
 namespace NVXTool

@@ -10,16 +10,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Threading;
-using DavyKager;
 using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using NVX_Tool.Classes;
-using NVX_Tool.Classes.EN;
-using NVX_Tool.Properties;
-using NVX_Tool.Windows;
 using Renci.SshNet;
 
 namespace NVXTool

@@ -1,5 +1,3 @@
-using DM.MsgDistributor;
-using MessageBinder;
 using Microsoft.ApplicationInsights;
 using Newtonsoft.Json.Linq;
 using Renci.SshNet;

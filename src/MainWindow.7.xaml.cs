@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
-using NVXTool.ViewModels;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
@@ -151,7 +150,7 @@ namespace NVXTool
         /// </summary>
         private async void UpdatePreview(object Device)
         {
-            var X = Device as ViewModels.NvxDevice;
+            var X = Device as NvxDevice;
             if (X != null)
             {
                 MemoryStream Data = await X.GetImageData(3);

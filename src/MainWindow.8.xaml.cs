@@ -7,13 +7,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using NvxCrestronUtil;
-using NvxCrestronUtil.Models;
-using NvxCrestronUtil.Sftp;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 using Cursors = System.Windows.Input.Cursors;
-using IControl = NvxCrestronUtil.IControl;
 using TextBox = System.Windows.Controls.TextBox;
 
 namespace NVXTool

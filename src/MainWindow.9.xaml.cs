@@ -7,7 +7,6 @@ using System.Windows.Media;
 using Microsoft.ApplicationInsights;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using NVXTool.NVX2;
 using Color = System.Drawing.Color;
 using MessageBox = System.Windows.MessageBox;
 

@@ -9,8 +9,6 @@ using System.Net.Http;
 using Encoding = System.Text.Encoding;
 using Path = System.IO.Path;
 using Uri = System.Uri;
-using static DM_NVX.Globals;
-using ProgressDialogController = MahApps.Metro.Controls.Dialogs.ProgressDialogController;
 
 namespace NVXTool {
     /// <summary>

@@ -742,7 +742,7 @@ namespace NVXTool
 
       #region Utilities
 
-      private static bool ServerVerification(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+      internal static bool ServerVerification(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
       {
          if (sslPolicyErrors == SslPolicyErrors.None) { return true; }
 

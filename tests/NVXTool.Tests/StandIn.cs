@@ -28,6 +28,7 @@ namespace NVXTool.Tests
             new object[] { "127.0.0.8", "DM-NVX-E30", "6.1.0.123", "NVX-TX-G", false, false },
             new object[] { "127.0.0.9", "DM-NVX-360", "6.1.0.123", "NVX-RX-H", false, false },
             new object[] { "127.0.0.10", "DM-NVX-360", "6.1.0.123", "NVX-NEW-I", false, true },
+            new object[] { "127.0.0.12", "DM-NVX-DIR-80", "2.1.0.5", "DIR-J", false, false },
         };
 
         public static NvxDevice Device(string Address, string Username = "admin", string Password = Password)
@@ -61,7 +62,9 @@ namespace NVXTool.Tests
                                 'StaticAddresses':[{'Address':'" + d[0] + @"','SubnetMask':'255.0.0.0'}],'StaticDefaultGateway':'127.0.0.1','StaticDns':['127.0.0.1']}}]},
                             'IpTable':{'MaxEntries':8,'Entries':[{'IpId':'3','Address':'127.0.0.1','Status':'ONLINE','ProgramInstanceId':''}]},
                             'AvioV2':{'Inputs':{'Input1':{'InputInfo':{'Ports':{'Port1':{'IsSyncDetected':true,'HorizontalResolution':1920,'VerticalResolution':1080,'FramesPerSecond':60}}}}},
-                                      'Outputs':{'Output1':{'OutputInfo':{'Ports':{'Port1':{'IsSinkConnected':true}}}}}}}")
+                                      'Outputs':{'Output1':{'OutputInfo':{'Ports':{'Port1':{'IsSinkConnected':true}}}}}},
+                            'Logs':{'Files':['messages.log','audit.log']},
+                            'Domains':{'0':{'Name':'Lobby','Rooms':2},'4':{'Name':'Board/Room','Rooms':1}}}")
                     });
                 }
                 string config = Path.GetTempFileName();
