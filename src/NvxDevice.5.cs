@@ -177,12 +177,16 @@ namespace NVXTool
                                     }
                                     else if (Data.IndexOf("Verify password:", StringComparison.InvariantCultureIgnoreCase) >= 0)
                                     {
+                                        // Only what answers this reply is read next.
+                                        Data = string.Empty;
                                         ShellStream.WriteLine(Password);
                                         TimeoutTimer = RxTimeout.Start(TimeoutTimer, DelimiterEvent, 1000);
                                         DelimiterEvent.WaitOne();
                                     }
                                     else if (Data.IndexOf("Password", StringComparison.InvariantCultureIgnoreCase) >= 0)
                                     {
+                                        // Only what answers this reply is read next.
+                                        Data = string.Empty;
                                         ShellStream.WriteLine(Password);
                                         TimeoutTimer = RxTimeout.Start(TimeoutTimer, DelimiterEvent, 1000);
                                         DelimiterEvent.WaitOne();
@@ -194,6 +198,7 @@ namespace NVXTool
                                             break;
                                         }
 
+                                        Data = string.Empty;
                                         ShellStream.WriteLine(Username);
                                         TimeoutTimer = RxTimeout.Start(TimeoutTimer, DelimiterEvent, 1000);
                                         DelimiterEvent.WaitOne();

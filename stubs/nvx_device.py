@@ -5,7 +5,8 @@ Each device keeps a JSON tree rooted at "Device" (seeded by the test) and change
 the program sends: HTTPS on <ip>:443 (login on /userlogin.html, GET /Device[/Section], JSON and
 multipart writes, /Device/Longpoll held until a change), and the UDP discovery reply on 41794.
 A plain-HTTP control port on 127.0.0.1 lets a test read a device's state back or make a change on
-the device's side: GET /state/<ip>, POST /state/<ip> with {"Device": {...}}.
+the device's side: GET /state/<ip>, POST /state/<ip> with {"Device": {...}}. The SSH console on
+<ip>:22 comes from nvx_ssh.py and acts on the same state.
 
 Usage: nvx_device.py CONFIG.json CONTROL_PORT. CONFIG: {"devices": [{"ip", "model", "firmware",
 "hostname", "tsid", "mac", "username", "password", "new", "broadcast", "tree": {...}, "files": {path: text}}]}
@@ -383,6 +384,9 @@ def main():
         server.device = d
         threading.Thread(target=server.serve_forever, daemon=True).start()
     discovery(devices)
+    sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
+    import nvx_ssh
+    nvx_ssh.serve(devices)
     control = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2])), Control)
     control.devices = {d.ip: d for d in devices}
     print("ready", flush=True)
