@@ -108,6 +108,21 @@ namespace NVXTool
         /// </summary>
         private string _DiscoveredDirectorsTooltip = "Please Wait";
 
+        /// <summary>
+        /// Milliseconds a grid action waits for a device login.
+        /// </summary>
+        public int NVXTimeout { get; set; } = 5000;
+
+        /// <summary>
+        /// Cleared by any grid change, which an unattended backup or restore must not overlap.
+        /// </summary>
+        public bool CanUnattendedBackupRestoreRun { get; set; } = true;
+
+        /// <summary>
+        /// Path segment of the play requests sent to every receiver or transmitter.
+        /// </summary>
+        public string UsersPath { get; set; }
+
         private NvxLicense _License;
 
         private string _Username = "admin";

@@ -10,7 +10,6 @@ namespace NVXTool
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        public event PropertyChangedEventHandler PropertyChanged;
         private void NotifyPropertyChanged(string propertyName) { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName)); }
 
         private async void NvxTestPattern_DropDownClosed(object sender, EventArgs e)

@@ -30,7 +30,7 @@ namespace NVXTool
                 await device.HttpSetObject(GV.Username, GV.Password, val);
                 // The refresh starts only after the awaited send finishes, so it reads back the
                 // device's new state; it runs on its own thread to keep the UI responsive.
-                new Thread(delegate
+                new Thread(delegate ()
                 {
                     RefreshData(device);
                 }).Start();

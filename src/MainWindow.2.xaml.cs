@@ -535,7 +535,7 @@ namespace NVXTool
                 foreach (var D in OldDirectors)
                 {
                     D.WebSocketDisconnect();
-                    D.ParseHttpResponse(null);
+                    D.ParseHttpResponse((JObject)null);
                 }
                 OldDirectors = null;
                 foreach (var D in OldDevices)
@@ -549,7 +549,7 @@ namespace NVXTool
                         BindingOperations.DisableCollectionSynchronization(D.XioSubscriptions);
                     });
                     D.Deauthenticate();
-                    D.ParseHttpResponse(null);
+                    D.ParseHttpResponse((JObject)null);
                 }
                 OldDevices = null;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ComponentModel;
 using System.IO.Compression;
 using System.Net.Http;
@@ -71,13 +72,17 @@ namespace NVXTool
 
             await Task.Run(new Action(async () =>
             {
-                await D.HttpSetObject(GV.Username, GV.Password, JRoot);
+                // Every discovered device is told, one after another.
+                foreach (var D in GV.DiscoveredNvxDevices.ToList())
+                {
+                    await D.HttpSetObject(GV.Username, GV.Password, JRoot);
 
-                // Gives the device a second to start the streams before their status is read back.
-                // This blocks a pool thread, not the UI.
-                Thread.Sleep(1000);
+                    // Gives the device a second to start the streams before their status is read back.
+                    // This blocks a pool thread, not the UI.
+                    Thread.Sleep(1000);
 
-                D.QueryPath(GV.Username, GV.Password, "StreamReceive");
+                    D.QueryPath(GV.Username, GV.Password, "StreamReceive");
+                }
             }));
         }
 
@@ -123,13 +128,17 @@ namespace NVXTool
 
             await Task.Run(new Action(async () =>
             {
-                // The command must be sent before the status query, or the refresh would show the
-                // state from before the play request.
-                await D.HttpSetObject(GV.Username, GV.Password, JRoot);
+                // Every discovered device is told, one after another.
+                foreach (var D in GV.DiscoveredNvxDevices.ToList())
+                {
+                    // The command must be sent before the status query, or the refresh would show the
+                    // state from before the play request.
+                    await D.HttpSetObject(GV.Username, GV.Password, JRoot);
 
-                Thread.Sleep(1000);
+                    Thread.Sleep(1000);
 
-                D.QueryPath(GV.Username, GV.Password, "StreamTransmit");
+                    D.QueryPath(GV.Username, GV.Password, "StreamTransmit");
+                }
             }));
         }
         #endregion

@@ -35,7 +35,7 @@ namespace NVXTool
 					eNvxTestResolution after = (eNvxTestResolution)keyValuePair.Key;
 					if (before != after)
 					{
-						if (before != eNvxTestResolution.Disabled && after != eNvxTestResolution.Disabled)
+						if (before != eNvxTestResolution.Unknown && after != eNvxTestResolution.Unknown)
 						{
 							dynamic result = new JObject();
 							result.Device = new JObject();

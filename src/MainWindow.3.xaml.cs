@@ -69,7 +69,7 @@ namespace NVXTool
 				// Standard result replaces GV.License and pushes its ReadOnly flag to every
 				// discovered device. Any other result keeps the current license.
 				var result = Licensing.ValidateLicenseKey(Licensing.ReadLicenseKey(), out license);
-				if (result == NvxLicense.eLicenseProductType.Standard)
+				if (result == Licensing.KeyValidationResult.Valid)
 				{
 					GV.License = license;
 					foreach (var d in GV.DiscoveredNvxDevices)
@@ -439,8 +439,9 @@ namespace NVXTool
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
-		private async void NvxMode_DropDownClosed(object sender, EventArgs e)
+		private void NvxMode_DropDownClosed(object sender, EventArgs e)
 		{
+			ModeChanged(sender, null);
 		}
 
 		/// <summary>
@@ -548,41 +549,9 @@ namespace NVXTool
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
-		private async void NvxVideoSource_DropDownClosed(object sender, EventArgs e)
+		private void NvxVideoSource_DropDownClosed(object sender, EventArgs e)
 		{
-			if (NvxVideoSourceArgs != null)
-			{
-				var cb = sender as ComboBox;
-				if (NvxVideoSourceArgs.Value.e.RemovedItems.Count > 0)
-				{
-					if (NvxVideoSourceArgs.Value.e.AddedItems.Count > 0)
-					{
-						var removed = (eNvxVideoSource)NvxVideoSourceArgs.Value.e.RemovedItems[0];
-						var added = (eNvxVideoSource)NvxVideoSourceArgs.Value.e.AddedItems[0];
-
-						if (removed != added)
-						{
-							var device = cb.DataContext as NvxDevice;
-
-							if (device != null)
-							{
-								// The combo is reverted only after the device reports failure.
-								// Until the await returns it shows the new source.
-								var result = await device.QueryNvxVideoSource(added);
-								if (result == false)
-								{
-									cb.SelectedItem = removed;
-								}
-
-								// Runs whether the source change succeeded or was reverted.
-								device.QueryNvxView();
-							}
-						}
-					}
-				}
-
-				NvxVideoSourceArgs = null;
-			}
+			SetVideoSourceV7Async(sender);
 		}
 
 		/// <summary>
@@ -610,35 +579,9 @@ namespace NVXTool
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
-		private async void NvxAudioSourceMode_DropDownClosed(object sender, EventArgs e)
+		private void NvxAudioSourceMode_DropDownClosed(object sender, EventArgs e)
 		{
-			if (NvxAudioSourceModeArgs != null)
-			{
-				var cb = sender as ComboBox;
-				if (NvxAudioSourceModeArgs.Value.e.RemovedItems.Count > 0)
-				{
-					if (NvxAudioSourceModeArgs.Value.e.AddedItems.Count > 0)
-					{
-						var removed = (eNvxAudioSource)NvxAudioSourceModeArgs.Value.e.RemovedItems[0];
-						var added = (eNvxAudioSource)NvxAudioSourceModeArgs.Value.e.AddedItems[0];
-
-						if (removed != added)
-						{
-							var device = cb.DataContext as NvxDevice;
-
-							if (device != null)
-							{
-								// The local value is set before the query runs, and the query is
-								// not awaited. The combo keeps the new value whatever the device
-								// answers.
-								device.NvxAudioSourceMode = added;
-								device.QueryNvxAudioSource(added);
-							}
-						}
-					}
-				}
-				NvxAudioSourceModeArgs = null;
-			}
+			Combo_NvxAudioSource_SelectionChanged(sender, null);
 		}
 
 		/// <summary>
@@ -661,43 +604,6 @@ namespace NVXTool
 			NvxAudioModeArgs = new SelectionChangedArgsPair(sender, e);
 		}
 
-		/// <summary>
-		/// Logic to react the closing to the drop down
-		/// </summary>
-		/// <param name="sender"></param>
-		/// <param name="e"></param>
-		private async void NvxAudioMode_DropDownClosed(object sender, EventArgs e)
-		{
-			if (NvxAudioModeArgs != null)
-			{
-				var cb = sender as ComboBox;
-				if (NvxAudioModeArgs.Value.e.RemovedItems.Count > 0)
-				{
-					if (NvxAudioModeArgs.Value.e.AddedItems.Count > 0)
-					{
-						var removed = (eNvxAudioMode)NvxAudioModeArgs.Value.e.RemovedItems[0];
-						var added = (eNvxAudioMode)NvxAudioModeArgs.Value.e.AddedItems[0];
-
-						if (removed != added)
-						{
-							var device = cb.DataContext as NvxDevice;
-
-							if (device != null)
-							{
-								// Same pattern as the video source: if the await gives false, the
-								// previous mode is restored.
-								var result = await device.QueryNvxAudioMode(added);
-								if (result == false)
-								{
-									cb.SelectedItem = removed;
-								}
-							}
-						}
-					}
-				}
-				NvxAudioModeArgs = null;
-			}
-		}
 
 		#region cboUsbMode
 

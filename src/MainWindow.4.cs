@@ -27,7 +27,7 @@ namespace NVXTool
                 // The stream ID becomes the key, giving
                 // Device.NaxAudio.NaxRx.NaxRxStreams.{id}.StopRequested = true.
                 jobject.Device.NaxAudio.NaxRx.NaxRxStreams = new JObject(new JProperty(dd.NaxStreamId, new JObject(new JProperty("StopRequested", true))));
-                await MainWindow.HttpSetObject(dd, this.GV.Username, this.GV.Password, jobject);
+                await HttpSetObject(dd, this.GV.Username, this.GV.Password, jobject);
             }
         }
 

@@ -20,7 +20,6 @@ namespace NVXTool
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
         #region NVX USB ComboBox
-        private SelectionChangedArgsPair? NvxUsbModeArgs = default;
 
         private void NvxUsbMode_DropDownClosed(object sender, EventArgs e)
         {
@@ -52,16 +51,11 @@ namespace NVXTool
                         // only port 0.
                         payload.Device.Usb.UsbPorts[0].Mode = val.ToString();
 
-                        // The PUT runs off the UI thread. The lambda captures dev and payload, so
+                        // The request runs off the UI thread. The lambda captures dev and payload, so
                         // later UI changes do not alter what is sent.
                         Thread bnd = new Thread(async delegate ()
                         {
-                            string method = string.Format("xdevice/{0}/state/device/usb/usbPorts/0", dev.UID);
-
-                            // Escapes every "/" as "\/", a valid JSON escape, so "a/b" is sent as
-                            // "a\/b".
-                            string message = payload.ToString().Replace("/", "\\/");
-                            await PutHttpDataAsync2(dev.IPAddress, method, message);
+                            await dev.HttpSetObject(GV.Username, GV.Password, payload);
                         });
                         bnd.Start();
                     }
@@ -74,7 +68,6 @@ namespace NVXTool
 
 
         #region NAX TX
-        private SelectionChangedArgsPair? NaxTxModeArgs = default;
 
         /// <summary>
         /// Clearing on open keeps only selections made while this list is open.
@@ -91,11 +84,11 @@ namespace NVXTool
 
         private void NaxTxMode_DropDownClosed(object sender, EventArgs e)
         {
+            Nax_SelectionChanged(sender, null);
         }
         #endregion
 
         #region NAX RX
-        private SelectionChangedArgsPair? NaxRxModeArgs = default;
 
         private void NaxRxMode_DropDownOpened(object sender, EventArgs e)
         {
@@ -109,6 +102,7 @@ namespace NVXTool
 
         private void NaxRxMode_DropDownClosed(object sender, EventArgs e)
         {
+            ComboBoxSecondaryStreamModeChanged(sender);
         }
         #endregion
 
@@ -125,7 +119,6 @@ namespace NVXTool
                 cb.IsDropDownOpen = false;
         }
 
-        private SelectionChangedArgsPair? NvxScalerResolutionArgs = default;
 
         private void NvxScalerResolution_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {

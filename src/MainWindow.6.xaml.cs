@@ -157,33 +157,9 @@ namespace NVXTool
         /// The route is acted on only when the list closes, using the same record-then-apply
         /// pattern.
         /// </summary>
-        private async void NvxXioRoute_DropDownClosed(object sender, EventArgs e)
+        private void NvxXioRoute_DropDownClosed(object sender, EventArgs e)
         {
-            if (NvxXioRouteArgs.HasValue)
-            {
-                ComboBox Box = sender as ComboBox;
-                NvxDevice Device = Box.DataContext as NvxDevice;
-                if (NvxXioRouteArgs.Value.e.RemovedItems.Count > 0 && NvxXioRouteArgs.Value.e.AddedItems.Count > 0)
-                {
-                    NvxXioRoute current = NvxXioRouteArgs.Value.e.RemovedItems[0] as NvxXioRoute;
-                    NvxXioRoute selected = NvxXioRouteArgs.Value.e.AddedItems[0] as NvxXioRoute;
-                    if (current != null && selected != null && current.Index != selected.Index && current.SelectedHdmiInput != selected.SelectedHdmiInput)
-                    {
-                        if (current.Index == selected.Index)
-                        {
-                            Device.PlanarIndexToggle = current.SelectedHdmiInput == NvxXioRoute.HdmiInput.Input2;
-                            await Device.ApplyPlanarIndex(GV.Username, GV.Password);
-                        }
-                        else
-                        {
-                            // Restores the previous route. The reset below discards the
-                            // SelectionChanged this raises.
-                            Box.SelectedItem = NvxXioRouteArgs.Value.e.RemovedItems[0];
-                        }
-                    }
-                }
-                NvxXioRouteArgs = null;
-            }
+            TxComboBox_SelectionChanged(sender, null);
         }
 
         private void NvxTestPattern_DropDownOpened(object sender, EventArgs e)
@@ -196,29 +172,6 @@ namespace NVXTool
             NvxTestPatternArgs = new SelectionChangedArgsPair(sender, e);
         }
 
-        private async void NvxTestPattern_DropDownClosed(object sender, EventArgs e)
-        {
-            if (NvxTestPatternArgs.HasValue)
-            {
-                ComboBox Box = sender as ComboBox;
-                NvxDevice Device = Box.DataContext as NvxDevice;
-                if (NvxTestPatternArgs.Value.e.RemovedItems.Count > 0 && NvxTestPatternArgs.Value.e.AddedItems.Count > 0)
-                {
-                    NvxDevice.TestPattern current = NvxTestPatternArgs.Value.e.RemovedItems[0] as NvxDevice.TestPattern;
-                    NvxDevice.TestPattern selected = NvxTestPatternArgs.Value.e.AddedItems[0] as NvxDevice.TestPattern;
-                    // Patterns are compared by Index, so reselecting the same pattern sends
-                    // nothing. Items that are not TestPattern give null and are ignored.
-                    if (current != null && selected != null && current.Index != selected.Index)
-                    {
-                        // ApplyTestPattern takes no pattern argument, so the index must be stored
-                        // on the device before the call.
-                        Device.TestPatternIndex = selected.Index;
-                        await Device.ApplyTestPattern(GV.Username, GV.Password);
-                    }
-                }
-                NvxTestPatternArgs = null;
-            }
-        }
 
         private void NvxTestResolution_DropDownOpened(object sender, EventArgs e)
         {
@@ -230,28 +183,9 @@ namespace NVXTool
             NvxTestResolutionArgs = new SelectionChangedArgsPair(sender, e);
         }
 
-        private async void NvxTestResolution_DropDownClosed(object sender, EventArgs e)
+        private void NvxTestResolution_DropDownClosed(object sender, EventArgs e)
         {
-            if (NvxTestResolutionArgs.HasValue)
-            {
-                ComboBox Box = sender as ComboBox;
-                NvxDevice Device = Box.DataContext as NvxDevice;
-                if (NvxTestResolutionArgs.Value.e.RemovedItems.Count > 0 && NvxTestResolutionArgs.Value.e.AddedItems.Count > 0)
-                {
-                    NvxDevice.TestResolution current = NvxTestResolutionArgs.Value.e.RemovedItems[0] as NvxDevice.TestResolution;
-                    NvxDevice.TestResolution selected = NvxTestResolutionArgs.Value.e.AddedItems[0] as NvxDevice.TestResolution;
-                    // Resolutions are compared by Index. Items that are not TestResolution are
-                    // ignored.
-                    if (current != null && selected != null && current.Index != selected.Index)
-                    {
-                        // ApplyTestResolution takes no resolution argument, so the index is stored
-                        // on the device first.
-                        Device.TestResolutionIndex = selected.Index;
-                        await Device.ApplyTestResolution(GV.Username, GV.Password);
-                    }
-                }
-                NvxTestResolutionArgs = null;
-            }
+            TestPageResolution_CBO_SelectionChanged(sender, null);
         }
 
         private void NvxBitrateMode_DropDownOpened(object sender, EventArgs e)
@@ -266,39 +200,7 @@ namespace NVXTool
 
         private async void NvxBitrateMode_DropDownClosed(object sender, EventArgs e)
         {
-            if (NvxBitrateModeArgs.HasValue)
-            {
-                ComboBox Box = sender as ComboBox;
-                NvxDevice Device = Box.DataContext as NvxDevice;
-                if (NvxBitrateModeArgs.Value.e.RemovedItems.Count > 0 && NvxBitrateModeArgs.Value.e.AddedItems.Count > 0)
-                {
-                    NvxBitrateMode current = NvxBitrateModeArgs.Value.e.RemovedItems[0] as NvxBitrateMode;
-                    NvxBitrateMode selected = NvxBitrateModeArgs.Value.e.AddedItems[0] as NvxBitrateMode;
-                    if (current != null && selected != null && current.BitrateMode != selected.BitrateMode)
-                    {
-                        // Switching into the Low preset is refused while the stream is not HEVC
-                        // and NvxQpResolution is 2. In that case nothing is sent.
-                        if ((selected.BitrateMode ==  eEncodingPreset.Low && current.BitrateMode != eEncodingPreset.Low) && Device.NvxStreamEncodingType.IsItHevc == false && Device.NvxQpResolution == 2)
-                        {
-                            MessageBox.Show("This encoder can run in AVC mode up to 3840x2160@30Hz or in HEVC or AVC mode up to 3840x2160@60Hz.","DM NVX Tool");
-                            // The previous mode is restored on the device property, not through
-                            // Box.SelectedItem.
-                            Device.NvxBitrateMode = current;
-                        }
-                        else
-                        {                        
-                            // After the bitrate is sent, a fixed 2000 ms pause comes before the
-                            // video streams and bitrate mode are read back. The grid then shows
-                            // what the device reports rather than what was picked.
-                            await Device.SetBitrate(GV.Username, GV.Password);
-                            await Task.Delay(2000);
-                            await Device.QueryVideoStreams(GV.Username, GV.Password);
-                            await Device.QueryBitrateMode(GV.Username, GV.Password);
-                        }
-                    }
-                }
-                NvxBitrateModeArgs = null;
-            }
+            await ApplyNvxBitrateModeChange(sender);
         }
 
         private void NvxStreamEncodingType_DropDownOpened(object sender, EventArgs e)
@@ -311,44 +213,6 @@ namespace NVXTool
             NvxStreamEncodingTypeArgs = new SelectionChangedArgsPair(sender, e);
         }
 
-        private async void NvxStreamEncodingType_DropDownClosed(object sender, EventArgs e)
-        {
-            if (NvxStreamEncodingTypeArgs.HasValue)
-            {
-                ComboBox Box = sender as ComboBox;
-                NvxDevice Device = Box.DataContext as NvxDevice;
-                if (NvxStreamEncodingTypeArgs.Value.e.RemovedItems.Count > 0 && NvxStreamEncodingTypeArgs.Value.e.AddedItems.Count > 0)
-                {
-                    NvxStreamEncodingType current = NvxStreamEncodingTypeArgs.Value.e.RemovedItems[0] as NvxStreamEncodingType;
-                    NvxStreamEncodingType selected = NvxStreamEncodingTypeArgs.Value.e.AddedItems[0] as NvxStreamEncodingType;
-                    if (current != null && selected != null && current.IsItHevc != selected.IsItHevc)
-                    {
-                        // This mirrors the bitrate rule. While NvxQpResolution is 2 and the
-                        // current mode is the list's Low preset, any codec change is refused, in
-                        // either direction. The comparison is against the list entry itself, so
-                        // NvxBitrateMode has to be that same object for the rule to match.
-                        if (Device.NvxQpResolution == 2 && Device.NvxBitrateMode == Device.NvxBitrateMode.BitrateModes.FirstOrDefault(o => o.BitrateMode == eEncodingPreset.Low))
-                        {
-                            MessageBox.Show("This encoder can run in AVC mode up to 3840x2160@30Hz or in HEVC or AVC mode up to 3840x2160@60Hz.","DM NVX Tool");
-                            // Puts the previous codec back on the device property and sends
-                            // nothing.
-                            Device.NvxStreamEncodingType = current;
-                        }
-                        else
-                        {
-                            // Only a fixed 100 ms pause separates this request from the resolution
-                            // and bitrate reads that follow.
-                            Device.SetStreamEncodingType(eStreamEncoderSetAvOrHevc.Set, GV.Username, GV.Password,selected.IsItHevc);
-                            await Task.Delay(100);
-                            // Update Resolution and Video Bitrate Values
-                            Device.QueryStreamResolution(GV.Username, GV.Password);
-                            Device.QueryStreamBitrate(GV.Username, GV.Password);
-                        }
-                    }
-                }
-                NvxStreamEncodingTypeArgs = null;
-            }
-        }
 
         #endregion
 
@@ -520,18 +384,9 @@ namespace NVXTool
             }
         }
 
-        private async void UsbPairToggle_OnClick(object sender, RoutedEventArgs e)
+        private void UsbPairToggle_OnClick(object sender, RoutedEventArgs e)
         {
-            NvxDevice Device = (sender as Button).DataContext as NvxDevice;
-            if (Device != null)
-            {
-                // PER-362 Cancel unattended backup restore if a change occurs
-                GV.CanUnattendedBackupRestoreRun = false;
-                Device.Busy = true;
-                // Sends the opposite of the current pairing state, so each click toggles it.
-                await Device.SetUsbPair(GV.Username, PasswordBox.Password,!Device.UsbPaired);
-                Device.Busy = false;
-            }
+            OnToggleNvxPair(sender);
         }
 
         private void UsbActions_OnClick(object sender, RoutedEventArgs e)
@@ -545,332 +400,6 @@ namespace NVXTool
             }
         }
 
-        /// <summary>
-        /// Only committed edits from a TextBox editor are applied. The column is chosen by its
-        /// header text, so these strings must match the grid headers exactly. They must also match
-        /// the list in PreparingCellForEdit.
-        /// </summary>
-        private async void DiscoveredDevicesGrid_OnCellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
-        {
-            if (e.EditAction == DataGridEditAction.Commit)
-            {
-                TextBox textbox = e.EditingElement as TextBox;
-                if (textbox != null)
-                {
-                    NvxDevice Device = e.Row.DataContext as NvxDevice;
-                    if (Device != null)
-                    {
-                        // PER-362 Cancel unattended backup restore if a manual device property change occurs
-                        GV.CanUnattendedBackupRestoreRun = false;
-                        // Receivers and transmitters accept different columns. A device in any
-                        // other mode has its edit cancelled.
-                        if (Device.NvxMode == eNvxMode.Receiver)
-                        {
-                            if (e.Column.Header.ToString() == "Stream Location")
-                            {
-                                // An invalid stream location cancels the commit before Busy is
-                                // set, so the cell keeps its old value.
-                                if(!Device.IsStreamLocationValid(textbox.Text))
-                                {
-                                    e.Cancel = true;
-                                    return;
-                                }
-
-                                Device.Busy = true;
-                                await Device.ApplyStreamLocation(GV.Username, PasswordBox.Password, textbox.Text);
-                                Device.Busy = false;
-                            }
-                            else if (e.Column.Header.ToString() == "USB Remote ID")
-                            {
-                                Device.Busy = true;
-                                await Device.ApplyUsbRemoteId(GV.Username, PasswordBox.Password, textbox.Text);
-                                Device.Busy = false;
-                            }
-                            else if (e.Column.Header.ToString() == "NAX Tx IP")
-                            {
-                                Device.Busy = true;
-                                await Device.ApplyNaxTxIp(GV.Username, PasswordBox.Password, textbox.Text);
-                                Device.Busy = false;
-                            }
-                            else if (e.Column.Header.ToString() == "NAX Rx IP" && Device.NaxRxMode == eNvxSecondaryStreamMode.Manual)
-                            {
-                                // Reached only when NaxRxMode is Manual. In any other mode this
-                                // header matches no branch and nothing is sent.
-                                Device.Busy = true;
-                                await Device.ApplyNaxRxIp(GV.Username, PasswordBox.Password, textbox.Text);
-                                Device.Busy = false;
-                            }
-                            else if (e.Column.Header.ToString() == "TTL")
-                            {
-                                // TTL must parse as an integer, and values above 255 are refused
-                                // here.
-                                if(int.TryParse(textbox.Text,out int TTL))
-                                {
-                                    if(TTL <= 255)
-                                    {
-                                        // The minimum firmware is looked up under the key
-                                        // "MulticastTTL". Older firmware cancels the edit.
-                                        Version MinTTL = NvxDevice.GetMinimumVersion("MulticastTTL");
-                                        if (Device.FirmwareVersion >= MinTTL)
-                                        {
-                                            // Picks the port that goes inactive when TTL changes.
-                                            // NAX Tx is checked first, so if both NAX Tx and the
-                                            // primary multicast are manual and active, only NAX Tx
-                                            // is tracked.
-                                            Port portThatWillNeedReboot = Port.Unknown;
-                                            if (Device.NaxTxMode == eNvxSecondaryStreamMode.Manual && Device.NaxTxActive)
-                                            {
-                                                portThatWillNeedReboot = Port.NaxTx;
-                                            }
-                                            else if (Device.PrimaryMulticastMode == eNvxMulticastMode.Manual && Device.PrimaryMulticastActive)
-                                            {
-                                                portThatWillNeedReboot = Port.Primary;
-                                            }
-
-                                            // Confirmation is asked only when a port will be
-                                            // affected. Pressing Cancel drops the edit.
-                                            if (portThatWillNeedReboot == Port.Unknown || MessageBox.Show("Changing ethernet settings will cause Port(s) to be inactive. Save current stream settings prior to proceeding.", "Dante NVX Tool", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
-                                            {
-                                                Device.Busy = true;
-
-                                                // TTL is always written first. The restart and the
-                                                // multicast parameters follow only when a port is
-                                                // tracked.
-                                                await Device.SetMulticastTTL(GV.Username, PasswordBox.Password, TTL);
-                                                if (portThatWillNeedReboot != Port.Unknown)
-                                                {
-                                                    // Declining this prompt skips RestartNetwork only.
-                                                    // SetMulticastParameters below still runs.
-                                                    if (MessageBox.Show("Changes applied, rebooting target...", "Reboot required", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
-                                                    {
-                                                        await Device.RestartNetwork(GV.Username, PasswordBox.Password);
-                                                    }
-                                                    
-                                                    // This will reboot the network on the NAX Tx if it's active
-                                                    await Device.SetMulticastParameters(GV.Username, PasswordBox.Password, portThatWillNeedReboot);
-
-                                                    if (portThatWillNeedReboot == Port.Primary)
-                                                    {
-                                                        // Polls every 500 ms for at most 10000 ms, which is
-                                                        // 20 checks. The loop only reads
-                                                        // PrimaryMulticastActive, so it ends early only if
-                                                        // that flag is updated elsewhere. Otherwise Busy
-                                                        // stays set for the full 10 s.
-                                                        int wait = 0;
-                                                        while (!Device.PrimaryMulticastActive && wait < 10000)
-                                                        {
-                                                            await Task.Delay(500);
-                                                            wait += 500;
-                                                        }
-                                                    }
-                                                    else if (portThatWillNeedReboot == Port.NaxTx)
-                                                    {
-                                                        // The same 20 × 500 ms wait, this time for
-                                                        // NaxTxActive.
-                                                        int wait = 0;
-                                                        while (!Device.NaxTxActive && wait < 10000)
-                                                        {
-                                                            await Task.Delay(500);
-                                                            wait += 500;
-                                                        }
-                                                    }
-                                                }
-
-                                                Device.Busy = false;
-                                            }
-                                            else
-                                            {
-                                                e.Cancel = true;
-                                            }
-                                        }
-                                        else
-                                        {
-                                            e.Cancel = true;
-                                            // Version parts are zero-padded, so 1.2.3 shows as
-                                            // 1.0002.00003.
-                                            MessageBox.Show(string.Format("The minimum firmware version to adjust this value is {0}.{1:D4}.{2:D5}", MinTTL.Major, MinTTL.Minor, MinTTL.Build), "Newer firmware required");
-                                        }
-                                    }
-                                    else
-                                    {
-                                        e.Cancel = true;
-                                        MessageBox.Show("TTL value should be less than or equal to 255","Invalid input");
-                                    }
-                                }
-                                else
-                                {
-                                    e.Cancel = true;
-                                    MessageBox.Show("Invalid value for TTL", "TTL");
-                                }
-                            }
-                            else if (e.Column.Header.ToString() == "NAX Tx Session Name")
-                            {
-                                Device.Busy = true;
-                                await Device.ApplyNaxTxSessionName(GV.Username, PasswordBox.Password, textbox.Text);
-                                Device.Busy = false;
-                            }
-                            else if (e.Column.Header.ToString() == "Device Name")
-                            {
-                                // A blank or whitespace-only name is refused, and the cell keeps
-                                // its previous text.
-                                if (!string.IsNullOrWhiteSpace(textbox.Text))
-                                {
-                                    Device.Busy = true;
-                                    await Device.SetDeviceName(GV.Username, PasswordBox.Password, textbox.Text);
-                                    Device.Busy = false;
-                                }
-                                else
-                                {
-                                    e.Cancel = true;
-                                }
-                            }
-                        }
-                        else if (Device.NvxMode == eNvxMode.Transmitter)
-                        {
-                            if (e.Column.Header.ToString() == "Multicast IP")
-                            {
-                                if (Device.IsNvxMulticastAddressValid(Device.PrimaryStream.MulticastIp))
-                                {
-                                    Device.Busy = true;
-                                    await Device.ApplyPrimaryMulticastIp(GV.Username, PasswordBox.Password,textbox.Text);
-                                    Device.Busy = false;
-                                }
-                                else
-                                {
-                                    e.Cancel = true;
-                                }
-                            }
-                            else if (e.Column.Header.ToString() == "USB Remote ID")
-                            {
-                                Device.Busy = true;
-                                await Device.ApplyUsbRemoteId(GV.Username, PasswordBox.Password, textbox.Text);
-                                Device.Busy = false;
-                            }
-                            else if (e.Column.Header.ToString() == "NAX Tx IP" && Device.NaxTxMode == eNvxSecondaryStreamMode.Manual)
-                            {
-                                // On a transmitter, NAX Tx IP is sent only in Manual mode. In
-                                // other modes no branch matches and nothing is sent.
-                                Device.Busy = true;
-                                await Device.ApplyNaxTxIp(GV.Username, PasswordBox.Password, textbox.Text);
-                                Device.Busy = false;
-                            }
-                            else if (e.Column.Header.ToString() == "NAX Rx IP")
-                            {
-                                Device.Busy = true;
-                                await Device.ApplyNaxRxIp(GV.Username, PasswordBox.Password, textbox.Text);
-                                Device.Busy = false;
-                            }
-                            else if (e.Column.Header.ToString() == "TTL")
-                            {
-                                // Uses the same TTL limits, firmware gate, port choice and 10 s
-                                // wait as the receiver branch.
-                                if (int.TryParse(textbox.Text,out int TTL))
-                                {
-                                    if(TTL <= 255)
-                                    {
-                                        Version MinTTL = NvxDevice.GetMinimumVersion("MulticastTTL");
-                                        if (Device.FirmwareVersion >= MinTTL)
-                                        {
-                                            Port portThatWillNeedReboot = Port.Unknown;
-                                            if (Device.NaxTxMode == eNvxSecondaryStreamMode.Manual && Device.NaxTxActive)
-                                            {
-                                                portThatWillNeedReboot = Port.NaxTx;
-                                            }
-                                            else if (Device.PrimaryMulticastMode == eNvxMulticastMode.Manual && Device.PrimaryMulticastActive)
-                                            {
-                                                portThatWillNeedReboot = Port.Primary;
-                                            }
-
-                                            if (portThatWillNeedReboot == Port.Unknown || MessageBox.Show("Changing ethernet settings will cause Port(s) to be inactive. Save current stream settings prior to proceeding.", "Dante NVX Tool", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
-                                            {
-                                                Device.Busy = true;
-
-                                                await Device.SetMulticastTTL(GV.Username, PasswordBox.Password, TTL);
-                                                if(portThatWillNeedReboot != Port.Unknown)
-                                                {
-                                                    if (MessageBox.Show("Changes applied, rebooting target...", "Reboot required", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
-                                                    {
-                                                        await Device.RestartNetwork(GV.Username, PasswordBox.Password);
-                                                    }
-                                                    
-                                                    // This will reboot the network on the NAX Tx if it's active
-                                                    await Device.SetMulticastParameters(GV.Username, PasswordBox.Password, portThatWillNeedReboot);
-
-                                                    if (portThatWillNeedReboot == Port.Primary)
-                                                    {
-                                                        int wait = 0;
-                                                        while (!Device.PrimaryMulticastActive && wait < 10000)
-                                                        {
-                                                            await Task.Delay(500);
-                                                            wait += 500;
-                                                        }
-                                                    }
-                                                    else if (portThatWillNeedReboot == Port.NaxTx)
-                                                    {
-                                                        int wait = 0;
-                                                        while (!Device.NaxTxActive && wait < 10000)
-                                                        {
-                                                            await Task.Delay(500);
-                                                            wait += 500;
-                                                        }
-                                                    }
-                                                }
-
-                                                Device.Busy = false;
-                                            }
-                                            else
-                                            {
-                                                e.Cancel = true;
-                                            }
-                                        }
-                                        else
-                                        {
-                                            e.Cancel = true;
-                                            MessageBox.Show(string.Format("The minimum firmware version to adjust this value is {0}.{1:D4}.{2:D5}", MinTTL.Major, MinTTL.Minor, MinTTL.Build), "Newer firmware required");
-                                        }
-                                    }
-                                    else
-                                    {
-                                        e.Cancel = true;
-                                        MessageBox.Show("TTL value should be less than or equal to 255", "Invalid input");
-                                    }
-                                }
-                                else
-                                {
-                                    e.Cancel = true;
-                                    MessageBox.Show("Invalid value for TTL", "TTL");
-                                }
-                            }
-                            else if (e.Column.Header.ToString() == "NAX Tx Session Name")
-                            {
-                                Device.Busy = true;
-                                await Device.ApplyNaxTxSessionName(GV.Username, PasswordBox.Password, textbox.Text);
-                                Device.Busy = false;
-                            }
-                            else if (e.Column.Header.ToString() == "Device Name")
-                            {
-                                if(!string.IsNullOrWhiteSpace(textbox.Text))
-                                {
-                                    Device.Busy = true;
-                                    await Device.SetDeviceName(GV.Username, PasswordBox.Password, textbox.Text);
-                                    Device.Busy = false;
-                                }
-                                else
-                                {
-                                    e.Cancel = true;
-                                }
-                            }
-                        }
-                        else
-                        {
-                            // Devices that are neither receiver nor transmitter accept no edits.
-                            e.Cancel = true;
-                        }
-                    }
-
-                }
-            }
-        }
 
         /// <summary>
         /// Fills the editor with the device's current value, so an edit starts from device state

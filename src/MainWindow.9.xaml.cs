@@ -67,11 +67,6 @@ namespace NVXTool
                 NvxModeArgs = null;
             }
         }
-        public struct SelectionChangedArgsPair
-        {
-            public SelectionChangedEventArgs e { get; set; }
-            public RoutedEventArgs b { get; set; }
-        }
 
 
 

@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -55,5 +56,30 @@ namespace NVXTool
 
         #endregion
 
+        #region Device helpers
+        private Task<bool> HttpSetObject(NvxDevice Device, string Username, string Password, JObject Value)
+        {
+            return Device.HttpSetObject(Username, Password, Value);
+        }
+
+        /// <summary>
+        /// Re-reads the device-specific settings the grid's toggles change.
+        /// </summary>
+        private void RefreshData(NvxDevice Device)
+        {
+            Device.QueryPath(GV.Username, GV.Password, "DeviceSpecific");
+        }
+
+        /// <summary>
+        /// Re-reads the whole device, or only its USB settings.
+        /// </summary>
+        private void LoadNVXDeviceDetails(NvxDevice Device, bool All)
+        {
+            if (All)
+                Device.QueryAll(GV.Username, GV.Password);
+            else
+                Device.QueryPath(GV.Username, GV.Password, "Usb");
+        }
+        #endregion
     }
 }

@@ -13,13 +13,6 @@ namespace NVXTool
     
     public partial class ManageBackgrounds : Window
     {
-        NvxDevice ClipboardReference;
-        public NvxBackgroundSettings AggregateSettings { get; set; }
-        private GlobalVars GV;
-        private List<NvxDevice> SelectedDevices;
-
-        public bool HaveClipboard { get; set; }
-
         private void AggregateServerRefreshRate_LostFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
             TextBox Tb;

@@ -127,10 +127,17 @@ namespace NVXTool
             }
         }
 
+        /// <summary>
+        /// Holds the last selection change of a drop-down. The fields that store it are nullable,
+        /// and null means no pending change.
+        /// </summary>
         private struct SelectionChangedArgsPair
         {
             public object sender;
             public SelectionChangedEventArgs e;
+            public object source => sender;
+            public object Sender => sender;
+            public SelectionChangedEventArgs SelectionChangedArgs => e;
 
             public SelectionChangedArgsPair(object sender, SelectionChangedEventArgs e)
             {

@@ -7,7 +7,7 @@ namespace NVXTool {
     using System.Windows.Markup;
 
     public partial class ManageBackgrounds : Window, INotifyPropertyChanged, IComponentConnector, IStyleConnector {
-        private async void BackgroundSourceMode_SelectionChanged(
+        private async void BackgroundSourceMode_OnSelectionChanged(
           object sender,
           SelectionChangedEventArgs e) {
             // Works only from the stored selection args, not the parameter e, and returns unless

@@ -11,12 +11,6 @@ namespace NVXTool
 {
     public partial class ManageBackgrounds : Window, INotifyPropertyChanged
     {
-        private struct SelectionChangedArgsPair
-        {
-            public object sender;
-            public SelectionChangedEventArgs e;
-        }
-        public event PropertyChangedEventHandler PropertyChanged;
 
         private async void AggregateAspectBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {

@@ -3,7 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -14,22 +16,6 @@ namespace NVXTool
     /// </summary>
     public partial class ManageBackgrounds : Window
     {
-        /// <summary>
-        /// Holds the last selection change of a drop-down. The fields that store it are nullable,
-        /// and null means no pending change.
-        /// </summary>
-        private struct SelectionChangedArgsPair
-        {
-            public object source;
-            public SelectionChangedEventArgs e;
-
-            public SelectionChangedArgsPair(object source, SelectionChangedEventArgs e)
-            {
-                this.source = source;
-                this.e = e;
-            }
-        }
-
         private void UpdateAggregateValues()
         {
             // While one of the aggregate text boxes has focus, the refresh is skipped so the text
@@ -183,9 +169,9 @@ namespace NVXTool
                 ComboBox b = (ComboBox)AggregateAspectRatioModeArgs.Value.source;
                 // Set Message value.
                 if (b.SelectedIndex != -1)
-                    await SetAspectRatioModeAsync((eNvxBackgroundAspect)b.SelectedIndex, true);
+                    await SetAspectRatioModeAsync((eNvxBackgroundAspect)((KeyValuePair<Enum, string>)b.SelectedItem).Key, true);
                 else
-                    PromptNotification("The color you entered is not valid.", MessageBoxImage.Error);
+                    PromptNotification("Please select a value from the list.", MessageBoxImage.Error);
             }
         }
 
@@ -219,9 +205,9 @@ namespace NVXTool
                 ComboBox b = (ComboBox)AggregateBackgroundSourceModeArgs.Value.source;
                 // Set Message value.
                 if (b.SelectedIndex != -1)
-                    await BackgroundSourceChanged_UIHandler((eNvxBackgroundSource)b.SelectedIndex, true);
+                    await BackgroundSourceChanged_UIHandler((eNvxBackgroundSource)((KeyValuePair<Enum, string>)b.SelectedItem).Key, true);
                 else
-                    PromptNotification("The color you entered is not valid.", MessageBoxImage.Error);
+                    PromptNotification("Please select a value from the list.", MessageBoxImage.Error);
             }
         }
 
@@ -257,8 +243,55 @@ namespace NVXTool
                 if (b.SelectedIndex != -1)
                     await SetBackgroundLocalImageAsync(b.SelectedItem.ToString(), true);
                 else 
-                    PromptNotification("The color you entered is not valid.", MessageBoxImage.Error);
+                    PromptNotification("Please select a value from the list.", MessageBoxImage.Error);
             }
+        }
+
+        private static Task<bool> HttpSetObject(NvxDevice Device, string Username, string Password, JObject Value)
+        {
+            return Device.HttpSetObject(Username, Password, Value);
+        }
+
+        private void PromptNotification(string Message, MessageBoxImage Image)
+        {
+            MessageBox.Show(this, Message, Title, MessageBoxButton.OK, Image);
+        }
+
+        /// <summary>
+        /// The aspect mode goes to every selected device; the recorded selection names it.
+        /// </summary>
+        private Task SetAspectRatioModeAsync(eNvxBackgroundAspect Aspect, bool AllSelected)
+        {
+            AggregateAspectBox_SelectionChanged(AggregateAspectRatioModeArgs?.sender, null);
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Sets the background source on every selected device; Unknown and Multiple are not sent.
+        /// </summary>
+        private async Task BackgroundSourceChanged_UIHandler(eNvxBackgroundSource Source, bool AllSelected)
+        {
+            if (Source != eNvxBackgroundSource.Unknown && Source != eNvxBackgroundSource.Multiple)
+            {
+                JObject Body = new JObject { ["Device"] = new JObject { ["BackgroundImage"] = new JObject { ["Outputs"] = new JObject {
+                    ["Output1"] = new JObject { ["HostBackgroundImage"] = Source.ToString() } } } } };
+                foreach (NvxDevice Device in SelectedDevices)
+                    await Device.HttpSetObject(GV.Username, GV.Password, Body);
+            }
+            AggregateBackgroundSourceModeArgs = null;
+        }
+
+        /// <summary>
+        /// Sets the local image on every selected device; the "Multiple" placeholder is no image.
+        /// </summary>
+        private Task SetBackgroundLocalImageAsync(string ImageName, bool AllSelected)
+        {
+            if (ImageName == "Multiple")
+            {
+                AggregateLocalImageArgs = null;
+                return Task.CompletedTask;
+            }
+            return ChangeLocalImage(null);
         }
     }
 }

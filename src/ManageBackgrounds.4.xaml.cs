@@ -29,7 +29,7 @@ namespace NVXTool
                     // Sends the inverse of the stored setting rather than the checkbox's own
                     // state, so the stored value decides what the device is set to.
                     dynamicObject.Device.BackgroundImage.Outputs.Output1.RemoteServer.IsRefreshImageEnabled =
-                        !nvxDevice.BackgroundSettings.RemoteServer.IsRefreshImageEnabled;
+                        nvxDevice.BackgroundSettings.RemoteServer.IsRefreshImageEnabled == true ? false : true;
 
                     nvxDevice.HttpSetObject(GV.Username, GV.Password, dynamicObject);
                 }

@@ -72,6 +72,7 @@ namespace NVXTool
             {
                 (this.AspectRatioModeArgs.Value.Sender as ComboBox).SelectedItem = this.AspectRatioModeArgs.Value.SelectionChangedArgs.AddedItems[0];
             }
+            AspectRatioMode_OnSelectionChanged(sender, null);
         }
         #endregion
 
@@ -98,6 +99,7 @@ namespace NVXTool
             {
                 (this.BackgroundSourceModeArgs.Value.Sender as ComboBox).SelectedItem = this.BackgroundSourceModeArgs.Value.SelectionChangedArgs.AddedItems[0];
             }
+            BackgroundSourceMode_OnSelectionChanged(sender, null);
         }
         #endregion
 
@@ -119,28 +121,6 @@ namespace NVXTool
             }
         }
 
-        private async void LocalImage_DropDownClosed(object sender, EventArgs e)
-        {
-            await System.Threading.Tasks.Task.Delay(25);
-            ComboBox cb = (ComboBox)sender;
-            var device = (NvxDevice)cb.DataContext;
-            // This placeholder entry opens a file picker instead of being used as a path.
-            if (device.BackgroundPath == "Choose image...")
-            {
-                int selection = (int)System.Windows.Forms.DialogResult.OK;
-                var openFileDialog = new System.Windows.Forms.OpenFileDialog();
-                // Tag holds the folder the picker starts in; a null Tag throws here.
-                openFileDialog.InitialDirectory = cb.Tag.ToString();
-                openFileDialog.Filter = "All files (*.*)|*.*|JPG Files|*.jpg|PNG Files|*.png|SVG Files|*.svg";
-                selection = (int)(openFileDialog.ShowDialog());
-                if (selection != (int)System.Windows.Forms.DialogResult.Cancel | openFileDialog.FileName != "")
-                {
-                    device.BackgroundPath = openFileDialog.FileName;
-                    // Sends the chosen file to the device using the stored credentials.
-                    device.DevSetBg(device.BackgroundPath, this.GV.Username, this.GV.Password, true);
-                }
-            }
-        }
         #endregion
         #endregion
     }

@@ -31,7 +31,7 @@ namespace NVXTool
             // With no devices selected, the setting is stored but nothing is sent.
             foreach (NvxDevice device in SelectedDevices)
             {
-                device.HttpSetObject("Config", GV.Username, GV.Password, json);
+                device.HttpSetObject(GV.Username, GV.Password, json);
             }
         }
     }

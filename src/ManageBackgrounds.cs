@@ -18,9 +18,9 @@ namespace NVXTool
                     bgImgProps.Device.BackgroundImage = new Newtonsoft.Json.Linq.JObject();
                     bgImgProps.Device.BackgroundImage.Outputs = new Newtonsoft.Json.Linq.JObject();
                     bgImgProps.Device.BackgroundImage.Outputs.Output1 = new Newtonsoft.Json.Linq.JObject();
-                    // Sends the inverse of the device's stored setting; the checkbox's own
-                    // IsChecked is never read.
-                    bgImgProps.Device.BackgroundImage.Outputs.Output1.IsEnabled = !device.BackgroundSettings.IsEnabled;
+                    // Sends the inverse of the device's stored setting (true while still unknown);
+                    // the checkbox's own IsChecked is never read.
+                    bgImgProps.Device.BackgroundImage.Outputs.Output1.IsEnabled = device.BackgroundSettings.IsEnabled == true ? false : true;
                     HttpSetObject(device, GV.Username, GV.Password, bgImgProps);
                 }
             }

@@ -116,7 +116,6 @@ namespace NVXTool
         private DateTime ApplicationStartTime = DateTime.Now;
         private bool ApplicationClosing = false;
 
-        private GlobalVars _GV;
         private System.Threading.Timer PreviewUpdateTimer;
     }
 }

@@ -1,6 +1,7 @@
 namespace NVXTool
 {
     using System;
+    using System.Threading.Tasks;
     using Microsoft.ApplicationInsights;
     using Microsoft.ApplicationInsights.Extensibility;
     using Newtonsoft.Json.Linq;
@@ -23,6 +24,126 @@ namespace NVXTool
             await HttpSetObject(this, Username, Password, Device);
             // Runs only after the request completes.
             this.Deauthenticate();
+        }
+
+        /// <summary>
+        /// Sends one setting under Device.Section, then reads that section back.
+        /// </summary>
+        private async Task SetAndRead(string Username, string Password, string Section, JObject Value)
+        {
+            await HttpSetObject(Username, Password, new JObject { ["Device"] = new JObject { [Section] = Value } });
+            QueryPath(Username, Password, Section);
+        }
+
+        private Task SetNaxStream(string Username, string Password, string Direction, string Property, bool Value)
+        {
+            return SetAndRead(Username, Password, "NaxAudio", new JObject { [Direction] = new JObject { [Direction + "Streams"] = new JObject { [NaxStreamId] = new JObject { [Property] = Value } } } });
+        }
+
+        /// <summary>
+        /// Posts a whole {"Device":{...}} request with the global credentials.
+        /// </summary>
+        public Task<bool> SetValueByPath(string Json)
+        {
+            return HttpSetObject(GlobalVars.Instance.Username, GlobalVars.Instance.Password, JObject.Parse(Json));
+        }
+
+        /// <summary>
+        /// Reads back every section the request names under Device.
+        /// </summary>
+        public void HttpGetObject(string Username, string Password, JObject Request)
+        {
+            foreach (JProperty Section in ((JObject)Request["Device"]).Properties())
+            {
+                QueryPath(Username, Password, Section.Name);
+            }
+        }
+
+        public async Task LoginNvx(int Timeout, string Username, string Password)
+        {
+            if (!HttpLoggedIn)
+            {
+                await Task.WhenAny(AuthenticateHttps(Username, Password), Task.Delay(Timeout));
+            }
+        }
+
+        public Task SetAutoInit(int Timeout, string Username, string Password)
+        {
+            AutoInitiation = !AutoInitiation;
+            return SetAndRead(Username, Password, "DeviceSpecific", new JObject { ["AutoInitiationMode"] = AutoInitiation });
+        }
+
+        public Task SetAutoRoute(string Username, string Password)
+        {
+            AutomaticRouting = !AutomaticRouting;
+            return SetAndRead(Username, Password, "DeviceSpecific", new JObject { ["AutoInputRoutingEnabled"] = AutomaticRouting });
+        }
+
+        public Task SetAdaptiveBitrate(string Username, string Password)
+        {
+            AdaptiveBitrate = !AdaptiveBitrate;
+            return SetAndRead(Username, Password, "StreamTransmit", new JObject { ["Streams"] = new JArray(new JObject { ["IsAdaptiveBitrateMode"] = AdaptiveBitrate }) });
+        }
+
+        public Task SetPreviewOutput(string Username, string Password)
+        {
+            Preview.IsPreviewOutputEnabled = !Preview.IsPreviewOutputEnabled;
+            return SetAndRead(Username, Password, "Preview", new JObject { ["IsPreviewOutputEnabled"] = Preview.IsPreviewOutputEnabled });
+        }
+
+        public Task StartNaxTxStream(string Username, string Password) { return SetNaxStream(Username, Password, "NaxTx", "StartRequested", true); }
+        public Task StopNaxTxStream(string Username, string Password) { return SetNaxStream(Username, Password, "NaxTx", "StopRequested", true); }
+        public Task StartNaxRxStream(string Username, string Password) { return SetNaxStream(Username, Password, "NaxRx", "StartRequested", true); }
+        public Task StopNaxRxStream(string Username, string Password) { return SetNaxStream(Username, Password, "NaxRx", "StopRequested", true); }
+
+        public Task SetNaxTxAutoInit(string Username, string Password)
+        {
+            NaxTxAutoInitiation = !NaxTxAutoInitiation;
+            return SetNaxStream(Username, Password, "NaxTx", "IsAutomaticInitiationEnabled", NaxTxAutoInitiation);
+        }
+
+        public Task SetNaxRxAutoInit(string Username, string Password)
+        {
+            NaxRxAutoInitiation = !NaxRxAutoInitiation;
+            return SetNaxStream(Username, Password, "NaxRx", "IsAutomaticInitiationEnabled", NaxRxAutoInitiation);
+        }
+
+        /// <summary>
+        /// The lowest firmware that lets a setting be changed; every setting the grid edits works
+        /// from the lowest firmware the tool supports.
+        /// </summary>
+        public static Version GetMinimumVersion(string Setting)
+        {
+            return new Version(4, 1, 0, 0);
+        }
+
+        /// <summary>
+        /// Asks for this device's own credentials; a cancelled prompt leaves them unset.
+        /// </summary>
+        public void PromptForCredentials()
+        {
+            string Username = Microsoft.VisualBasic.Interaction.InputBox($"Username for {Hostname} ({IpAddress})", "Device Login", GlobalVars.Instance.Username);
+            if (string.IsNullOrEmpty(Username)) return;
+            string Password = Microsoft.VisualBasic.Interaction.InputBox($"Password for {Username} on {Hostname} ({IpAddress})", "Device Login");
+            if (string.IsNullOrEmpty(Password)) return;
+            AssignedUsername = Username;
+            AssignedPassword = Password;
+            LoginError = false;
+        }
+
+        public static string CsvHeader
+        {
+            get
+            {
+                return "IP Address,Hostname,Model,Firmware,Serial Number,Mode,Device Name,Multicast IP,Stream Status,IGMP," +
+                    HdmiInput.GenerateCsvHeader(1) + "," + HdmiInput.GenerateCsvHeader(2) + "," + HdmiOutput.GenerateCsvHeader(1);
+            }
+        }
+
+        public string GetCsvRow()
+        {
+            return string.Join(",", new object[] { IpAddress, Hostname, ModelName, Firmware, SerialNumber, NvxMode, FriendlyName, PrimaryMulticastIp, StreamStatus, IgmpVersion,
+                HdmiInputs[0].GenerateCsvData(), HdmiInputs[1].GenerateCsvData(), HdmiOutputs[0].GenerateCsvData() });
         }
 
         public async void reboot(string Username = null, string Password = null)

@@ -252,6 +252,25 @@ namespace NVXTool
 		public PhysicalAddress NaxTxMac { get { return _NaxTxMac; } set { SetValue(ref _NaxTxMac, value); } }
 		private PhysicalAddress _NaxTxMac;
 
+		// What the main window shows and sets per row
+		public bool Busy { get { return _Busy; } set { SetValue(ref _Busy, value); } }
+		private bool _Busy;
+		public bool PrimaryMacCollision { get { return _PrimaryMacCollision; } set { SetValue(ref _PrimaryMacCollision, value); } }
+		private bool _PrimaryMacCollision;
+		public bool NaxTxMacCollision { get { return _NaxTxMacCollision; } set { SetValue(ref _NaxTxMacCollision, value); } }
+		private bool _NaxTxMacCollision;
+		public bool IpTableCollision { get { return _IpTableCollision; } set { SetValue(ref _IpTableCollision, value); } }
+		private bool _IpTableCollision;
+		// Set by a pairing request until the next report of the USB port says otherwise.
+		public bool UsbPaired { get { return _UsbPaired ?? UsbSettings.PairedCount > 0; } set { SetValue(ref _UsbPaired, value); } }
+		private bool? _UsbPaired;
+		public string UsbRemoteId { get { return UsbSettings.Transport == eNvxUsbLayer.Layer3 ? UsbSettings.UsbPairing?.Layer3?.RemoteDevices?.Id1 : UsbSettings.UsbPairing?.Layer2?.RemoteDevices?.Id1; } }
+		// Credentials of their own, for a device the global ones do not open.
+		public string AssignedUsername { get; set; }
+		public string AssignedPassword { get; set; }
+		public bool LoginError { get { return _LoginError; } set { SetValue(ref _LoginError, value); } }
+		private bool _LoginError;
+
 		// Collections, created with the device
 		public ObservableCollection<HdmiInput> HdmiInputs { get; } = new ObservableCollection<HdmiInput>();
 		public ObservableCollection<HdmiOutput> HdmiOutputs { get; } = new ObservableCollection<HdmiOutput>();
@@ -856,6 +875,7 @@ namespace NVXTool
 					{
 						HttpLoggedIn = false;
 						RequiresUserSetup = false;
+						LoginError = true;
 
 						OnError?.Invoke(this, new ErrorEventArgs(new ArgumentException("HTTP Authentication Error"),
 							((int)Response.StatusCode).ToString() + " " + Response.ReasonPhrase));

@@ -8,7 +8,7 @@ namespace NVXTool
 {
     public partial class MainWindow
     {
-        private async void NvxStreamEncodingType_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private async void NvxStreamEncodingType_DropDownClosed(object sender, EventArgs e)
         {
             // Only acts on the stored event args, not the e passed in; they are consumed once and
             // cleared below.
@@ -25,7 +25,7 @@ namespace NVXTool
                     eNvxStreamEncodingType AddedItem = (eNvxStreamEncodingType)((KeyValuePair<Enum, string>)NvxStreamEncodingTypeArgs.Value.e.AddedItems[0]).Key;
                     if (RemovedItem != AddedItem)
                     {
-                        if (RemovedItem == eNvxStreamEncodingType.None || AddedItem == eNvxStreamEncodingType.None)
+                        if (RemovedItem == eNvxStreamEncodingType.Unknown || AddedItem == eNvxStreamEncodingType.Unknown)
                         {
                             // Putting the removed item back undoes a switch to or from None.
                             ComboBox.SelectedItem = NvxStreamEncodingTypeArgs.Value.e.RemovedItems[0];
