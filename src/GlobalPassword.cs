@@ -83,7 +83,7 @@ namespace NVXTool
             }
         }
 
-        private void StartButton_OnClick(object sender, RoutedEventArgs e)
+        private async void StartButton_OnClick(object sender, RoutedEventArgs e)
         {
             
 
@@ -106,7 +106,8 @@ namespace NVXTool
                 if (T.Enabled)
                 {
                     T.Status = "In Progress";
-                    T.Device.HttpSetPassword(GV.Username, GV.Password, NewPassword);
+                    // Awaited, so the login state read below is the one this request left.
+                    await T.Device.HttpSetPassword(GV.Username, GV.Password, NewPassword);
 
                     if (!T.Device.HttpLoggedIn)
                     {

@@ -126,6 +126,7 @@ namespace NVXTool
             {
                 NewIpIdTxt,
                 NewIpAddressTxt,
+                NewProgramIdTxt,
             };
         }
         #endregion

@@ -57,12 +57,12 @@ namespace NVXTool
 
                             await device.HttpSetObject(this.GV.Username, this.GV.Password, JRoot);
                             // Runs on its own thread so the one-second wait does not block the UI;
-                            // the USB query starts only after the settings update has been
+                            // the DeviceSpecific query, where AudioMode is read, starts only after the settings update has been
                             // awaited.
                             Thread resetThread = new Thread(new ThreadStart(() =>
                             {
                                 Thread.Sleep(1000);
-                                device.QueryPath(this.GV.Username, this.GV.Password, "Usb");
+                                device.QueryPath(this.GV.Username, this.GV.Password, "DeviceSpecific");
                             }));
                             resetThread.Start();
                         }

@@ -223,7 +223,8 @@ namespace NVXTool
         {
             // Credentials are prompted for on the UI thread. A transmitter that already failed to
             // log in is skipped rather than prompted again. Its credentials are copied to the
-            // receiver, and the UI thread waits for the receiver query to finish.
+            // receiver, whose query then runs without holding the UI thread (waiting on it there
+            // would deadlock, as its continuation needs that thread).
             PasswordBox.Dispatcher.Invoke(() =>
             {
                 if (e.Transmitter.HttpLoggedIn == false)
@@ -234,7 +235,7 @@ namespace NVXTool
                     e.Receiver.AssignedUsername = e.Transmitter.AssignedUsername;
                     e.Receiver.AssignedPassword = e.Transmitter.AssignedPassword;
                 }
-                e.Receiver.QueryAll(e.Transmitter.AssignedUsername, e.Transmitter.AssignedPassword).Wait();
+                e.Receiver.QueryAll(e.Transmitter.AssignedUsername, e.Transmitter.AssignedPassword);
             });
 
             // The list is snapshotted with ToList, because QueryAll can change the devices while
@@ -287,19 +288,23 @@ namespace NVXTool
             // Discovery is stopped before refreshing.
             AutoDiscovery.StopDiscover();
 
+            // The auto-refresh timer passes true: its checks fail quietly instead of popping a
+            // message every interval.
+            bool Quiet = SuppressErrors is bool Suppress && Suppress;
+
             if (GV.DiscoveredDevicesCount == 0)
             {
-                MessageBox.Show("No devices have been discovered.", "No devices");
+                if (!Quiet) MessageBox.Show("No devices have been discovered.", "No devices");
                 return;
             }
             if (string.IsNullOrWhiteSpace(GV.Username))
             {
-                MessageBox.Show("Username cannot be blank.", "Invalid Username");
+                if (!Quiet) MessageBox.Show("Username cannot be blank.", "Invalid Username");
                 return;
             }
             if (string.IsNullOrWhiteSpace(GV.Password))
             {
-                MessageBox.Show("Password cannot be blank.", "Invalid Password");
+                if (!Quiet) MessageBox.Show("Password cannot be blank.", "Invalid Password");
                 return;
             }
 

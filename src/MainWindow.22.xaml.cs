@@ -34,12 +34,12 @@ namespace NVXTool
 				// {"Device":{"DeviceSpecific":{"AutoInputRoutingEnabled":true|false}}}.
 				val.Device.DeviceSpecific.AutoInputRoutingEnabled = device.AutomaticRouting;
 				await device.HttpSetObject(GV.Username, GV.Password, val);
-				// A separate thread keeps the one-second wait and the StreamTransmit re-read off
+				// A separate thread keeps the one-second wait and the DeviceSpecific re-read (where AutoInputRoutingEnabled is read) off
 				// the UI thread.
 				new Thread((ThreadStart)delegate
 				{
 					Thread.Sleep(1000);
-					device.QueryPath(GV.Username, GV.Password, "StreamTransmit");
+					device.QueryPath(GV.Username, GV.Password, "DeviceSpecific");
 				}).Start();
 			}
 		}

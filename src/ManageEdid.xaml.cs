@@ -398,6 +398,10 @@ namespace NVXTool
                     // Models whose name contains "-D" are skipped and receive no EDID.
                     if (!Device.ModelName.Contains("-D"))
                     {
+                        // Counted before the first await: ForEach returns once every body has
+                        // reached one, and the count is read right after.
+                        Interlocked.Increment(ref Attempted);
+
                         // An existing EDID with the same name is deleted first, so the upload
                         // replaces it.
                         if (Device.HdmiInputs[0].EdidList.Contains(NewEdid) || Device.HdmiInputs[1].EdidList.Contains(NewEdid))
@@ -406,8 +410,6 @@ namespace NVXTool
                         }
 
                         await Device.SendEdid(Username, Password, Filename);
-
-                        Attempted++;
                     }
                 });
 
@@ -518,7 +520,13 @@ namespace NVXTool
                 }
             }
 
-            NvxHdcpCapabilityArgs = null;
+            NvxEdidSelectArgs = null;
+        }
+
+        private void ManageEdid_OnClosed(object sender, EventArgs e)
+        {
+            // The refresh would otherwise go on querying the devices for a window no longer shown.
+            RefreshTimer.Dispose();
         }
     }
 }

@@ -781,7 +781,7 @@ namespace NVXTool
         /// <param name="Username">username to use for HTTPS</param>
         /// <param name="Password">password to use for HTTPS</param>
         /// <param name="NewPassword">New Password to Change To</param>
-        public async void HttpSetPassword(string Username, string Password, string NewPassword) {
+        public async Task HttpSetPassword(string Username, string Password, string NewPassword) {
             // The same Username both logs in and selects the account whose password changes.
             if (!HttpLoggedIn) {
                 await AuthenticateHttps(Username, Password);

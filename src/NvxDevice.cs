@@ -310,6 +310,8 @@ namespace NVXTool
 			new Thread(DequeueJson) { IsBackground = true }.Start();
 
 			SetDeviceCapabilites();
+			// A report sets it again only when its firmware text differs from discovery's.
+			NaxStreamId = this.FirmwareVersion > new Version(6, 0, 0, 0) ? "Stream01" : "Stream1";
 		}
 
 		#endregion // Constructor

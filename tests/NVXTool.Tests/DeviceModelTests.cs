@@ -45,7 +45,7 @@ namespace NVXTool.Tests
             try
             {
                 device.ParseHttpResponse(report);
-                Assert.True(TestDevices.WaitFor(() => device.CertificateStore.Root.Count == 1));
+                Assert.True(TestDevices.WaitFor(() => device.CertificateStore.Root.Count == 1 && device.NaxRxIp != null));
             }
             finally { Thread.CurrentThread.CurrentCulture = previous; }
 

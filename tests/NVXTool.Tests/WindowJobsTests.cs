@@ -1,0 +1,107 @@
+using System;
+using System.Linq;
+using System.Resources;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static NVXTool.Tests.TestDevices;
+
+namespace NVXTool.Tests
+{
+    /// <summary>
+    /// What the windows' jobs rest on outside the window classes (WPF does not load under Mono).
+    /// </summary>
+    public class WindowJobsTests
+    {
+        const string User = "admin", Pass = StandIn.Password;
+
+        [Fact]
+        public void CsvExportHasAHeaderAndOneRowPerDevice()
+        {
+            var rows = new[] { Device("127.0.0.2", "DM-NVX-360"), Device("127.0.0.3", "DM-NVX-E30") }.Select(d => d.GetCsvRow()).ToArray();
+            int columns = NvxDevice.CsvHeader.Split(',').Length;
+
+            Assert.StartsWith("IP Address,Hostname,Model", NvxDevice.CsvHeader);
+            Assert.All(rows, r => Assert.Equal(columns, r.Split(',').Length));
+            Assert.StartsWith("127.0.0.3,NVX-TEST,DM-NVX-E30,6.1.0.123,", rows[1]);
+            Assert.Contains(",Transmitter,", rows[1]);
+        }
+
+        [Fact]
+        public void DiscoveredUnitsBecomeDirectorsOrDevicesAndOldOrFrameUnitsStayReadOnly()
+        {
+            var director = new NvxDirector(Discovered("127.0.0.12", "DM-NVX-DIR-80", "2.1.0.5"));
+            Assert.Equal("DM-NVX-DIR-80", director.ModelName);
+            Assert.Equal(System.Net.IPAddress.Parse("127.0.0.12"), director.IpAddress);
+
+            Assert.False(Device("127.0.0.2", "DM-NVX-360", "6.1.0.123").IsReadOnly);
+            Assert.True(Device("127.0.0.2", "DMF-CI-8", "5.0.0.1").IsReadOnly);
+            var old = Device("127.0.0.2", "DM-NVX-350", "2.0.3900.10");
+            Assert.True(old.FirmwareVersionNotSupported);
+            Assert.True(old.IsReadOnly);
+        }
+
+        [Fact]
+        public void HelpTopicsAndLegalTextShipAsResources()
+        {
+            var resources = new ResourceManager("NVXTool.Properties.Resources", typeof(NvxDevice).Assembly);
+            foreach (var name in new[] { "Legal", typeof(NvxDevice).Assembly.GetType("NVXTool.Properties.Resources").GetProperties(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Select(p => p.Name).First(n => n != "Legal" && n != "ResourceManager" && n != "Culture") })
+            {
+                var chm = (byte[])resources.GetObject(name);
+                Assert.Equal("ITSF", System.Text.Encoding.ASCII.GetString(chm, 0, 4));
+            }
+        }
+
+        [Fact]
+        public async Task GridTogglesAndNaxButtonsChangeTheDevice()
+        {
+            var device = StandIn.Device("127.0.0.14");
+            Assert.True(await device.QueryAll(User, Pass));
+            Assert.True(WaitFor(() => device.NaxStreamId == "Stream01"));
+
+            await device.SetAutoInit(GlobalVars.Instance.NVXTimeout, User, Pass);
+            await device.SetAutoRoute(User, Pass);
+            await device.SetAdaptiveBitrate(User, Pass);
+            await device.StartNaxTxStream(User, Pass);
+            await device.SetNaxRxAutoInit(User, Pass);
+            await device.SetValueByPath("{\"Device\":{\"StreamTransmit\":{\"Streams\":[{\"Bitrate\":750}]}}}");
+
+            var tree = StandIn.State("127.0.0.14")["Device"];
+            Assert.True((bool)tree["DeviceSpecific"]["AutoInitiationMode"]);
+            Assert.True((bool)tree["DeviceSpecific"]["AutoInputRoutingEnabled"]);
+            Assert.True((bool)tree["StreamTransmit"]["Streams"][0]["IsAdaptiveBitrateMode"]);
+            Assert.Equal(750, (int)tree["StreamTransmit"]["Streams"][0]["Bitrate"]);
+            Assert.True((bool)tree["NaxAudio"]["NaxTx"]["NaxTxStreams"]["Stream01"]["StartRequested"]);
+            Assert.True((bool)tree["NaxAudio"]["NaxRx"]["NaxRxStreams"]["Stream01"]["IsAutomaticInitiationEnabled"]);
+            Assert.True(WaitFor(() => device.AutoInitiation && device.AutomaticRouting));
+        }
+
+        [Fact]
+        public void BackgroundSettingsAreFilledFromAReportAndClonedDeeply()
+        {
+            var settings = new NvxBackgroundSettings();
+            Newtonsoft.Json.JsonConvert.PopulateObject(@"{'ImageDisplayMode':'Stretch','HostBackgroundImage':'Local','IsEnabled':true,
+                'Local':{'ImageName':'lobby.jpg'},'RemoteServer':{'ServerPath':'http://127.0.0.1/bg.png','PreviewImage':'/preview.png'}}", settings);
+
+            Assert.Equal(eNvxBackgroundAspect.Stretch, settings.ImageDisplayMode);
+            Assert.Equal(3, settings.ImageDisplayModeValues.Count());
+            Assert.Equal("lobby.jpg", settings.PreviewNameOrPath);
+
+            var copy = (NvxBackgroundSettings)settings.Clone();
+            copy.Local.ImageName = "other.jpg";
+            Assert.Equal("lobby.jpg", settings.Local.ImageName);
+            Assert.Equal(eNvxBackgroundSource.Local, copy.HostBackgroundImage);
+        }
+
+        [Fact]
+        public void ManualDeviceTextExpandsRangesListsAndNamesAndKeepsBadEntriesForTheCheck()
+        {
+            var entries = StaticUtils.ExpandRange("127.0.0.8-10, lobby-nvx;127.0.0.20 bad_name!").ToList();
+
+            Assert.Equal(new[] { "127.0.0.8", "127.0.0.9", "127.0.0.10", "lobby-nvx", "127.0.0.20", "bad_name!" }, entries);
+            Assert.True(StaticUtils.ValidateHostname("lobby-nvx"));
+            Assert.False(StaticUtils.ValidateHostname("bad_name!"));
+            Assert.Equal(new[] { "127.0.0.5" }, StaticUtils.ExpandRange("127.0.0.5-127.0.0.5"));
+        }
+    }
+}
