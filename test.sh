@@ -16,7 +16,7 @@ fi
 
 dotnet build tests/NVXTool.Tests/NVXTool.Tests.csproj -nologo -v q -c Debug || exit 1
 
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 ns=nvxtest$$
 ip netns add $ns || exit 1
 trap 'ip netns pids $ns 2>/dev/null | xargs -r kill 2>/dev/null; ip netns del $ns' EXIT
