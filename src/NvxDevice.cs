@@ -307,6 +307,8 @@ namespace NVXTool
 			WebSocket = new NvxWebSocket(this);
 
 			ImageManagement.BackgroundChanged += ImageManagement_BackgroundChanged;
+			// A report of the USB port replaces what a pairing request assumed.
+			UsbSettings.PropertyChanged += (s, e) => { _UsbPaired = null; RaisePropertyChanged(nameof(UsbPaired)); };
 			new Thread(DequeueJson) { IsBackground = true }.Start();
 
 			SetDeviceCapabilites();
