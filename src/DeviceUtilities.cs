@@ -384,8 +384,9 @@ namespace NVXTool
         PC_5120x2880p25 = 120,
         [Description("5120x2880@30")]
         PC_5120x2880p30 = 121,
-        // The AutoScale values are numbered from 200 on, clear of every value above; their
-        // descriptions do not read "WxH@rate", so the refresh-rate filters leave them out.
+        // Assumed, because the code gives neither: the AutoScale values are numbered from 200 on,
+        // clear of every value above, and their descriptions are ours. They do not read
+        // "WxH@rate", so the refresh-rate filters leave them out.
         [Description("AutoScale Native")]
         AutoScaleNative = 200,
         [Description("AutoScale 720x480p")]

@@ -101,8 +101,8 @@ namespace NVXTool
         }
 
         /// <summary>
-        /// The serial number is the TSID's 32-bit value in decimal; "Unknown" for anything that is
-        /// not eight hex digits.
+        /// Assumed, because the code does not give the conversion: the serial number is the TSID's
+        /// 32-bit value in decimal; "Unknown" for anything that is not eight hex digits.
         /// </summary>
         public static string GetSerialFromTSID(string TSID)
         {

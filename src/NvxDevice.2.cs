@@ -712,8 +712,8 @@ namespace NVXTool
                         }
 
 
-                        // The lookup depends on NaxStreamId, which is set only when a firmware
-                        // string has been seen in this or an earlier report.
+                        // The lookup depends on NaxStreamId, which the constructor sets from the
+                        // discovered firmware and a report's firmware string may change.
                         if (NaxAudio["NaxRx"]?["NaxRxStreams"]?[NaxStreamId] is JObject NaxRxStream)
                         {
                             if (Enum.TryParse(NaxRxStream["StreamStatus"]?.ToString()?.LastWord(), true, out eNvxSteamStatus NaxRxStreamStatus))

@@ -109,8 +109,8 @@ namespace NVXTool
         }
 
         /// <summary>
-        /// The lowest firmware that lets a setting be changed; every setting the grid edits works
-        /// from the lowest firmware the tool supports.
+        /// The lowest firmware that lets a setting be changed. Assumed, because the code gives no
+        /// per-setting minimum: 4.1, the lowest firmware the tool supports, for every setting.
         /// </summary>
         public static Version GetMinimumVersion(string Setting)
         {

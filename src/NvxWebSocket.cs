@@ -41,6 +41,7 @@ namespace NVXTool
         {
             try
             {
+                // The path /websocket is assumed, because the code does not give it.
                 await Socket.ConnectAsync(new Uri(String.Format("wss://{0}/websocket", Device.IpAddress)), Token);
                 byte[] Buffer = new byte[65536];
                 StringBuilder Message = new StringBuilder();

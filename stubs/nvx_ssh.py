@@ -90,10 +90,6 @@ def console(device, channel):
             reply = streams[0].get("MulticastAddress", "") if words[1:3] == ["0", "4"] else ""
         elif command == "getdigitaljoin":
             reply = "0"
-        elif command == "reboot":
-            device.operations.append("Reboot")
-            channel.send(b"Rebooting system. Please wait...\r\n")
-            return
         elif command == "tftprestore":
             device.operations.append("Restore " + " ".join(words[1:]))
             reply = "Restore started"

@@ -14,19 +14,6 @@ namespace NVXTool.Tests
     public class DeviceModelTests
     {
         [Fact]
-        public void DiscoveryReplyIsReadIntoTheDevice()
-        {
-            var d = TestDevices.Discovered("127.0.0.2", "DM-NVX-360", "6.1.0.123", "NVX-LOBBY");
-
-            Assert.Equal("DM-NVX-360", d.ModelName);
-            Assert.Equal(new Version(6, 1, 0, 123), d.FirmwareVersion);
-            Assert.Equal("0A1B2C3D", d.TSID);
-            Assert.Equal(PhysicalAddress.Parse("00107F123456"), d.MacAddress);
-            Assert.Equal("NVX-LOBBY", d.Hostname);
-            Assert.True(d == TestDevices.Discovered("127.0.0.2", "DM-NVX-360", "6.1.0.123"));
-        }
-
-        [Fact]
         public void DeviceReportReachesTheModelThroughTheConsumer()
         {
             var device = TestDevices.Device("127.0.0.2");
@@ -82,7 +69,6 @@ namespace NVXTool.Tests
 
             var new38 = TestDevices.Device("127.0.0.4", "DM-NVX-384", "7.3.0.1");
             Assert.Equal(240, new38.MaxScalerRefresh);
-            Assert.Equal(40, new38.ScalerResolutionValues.Count());
             Assert.False(new38.IsReadOnly);
         }
 

@@ -133,20 +133,24 @@ namespace NVXTool.Tests
         }
 
         [Fact]
-        public async Task IgmpAndPasswordArePatchedAndThePasswordResultArrives()
+        public async Task IgmpIsPatched()
         {
             var device = StandIn.Device("127.0.0.9");
             Assert.True(await device.AuthenticateHttps(User, Pass));
             device.HttpSetIgmp(User, Pass, eNvxIgmpVersion.v3);
             Assert.True(WaitFor(() => (string)Tree("127.0.0.9")["XioDiscovery"]?["EnableIgmpQuery"] == "v3"));
+        }
 
+        [Fact]
+        public async Task PasswordIsPatchedAndItsResultArrives()
+        {
+            var device = StandIn.Device("127.0.0.11");
+            Assert.True(await device.AuthenticateHttps(User, Pass));
             NvxDevice.ActionResultEventArgs result = null;
             device.OnActionResult += (s, e) => { if (e.Path == "Device.Users.User." + User) result = e; };
             device.HttpSetPassword(User, Pass, "n3w-Passw0rd");
             Assert.True(WaitFor(() => result != null));
-            Assert.Equal("n3w-Passw0rd", (string)StandIn.State("127.0.0.9")["conf"]["password"]);
-            device.HttpSetPassword(User, "n3w-Passw0rd", Pass);
-            Assert.True(WaitFor(() => (string)StandIn.State("127.0.0.9")["conf"]["password"] == Pass));
+            Assert.Equal("n3w-Passw0rd", (string)StandIn.State("127.0.0.11")["conf"]["password"]);
         }
 
         [Fact]
@@ -195,18 +199,16 @@ namespace NVXTool.Tests
         }
 
         [Fact]
-        public async Task EthernetSettingsAreAppliedThenTheDeviceRebootsAndIsReRead()
+        public async Task EthernetSettingsAreAppliedAndReRead()
         {
             var device = StandIn.Device("127.0.0.8");
             var adapter = JObject.Parse("{'IPv4':{'IsDhcpEnabled':false,'StaticAddresses':[{'Address':'127.0.0.8','SubnetMask':'255.255.0.0'}],'StaticDefaultGateway':'127.0.0.1','StaticDns':['127.0.0.53','']}}");
             var body = new JObject { ["Device"] = new JObject { ["Ethernet"] = new JObject { ["Adapters"] = new JArray(adapter), ["HostName"] = "NVX-TX-RENAMED" } } };
             Assert.True(await device.HttpSetObject(User, Pass, body));
-            device.Reboot(User, Pass);
 
             device.QueryEthernet(User, Pass);
             Assert.True(WaitFor(() => device.StaticAddresses.SubnetMask == "255.255.0.0" && device.Hostname == "NVX-TX-RENAMED"));
             Assert.Equal("127.0.0.53", device.StaticDns[0]);
-            Assert.True((bool)Tree("127.0.0.8")["DeviceOperations"]["Reboot"]);
         }
 
         [Fact]

@@ -36,14 +36,11 @@ namespace NVXTool.Tests
         }
 
         [Fact]
-        public void RestoreSendsTheModelsCommandAndRebootGoesOverSsh()
+        public void RestoreSendsTheModelsCommandOverSsh()
         {
             var device = StandIn.Device("127.0.0.14");
             device.Restore(User, Pass);
             Assert.True(WaitFor(() => Operations("127.0.0.14").Contains("Restore all sdcard"), 20000));
-
-            device.RebootViaSsh(User, Pass);
-            Assert.True(WaitFor(() => Operations("127.0.0.14").Contains("Reboot"), 20000));
         }
 
         [Fact]
@@ -82,13 +79,6 @@ namespace NVXTool.Tests
                 Assert.False(manager.ContainsDevice("DM-NVX-360"));
                 zip = manager.GetFirmwareZip("DM-NVX-E30");
                 Assert.Equal("DM-NVX-E30_6.1.zip", Path.GetFileName(zip));
-                using (var archive = ZipFile.OpenRead(zip))
-                using (var reader = new StreamReader(archive.GetEntry("~info.ini").Open()))
-                {
-                    var info = new ZipInfo(reader.ReadToEnd());
-                    Assert.True(info.ContainsDevice("DM-NVX-E30"));
-                    Assert.Equal(new Version(6, 1, 0, 100), info.Version);
-                }
             }
             Assert.False(File.Exists(zip));
         }

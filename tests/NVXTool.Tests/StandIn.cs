@@ -28,6 +28,7 @@ namespace NVXTool.Tests
             new object[] { "127.0.0.8", "DM-NVX-E30", "6.1.0.123", "NVX-TX-G", false, false },
             new object[] { "127.0.0.9", "DM-NVX-360", "6.1.0.123", "NVX-RX-H", false, false },
             new object[] { "127.0.0.10", "DM-NVX-360", "6.1.0.123", "NVX-NEW-I", false, true },
+            new object[] { "127.0.0.11", "DM-NVX-360", "6.1.0.123", "NVX-RX-PW", false, false },
             new object[] { "127.0.0.12", "DM-NVX-DIR-80", "2.1.0.5", "DIR-J", false, false },
             new object[] { "127.0.0.13", "DM-NVX-360", "7.1.5259.40", "NVX-NEW-K", false, true },
             new object[] { "127.0.0.14", "DM-NVX-E30", "6.1.0.123", "NVX-TX-L", false, false },

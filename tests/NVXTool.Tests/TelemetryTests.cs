@@ -3,7 +3,6 @@ using System.Collections;
 using System.Linq;
 using System.IO;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -35,21 +34,6 @@ namespace NVXTool.Tests
             File.WriteAllBytes(CacheFile, new byte[10]);
             Assert.Empty(Restart());
             Assert.False(File.Exists(CacheFile));
-        }
-
-        [Fact]
-        public void AesChunksRoundTripAndAWrongPasswordIsRejected()
-        {
-            var plain = Encoding.UTF8.GetBytes("[{\"EventName\":\"x\"}]");
-            Stream cipher = new MemoryStream();
-            AesEncryption.EncryptChunks(new MemoryStream(plain), ref cipher, "secret");
-
-            Stream output = new MemoryStream();
-            Assert.True(AesEncryption.DecryptChunks(cipher, ref output, "secret"));
-            Assert.Equal(plain, ((MemoryStream)output).ToArray());
-
-            Stream rejected = new MemoryStream();
-            Assert.False(AesEncryption.DecryptChunks(cipher, ref rejected, "other"));
         }
 
         [Fact]

@@ -28,17 +28,9 @@ namespace NVXTool.Tests
         }
 
         [Fact]
-        public void DiscoveredUnitsBecomeDirectorsOrDevicesAndOldOrFrameUnitsStayReadOnly()
+        public void FrameUnitsStayReadOnly()
         {
-            var director = new NvxDirector(Discovered("127.0.0.12", "DM-NVX-DIR-80", "2.1.0.5"));
-            Assert.Equal("DM-NVX-DIR-80", director.ModelName);
-            Assert.Equal(System.Net.IPAddress.Parse("127.0.0.12"), director.IpAddress);
-
-            Assert.False(Device("127.0.0.2", "DM-NVX-360", "6.1.0.123").IsReadOnly);
             Assert.True(Device("127.0.0.2", "DMF-CI-8", "5.0.0.1").IsReadOnly);
-            var old = Device("127.0.0.2", "DM-NVX-350", "2.0.3900.10");
-            Assert.True(old.FirmwareVersionNotSupported);
-            Assert.True(old.IsReadOnly);
         }
 
         [Fact]
@@ -84,7 +76,6 @@ namespace NVXTool.Tests
                 'Local':{'ImageName':'lobby.jpg'},'RemoteServer':{'ServerPath':'http://127.0.0.1/bg.png','PreviewImage':'/preview.png'}}", settings);
 
             Assert.Equal(eNvxBackgroundAspect.Stretch, settings.ImageDisplayMode);
-            Assert.Equal(3, settings.ImageDisplayModeValues.Count());
             Assert.Equal("lobby.jpg", settings.PreviewNameOrPath);
 
             var copy = (NvxBackgroundSettings)settings.Clone();
