@@ -2,7 +2,7 @@
 """NVX device stand-in for the tests: serves one or more devices, each on its own loopback address.
 
 Each device keeps a JSON tree rooted at "Device" (seeded by the test) and changes it only with what
-the program sends: HTTPS on <ip>:443 (login on /userlogin.html, GET /Device[/Section], JSON and
+the program sends, carrying out what a device acts on (see commands): HTTPS on <ip>:443 (login on /userlogin.html, GET /Device[/Section], JSON and
 multipart writes, /Device/Longpoll held until a change), and the UDP discovery reply on 41794.
 A plain-HTTP control port on 127.0.0.1 lets a test read a device's state back or make a change on
 the device's side: GET /state/<ip>, POST /state/<ip> with {"Device": {...}}. The SSH console on
@@ -11,11 +11,13 @@ the device's side: GET /state/<ip>, POST /state/<ip> with {"Device": {...}}. The
 Usage: nvx_device.py CONFIG.json CONTROL_PORT. CONFIG: {"devices": [{"ip", "model", "firmware",
 "hostname", "tsid", "mac", "username", "password", "new", "broadcast", "tree": {...}, "files": {path: text}}]}
 """
-import base64, copy, json, os, secrets, socket, ssl, subprocess, sys, tempfile, threading, time
+import base64, copy, json, os, re, secrets, socket, ssl, subprocess, sys, tempfile, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, unquote, urlparse
 
 DISCOVERY_PORT = 41794
+# What an output port's HdcpSupport puts on the input port: the input's HdcpReceiverCapability.
+HDCP_CAPABILITY = {"Hdcp1x": "HDCP14", "Hdcp2x": "HDCP22", "Auto": "Auto"}
 # A client that drops a held long-poll is no error worth a trace.
 ThreadingHTTPServer.handle_error = lambda self, request, address: None
 
@@ -38,7 +40,8 @@ def merge(target, change):
 
 def commands(d, change, uploads):
     """Carries out the writes a device acts on rather than stores: what they remove goes from the
-    tree, and the returned report tells of it the way a device does, with an empty entry."""
+    tree, and the returned report tells of it the way a device does, with an empty entry; what they
+    request is added to the change as the status the device then reports; a reboot ends the sessions."""
     report = {}
     table = change.pop("IpTable", {})
     entries = d.tree.setdefault("IpTable", {}).setdefault("Entries", [])
@@ -57,7 +60,31 @@ def commands(d, change, uploads):
     change.get("EdidMgmnt", {}).pop("UploadFile", None)
     for name, (filename, content) in uploads.items():
         if name == "UploadEdid":
-            change.setdefault("EdidMgmnt", {}).setdefault("CustomEdidList", {})[filename] = {"Name": filename}
+            named = re.search(rb'name="([^"]*)"', content)
+            edid = named.group(1).decode() if named else filename
+            change.setdefault("EdidMgmnt", {}).setdefault("CustomEdidList", {})[edid] = {"Name": edid}
+    specific = change.get("DeviceSpecific", {})
+    if "VideoSource" in specific:
+        specific["ActiveVideoSource"] = specific["VideoSource"]
+    for direction in ("NaxTx", "NaxRx"):
+        for stream in change.get("NaxAudio", {}).get(direction, {}).get(direction + "Streams", {}).values():
+            if "NetworkAddressRequested" in stream:
+                stream["NetworkAddressStatus"] = stream["NetworkAddressRequested"]
+    for index, port in enumerate(change.get("Usb", {}).get("UsbPorts", [])):
+        if "RemoteDeviceId" in port:
+            layer = (d.tree.get("Usb", {}).get("UsbPorts", [])[index:index + 1] or [{}])[0].get("Transport", "Layer2")
+            port["UsbPairing"] = {layer: {"RemoteDevices": {"Id1": port["RemoteDeviceId"]}}}
+    av = change.get("AudioVideoInputOutput", {})
+    if isinstance(av.get("Outputs"), dict):
+        # An output port's EDID and HDCP choice is carried out on the input port of that number.
+        d.tree.setdefault("AudioVideoInputOutput", {}).setdefault("Inputs", [])
+        for port, state in av.pop("Outputs").get("0", {}).get("OutputPorts", {}).items():
+            state, applied = state.get("State", {}), {}
+            if "EdidPreferredTimingString" in state:
+                applied["Edid"] = {"CurrentEdid": state["EdidPreferredTimingString"]}
+            if "HdcpSupport" in state.get("HdmiOutput", {}):
+                applied["Hdmi"] = {"HdcpReceiverCapability": HDCP_CAPABILITY[state["HdmiOutput"]["HdcpSupport"]]}
+            av["Inputs"] = [{} for _ in range(int(port))] + [{"Ports": [applied]}]
     for slot, image in change.get("ImageMgmnt", {}).get("LocalImages", {}).items():
         if "DeleteFile" in image:
             d.tree.get("ImageMgmnt", {}).get("LocalImages", {}).pop(slot, None)
@@ -70,18 +97,44 @@ def commands(d, change, uploads):
         certs = d.tree.get("CertificateStore", {}).get(name, {}).get("Certificates", {})
         for key in [k for k, c in certs.items() if removed and c.get("Name") == removed.get("Name") and c.get("Uuid") == removed.get("Uuid")]:
             del certs[key]
-    auth = change.get("Authentication", {})
-    if "Password" in auth.get("CurrentUser", {}) and auth.pop("CurrentPassword", None) == d.conf["password"]:
-        d.conf["password"] = auth["CurrentUser"].pop("Password")
     for name, user in change.get("Users", {}).get("User", {}).items():
         if name == d.conf.get("username", "admin") and "Password" in user:
             d.conf["password"] = user.pop("Password")
-    for operation in ("Reboot", "Restore"):
-        if change.get("DeviceOperations", {}).get(operation):
-            d.operations.append(operation)
-    if change.get("DeviceReset", {}).get("RebootAppliance"):
-        d.operations.append("Reboot")
+    igmp = change.get("XioDiscovery", {}).get("EnableIgmpQuery")
+    if igmp:
+        change.setdefault("Ethernet", {})["IgmpVersion"] = igmp
+    rebooting = [operation for operation in ("Reboot", "Restore") if change.get("DeviceOperations", {}).get(operation)]
+    if change.get("DeviceReset", {}).get("RebootAppliance") or igmp:
+        rebooting.append("Reboot")
+    d.operations += rebooting
+    if rebooting:
+        d.sessions.clear()
     return report
+
+
+def play(d, command):
+    """Carries out an appCommand whose cmd starts every receive or transmit stream."""
+    cmd = command.get("appCommand", {}).get("parameter", {}).get("cmd", "")
+    change = {}
+    for section, verb in (("StreamReceive", "/receivers/play "), ("StreamTransmit", "/transmitters/play ")):
+        if verb in cmd:
+            change[section] = {"Streams": [{"Status": "Stream Started"} for _ in d.tree.get(section, {}).get("Streams", [])]}
+    return change
+
+
+def certificate_fields(content, password):
+    """The subject's common name and the dates of a certificate (PEM, DER, or PKCS#12 with its
+    password), read by openssl; None for bytes that hold no certificate."""
+    for read in (["x509", "-inform", "PEM"], ["x509", "-inform", "DER"], ["pkcs12", "-nokeys", "-passin", "pass:" + password]):
+        pem = subprocess.run(["openssl"] + read, input=content, capture_output=True).stdout
+        out = subprocess.run(["openssl", "x509", "-noout", "-subject", "-startdate", "-enddate", "-nameopt", "RFC2253"],
+                             input=pem, capture_output=True)
+        if out.returncode == 0:
+            fields = dict(line.split("=", 1) for line in out.stdout.decode().splitlines())
+            name = re.search(r"CN=([^,]*)", fields["subject"])
+            return (name.group(1) if name else fields["subject"], " ".join(fields["notBefore"].split()[:4]),
+                    " ".join(fields["notAfter"].split()[:4]))
+    return None
 
 
 def results(change, path="Device"):
@@ -125,6 +178,7 @@ class Device:
         self.last_change = {}
         self.requests = []
         self.operations = []
+        self.joins = {}
 
     def change(self, device_change):
         with self.changes:
@@ -135,7 +189,7 @@ class Device:
 
     def discovery_reply(self):
         c = self.conf
-        description = f"{c['model']} [v{c['firmware']} (Jan 10 2024), #{c.get('tsid', '0A1B2C3D')}]"
+        description = f"{c['model']} [v{c['firmware']} ({self.tree.get('DeviceInfo', {}).get('BuildDate', '')}), #{c.get('tsid', '0A1B2C3D')}]"
         hostname = c.get("hostname", "NVX").encode()
         return (b"\x15\x00\x00\x00\x01\x84\x00\x00\x00\x00" + hostname + b"\x00" * 4 + description.encode()
                 + f" @E-{c.get('mac', '00107F000001')}".encode())
@@ -289,6 +343,8 @@ class Handler(BaseHTTPRequestHandler):
             if content_type.startswith("application/json") and self.headers.get("X-CREST-XSRF-TOKEN") != d.sessions[session]:
                 return self.reply(403, {"Error": "Bad XSRF token"})
             change = json.loads(data or b"{}")
+            if isinstance(change, dict) and "device" in change:
+                change = {"Device": play(d, change["device"])}
         segments = self.segments()
         if segments and segments[-1] == "AddCertificate":
             return self.add_certificate(segments[1], parts)
@@ -307,13 +363,13 @@ class Handler(BaseHTTPRequestHandler):
 
     def add_certificate(self, store, parts):
         d = self.device
-        filename, content = parts.get("Name", (None, None))
-        accepted = content is not None and (store not in ("Machine", "WebServer") or parts.get("Password", (None, b""))[1])
+        fields = certificate_fields(parts.get("Name", (None, b""))[1], parts.get("Password", (None, b""))[1].decode())
+        accepted = fields is not None
         change = {}
         if accepted:
             certs = d.tree.get("CertificateStore", {}).get(store, {}).get("Certificates", {})
             change = {"CertificateStore": {store: {"Certificates": {str(len(certs) + 1): {
-                "Name": filename, "StartDate": "Jan 1 00:00:00 2024", "Expiration": "Jan 1 00:00:00 2034", "Uuid": secrets.token_hex(8)}}}}}
+                "Name": fields[0], "StartDate": fields[1], "Expiration": fields[2], "Uuid": secrets.token_hex(8)}}}}}
             d.change(change)
         self.reply(200, {"Device": change, "Actions": [{"Results": [{"Path": "Device.CertificateStore.AddCertificate", "Property": store,
                                                                      "StatusId": 0 if accepted else -1}]}]})

@@ -89,7 +89,10 @@ def console(device, channel):
             streams = device.tree.get("StreamTransmit", {}).get("Streams", [{}])
             reply = streams[0].get("MulticastAddress", "") if words[1:3] == ["0", "4"] else ""
         elif command == "getdigitaljoin":
-            reply = "0"
+            reply = device.joins.get(" ".join(words[1:3]), "0")
+        elif command == "setdigitaljoin" and len(words) == 4:
+            device.joins[" ".join(words[1:3])] = words[3]
+            reply = ""
         elif command == "tftprestore":
             device.operations.append("Restore " + " ".join(words[1:]))
             reply = "Restore started"

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -25,15 +26,27 @@ namespace NVXTool.Tests
 
         static JToken Tree(string Address) => StandIn.State(Address)["Device"];
 
-        [Fact]
-        public async Task EdidIsUploadedDeletedAppliedAndDownloadedInBothFirmwareForms()
+        static void Openssl(string Arguments)
         {
+            using (var process = Process.Start(new ProcessStartInfo("openssl", Arguments) { UseShellExecute = false, RedirectStandardError = true }))
+            {
+                process.StandardError.ReadToEnd();
+                process.WaitForExit();
+            }
+        }
+
+        [Fact]
+        public async Task EdidIsUploadedAppliedDeletedAndDownloadedInBothFirmwareForms()
+        {
+            // As Manage EDID loads a file: listed under the name the file carries, then chosen for input 2.
             var v5 = StandIn.Device("127.0.0.2");
-            Assert.True(await v5.SendEdid(User, Pass, TempFile("Wall5.cedid", "<edid name=\"Wall5\"/>")));
-            Assert.NotNull(Tree("127.0.0.2")["EdidMgmnt"]["CustomEdidList"]["Wall5.cedid"]["Name"]);
-            Assert.True(WaitFor(() => v5.HdmiInputs[0].EdidList.Any(e => e.Name == "Wall5.cedid")));
-            Assert.True(await v5.DeleteEdid(User, Pass, "Wall5.cedid"));
-            Assert.Null(Tree("127.0.0.2")["EdidMgmnt"]["CustomEdidList"]["Wall5.cedid"]);
+            string file = TempFile("Wall5.cedid", "<edid name=\"Lobby Wall\"/>");
+            Assert.True(await v5.SendEdid(User, Pass, file));
+            Assert.True(WaitFor(() => v5.HdmiInputs[0].EdidList.Contains(NvxDevice.Edid.CreateEdid(NvxDevice.Edid.GetNameFromFile(file), eNvxEdidType.Custom))));
+            Assert.True(await v5.ApplyEdid(User, Pass, 1, NvxDevice.Edid.CreateEdid("Lobby Wall", eNvxEdidType.Custom)));
+            Assert.True(WaitFor(() => v5.HdmiInputs[1].CurrentEdid.Name == "Lobby Wall"));
+            Assert.True(await v5.DeleteEdid(User, Pass, "Lobby Wall"));
+            Assert.Null(Tree("127.0.0.2")["EdidMgmnt"]["CustomEdidList"]["Lobby Wall"]);
 
             var v4 = StandIn.Device("127.0.0.6");
             Assert.True(await v4.SendEdid(User, Pass, TempFile("Wall4.cedid", "<edid name=\"Wall4\"/>")));
@@ -43,22 +56,17 @@ namespace NVXTool.Tests
             Assert.True(await v4.DeleteEdid(User, Pass, "Old.cedid"));
             Assert.Null(Tree("127.0.0.6")["AudioVideoInputOutput"]["Inputs"][0]["Ports"]["Edid"]["Old.cedid"]);
 
-            Assert.True(await v5.ApplyEdid(User, Pass, 1, NvxDevice.Edid.CreateEdid("Wall5.cedid", eNvxEdidType.Custom)));
-            Assert.Equal("Wall5.cedid", (string)Tree("127.0.0.2")["AudioVideoInputOutput"]["Outputs"]["0"]["OutputPorts"]["1"]["State"]["EdidPreferredTimingString"]);
-
             string sink = Path.Combine(Path.GetTempPath(), "sink.cedid");
             Assert.True(await v5.DownloadOutputEdid(User, Pass, sink));
             Assert.Equal("<edid name=\"NVX-RX-A sink\"/>", File.ReadAllText(sink));
         }
 
         [Fact]
-        public async Task HdcpCapabilityIsSentAsTheDeviceNamesIt()
+        public async Task HdcpCapabilityChosenForAPortShowsOnThatInput()
         {
             var device = StandIn.Device("127.0.0.2");
             Assert.True(await device.SetHdcpCapability(User, Pass, 0, eNvxHdcpCapability.HDCP22));
-            Assert.Equal("Hdcp2x", (string)Tree("127.0.0.2")["AudioVideoInputOutput"]["Outputs"]["0"]["OutputPorts"]["0"]["State"]["HdmiOutput"]["HdcpSupport"]);
-            Assert.True(await device.SetHdcpCapability(User, Pass, 0, eNvxHdcpCapability.HDCP14));
-            Assert.Equal("Hdcp1x", (string)Tree("127.0.0.2")["AudioVideoInputOutput"]["Outputs"]["0"]["OutputPorts"]["0"]["State"]["HdmiOutput"]["HdcpSupport"]);
+            Assert.True(WaitFor(() => device.HdmiInputs[0].HdcpCapability == eNvxHdcpCapability.HDCP22));
         }
 
         [Fact]
@@ -75,16 +83,20 @@ namespace NVXTool.Tests
         public async Task CertificatesLoadIntoEachStoreAreRemovedAndAWebServerChangeReboots()
         {
             var device = StandIn.Device("127.0.0.9");
-            string file = TempFile("site.pfx", "certificate bytes");
+            string pem = Path.Combine(Path.GetTempPath(), "lobby.pem"), pfx = Path.Combine(Path.GetTempPath(), "lobby.pfx");
+            Openssl($"req -x509 -newkey rsa:2048 -nodes -keyout \"{pem}.key\" -out \"{pem}\" -days 30 -subj /CN=lobby-cert");
+            Openssl($"pkcs12 -export -in \"{pem}\" -inkey \"{pem}.key\" -out \"{pfx}\" -passout pass:pfx-password");
             foreach (eNvxCertificateType store in Enum.GetValues(typeof(eNvxCertificateType)))
             {
-                Assert.True(await device.UploadCertificate(User, Pass, file, store, "pfx-password"));
-                Assert.Equal("site.pfx", (string)Tree("127.0.0.9")["CertificateStore"][store.ToString()]["Certificates"]["1"]["Name"]);
+                bool personal = store == eNvxCertificateType.Machine || store == eNvxCertificateType.WebServer;
+                Assert.True(await device.UploadCertificate(User, Pass, personal ? pfx : pem, store, "pfx-password"));
+                Assert.Equal("lobby-cert", (string)Tree("127.0.0.9")["CertificateStore"][store.ToString()]["Certificates"]["1"]["Name"]);
             }
-            Assert.False(await device.UploadCertificate(User, Pass, file, eNvxCertificateType.Machine, ""));
+            Assert.True(WaitFor(() => device.CertificateStore.Root.Any(c => c.Expiration.Date == DateTime.UtcNow.AddDays(30).Date)));
+            Assert.False(await device.UploadCertificate(User, Pass, TempFile("junk.cer", "certificate bytes"), eNvxCertificateType.Root, ""));
 
             var cert = Tree("127.0.0.9")["CertificateStore"]["Root"]["Certificates"]["1"];
-            await device.HttpSetObject(User, Pass, JObject.Parse("{'Device':{'CertificateStore':{'Root':{'RemoveCertificate':{'Name':'site.pfx','Uuid':'" + cert["Uuid"] + "'}}}}}"));
+            await device.HttpSetObject(User, Pass, JObject.Parse("{'Device':{'CertificateStore':{'Root':{'RemoveCertificate':{'Name':'lobby-cert','Uuid':'" + cert["Uuid"] + "'}}}}}"));
             Assert.False(((JObject)Tree("127.0.0.9")["CertificateStore"]["Root"]["Certificates"]).HasValues);
 
             device.RebootViaHttp(User, Pass);
@@ -133,12 +145,15 @@ namespace NVXTool.Tests
         }
 
         [Fact]
-        public async Task IgmpIsPatched()
+        public async Task GlobalIgmpMovesEveryV2DeviceToV3AndTheyReboot()
         {
-            var device = StandIn.Device("127.0.0.9");
-            Assert.True(await device.AuthenticateHttps(User, Pass));
-            device.HttpSetIgmp(User, Pass, eNvxIgmpVersion.v3);
-            Assert.True(WaitFor(() => (string)Tree("127.0.0.9")["XioDiscovery"]?["EnableIgmpQuery"] == "v3"));
+            var devices = new[] { StandIn.Device("127.0.0.8"), StandIn.Device("127.0.0.9") };
+            foreach (var d in devices) Assert.True(await d.QueryAll(User, Pass));
+
+            // As Global IGMP's Set v3: only the v2 devices are sent the change; the counts re-read the list.
+            foreach (var d in devices.Where(a => a.IgmpVersion == eNvxIgmpVersion.v2)) d.HttpSetIgmp(User, Pass, eNvxIgmpVersion.v3);
+            Assert.True(WaitFor(() => devices.Count(a => a.IgmpVersion == eNvxIgmpVersion.v3) == 2));
+            Assert.All(new[] { "127.0.0.8", "127.0.0.9" }, a => Assert.Contains("Reboot", StandIn.State(a)["operations"].Select(o => (string)o)));
         }
 
         [Fact]
@@ -178,6 +193,9 @@ namespace NVXTool.Tests
             device.OnReboot += (s, e) => rebooted = true;
             device.Reboot(User, Pass);
             Assert.True(WaitFor(() => rebooted));
+            // The reboot ended the session: that call fails and the next one logs in again.
+            Assert.False(await device.QueryAll(User, Pass));
+            Assert.True(await device.QueryAll(User, Pass));
 
             // As the Reboot/Restore dialog calls it: on a logged-in device, with no credentials.
             device.restore("", "");

@@ -58,7 +58,7 @@ namespace NVXTool.Tests
                         ["ip"] = (string)d[0], ["model"] = (string)d[1], ["firmware"] = (string)d[2], ["hostname"] = (string)d[3],
                         ["broadcast"] = (bool)d[4], ["new"] = (bool)d[5], ["username"] = "admin", ["password"] = Password,
                         ["files"] = new JObject { ["/edid/sink.cedid"] = $"<edid name=\"{d[3]} sink\"/>", ["/preview/1.jpg"] = $"{d[3]} preview 1" },
-                        ["tree"] = JObject.Parse(@"{'DeviceInfo':{'DeviceVersion':'" + d[2] + @"'},
+                        ["tree"] = JObject.Parse(@"{'DeviceInfo':{'DeviceVersion':'" + d[2] + @"','BuildDate':'Jan 10 2024'},
                             'DeviceSpecific':{'DeviceMode':'" + (((string)d[1]).Contains("-E") ? "Transmitter" : "Receiver") + @"','AutoInitiationMode':false},
                             'Ethernet':{'HostName':'" + d[3] + @"','IgmpVersion':'v2','Adapters':[{'IPv4':{'IsDhcpEnabled':false,
                                 'Addresses':[{'Address':'" + d[0] + @"','SubnetMask':'255.0.0.0'}],'DefaultGateway':'127.0.0.1','DnsServers':['127.0.0.1'],

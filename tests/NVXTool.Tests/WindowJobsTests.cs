@@ -69,6 +69,47 @@ namespace NVXTool.Tests
         }
 
         [Fact]
+        public async Task GridCellEditsAreCarriedOutAndShowInTheRow()
+        {
+            var device = StandIn.Device("127.0.0.14");
+            StandIn.Change("127.0.0.14", "{'Usb':{'UsbPorts':[{'Transport':'Layer3'}]}}");
+            Assert.True(await device.QueryAll(User, Pass));
+
+            // The bodies the video source combo and the NAX Tx IP, NAX Rx IP and USB Remote ID cells send.
+            await device.HttpSetObject(User, Pass, JObject.Parse("{'Device':{'DeviceSpecific':{'VideoSource':'USB-C1'}}}"));
+            device.QueryPath(User, Pass, "DeviceSpecific");
+            await device.HttpSetObject(User, Pass, JObject.Parse("{'Device':{'NaxAudio':{'NaxTx':{'NaxTxStreams':{'" + device.NaxStreamId + "':{'NetworkAddressRequested':'239.5.5.5'}}}}}}"));
+            await device.HttpSetObject(User, Pass, JObject.Parse("{'Device':{'NaxAudio':{'NaxRx':{'NaxRxStreams':{'" + device.NaxStreamId + "':{'NetworkAddressRequested':'239.6.6.6'}}}}}}"));
+            await device.HttpSetObject(User, Pass, JObject.Parse("{'Device':{'Usb':{'UsbPorts':[{'RemoteDeviceId':'00107F9A0001'}]}}}"));
+
+            Assert.True(WaitFor(() => device.VideoSource == eNvxVideoSource.USB_C1 && device.NaxTxIp?.ToString() == "239.5.5.5"
+                && device.NaxRxIp?.ToString() == "239.6.6.6" && device.UsbRemoteId == "00107F9A0001"));
+        }
+
+        [Fact]
+        public async Task StartAllStreamsStartsEveryStreamOnEachDevice()
+        {
+            var devices = new[] { StandIn.Device("127.0.0.2"), StandIn.Device("127.0.0.3") };
+            StandIn.Change("127.0.0.2", "{'StreamReceive':{'Streams':[{'Status':'Stream Stopped'}]}}");
+            StandIn.Change("127.0.0.3", "{'StreamTransmit':{'Streams':[{'Status':'Stream Stopped'}]}}");
+            foreach (var d in devices) Assert.True(await d.QueryAll(User, Pass));
+
+            // What each button sends to every device, then the section it re-reads.
+            foreach (var (verb, header, section) in new[] { ("receivers", "receiver:%ALL%&%ALL%", "StreamReceive"), ("transmitters", "transmitter:%ALL%", "StreamTransmit") })
+            {
+                var play = new JObject { ["device"] = new JObject { ["sap"] = 10004, ["appCommand"] = new JObject { ["type"] = "invoke", ["object"] = "/webapi",
+                    ["function"] = "processDevPostRequest", ["parameter"] = new JObject { ["credentials"] = User + ":" + Pass,
+                    ["cmd"] = $"POST /{GlobalVars.Instance.UsersPath}/{verb}/play HTTP/1.1\r\n{header}\r\n\r\n", ["id"] = "play-all-streams-of-DM-NVX-Tool", ["msec"] = 5000 } } } };
+                foreach (var d in devices)
+                {
+                    await d.HttpSetObject(User, Pass, play);
+                    d.QueryPath(User, Pass, section);
+                }
+            }
+            Assert.True(WaitFor(() => devices.All(d => d.StreamStatus == eNvxSteamStatus.Started)));
+        }
+
+        [Fact]
         public void BackgroundSettingsAreFilledFromAReportAndClonedDeeply()
         {
             var settings = new NvxBackgroundSettings();
