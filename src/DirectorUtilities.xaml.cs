@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.IO;
+using Newtonsoft.Json.Linq;
 
 namespace NVXTool
 {
@@ -80,8 +81,31 @@ namespace NVXTool
             }
         }
 
-        private void Logs_OnClick(object sender, RoutedEventArgs e)
+        private async void Logs_OnClick(object sender, RoutedEventArgs e)
         {
+            if (sender is Button LogsButton)
+            {
+                if (LogsButton.DataContext is NvxDirector Director)
+                {
+                    // Does nothing until a log manifest has been fetched for this director.
+                    if (Director.LogManifest?["Files"] is JArray Logs)
+                    {
+                        System.Windows.Forms.FolderBrowserDialog folderBrowser = new System.Windows.Forms.FolderBrowserDialog()
+                        {
+                            ShowNewFolderButton = true
+                        };
+                        if (folderBrowser.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                        {
+                            foreach (JToken LogPath in Logs)
+                            {
+                                // Each log is saved under the last part of its path on the director.
+                                string fileName = ToFileName(Path.GetFileName(LogPath.ToString()));
+                                await Director.DownloadLog(Director.Username, PasswordBoxDictionary[Director].Password, LogPath.ToString(), Path.Combine(folderBrowser.SelectedPath, fileName));
+                            }
+                        }
+                    }
+                }
+            }
         }
 
         /// <summary>

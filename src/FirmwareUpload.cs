@@ -508,10 +508,10 @@ namespace NVXTool
                     InstallTimer?.Dispose();
                     InstallTimer = null;
                 }
-            }
 
-            Puf?.Dispose();
-            Puf = null;
+                Puf?.Dispose();
+                Puf = null;
+            }
 
         }
 

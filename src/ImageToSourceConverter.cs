@@ -7,12 +7,14 @@ using System.Windows.Media.Imaging;
 namespace NVXTool
 {
     /// <summary>
-    /// Shows a System.Drawing image (the device preview) in a WPF Image.
+    /// Shows a System.Drawing image (the device preview), or the cached image a hash names, in a WPF Image.
     /// </summary>
     public class ImageToSourceConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
+            // A hash names a picture in the image cache.
+            if (value is string Hash) value = NvxImageStore.GetFromCache(Hash);
             if (!(value is System.Drawing.Image Image)) return null;
             var Stream = new MemoryStream();
             Image.Save(Stream, System.Drawing.Imaging.ImageFormat.Png);

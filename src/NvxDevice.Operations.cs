@@ -70,7 +70,7 @@ namespace NVXTool
         public Task SetAutoInit(int Timeout, string Username, string Password)
         {
             AutoInitiation = !AutoInitiation;
-            return SetAndRead(Username, Password, "DeviceSpecific", new JObject { ["AutoInitiationMode"] = AutoInitiation });
+            return Task.WhenAny(SetAndRead(Username, Password, "DeviceSpecific", new JObject { ["AutoInitiationMode"] = AutoInitiation }), Task.Delay(Timeout));
         }
 
         public Task SetAutoRoute(string Username, string Password)

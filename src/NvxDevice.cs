@@ -208,7 +208,10 @@ namespace NVXTool
 		private XioSubscription _SelectedXioSubscription;
 		public NvxPreview Preview { get { return _Preview; } set { SetValue(ref _Preview, value); } }
 		private NvxPreview _Preview = new NvxPreview();
-		public bool SavePreviewEnabled { get; set; }
+		// While saving is on, SavePreviewImage runs at the preview window's refresh rate (1.5 s).
+		public bool SavePreviewEnabled { get { return _SavePreviewEnabled; } set { _SavePreviewEnabled = value; SavePreviewTimer?.Dispose(); SavePreviewTimer = value ? new Timer(SavePreviewImage, null, 0, 1500) : null; } }
+		private bool _SavePreviewEnabled;
+		private Timer SavePreviewTimer;
 		public string SavePreviewPath { get; set; }
 		public string BackgroundPreviewHash { get { return _BackgroundPreviewHash; } set { SetValue(ref _BackgroundPreviewHash, value); } }
 		private string _BackgroundPreviewHash;
@@ -308,7 +311,7 @@ namespace NVXTool
 
 			ImageManagement.BackgroundChanged += ImageManagement_BackgroundChanged;
 			// A report of the USB port replaces what a pairing request assumed.
-			UsbSettings.PropertyChanged += (s, e) => { _UsbPaired = null; RaisePropertyChanged(nameof(UsbPaired)); };
+			UsbSettings.PropertyChanged += (s, e) => { _UsbPaired = null; RaisePropertyChanged(nameof(UsbPaired)); RaisePropertyChanged(nameof(UsbRemoteId)); };
 			new Thread(DequeueJson) { IsBackground = true }.Start();
 
 			SetDeviceCapabilites();

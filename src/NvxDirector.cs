@@ -89,6 +89,33 @@ namespace NVXTool
             return Query(Username, Password, "Logs");
         }
 
+        /// <summary>
+        /// Saves one log the manifest lists, by its path on the director, to Destination.
+        /// </summary>
+        public async Task<bool> DownloadLog(string Username, string Password, string LogPath, string Destination)
+        {
+            if (!HttpLoggedIn && !await AuthenticateHttps(Username, Password))
+            {
+                return false;
+            }
+            try
+            {
+                using (HttpResponseMessage Response = await HttpClient.GetAsync(String.Format("https://{0}{1}", this.IpAddress, LogPath)))
+                {
+                    if (Response.IsSuccessStatusCode)
+                    {
+                        File.WriteAllBytes(Destination, await Response.Content.ReadAsByteArrayAsync());
+                        return true;
+                    }
+                }
+            }
+            catch (Exception Ex)
+            {
+                ErrorLog.Add(Ex, "HTTP Log Download Error");
+            }
+            return false;
+        }
+
         public async void GetDomains(string Username, string Password)
         {
             await Query(Username, Password, "Domains");

@@ -230,16 +230,30 @@ namespace NVXTool.Tests
         }
 
         [Fact]
-        public async Task PreviewImagesAreFetchedWhilePreviewOutputIsOn()
+        public async Task PreviewImagesAreFetchedAndSavedToAFolderWhileSavingIsOn()
         {
             var device = StandIn.Device("127.0.0.7");
-            StandIn.Change("127.0.0.7", "{'Preview':{'IsPreviewOutputEnabled':true,'ImageList':{'Image1':{'Url':'/preview/1.jpg'}}}}");
+            StandIn.Change("127.0.0.7", "{'Preview':{'IsPreviewOutputEnabled':true,'ImageList':{'Image1':{'Url':'/preview/1.jpg'},'Image3':{'Url':'/preview/1.jpg'}}}}");
             Assert.True(await device.QueryAll(User, Pass));
             Assert.True(WaitFor(() => device.Preview.IsPreviewOutputEnabled));
 
             var image = await device.GetImageData(1);
             Assert.Equal("NVX-RX-F preview 1", Encoding.ASCII.GetString(image.ToArray()));
             Assert.Null(await device.GetImageData(2));
+
+            // As the row menu's Save Preview turns saving on, then off.
+            string dir = Path.Combine(Path.GetTempPath(), "nvx-previews");
+            Directory.CreateDirectory(dir);
+            device.SavePreviewPath = dir;
+            device.SavePreviewEnabled = true;
+            Assert.True(WaitFor(() => Directory.GetFiles(dir, "NVX-RX-F_Preview_*.jpg").Any(f => new FileInfo(f).Length > 0)));
+            device.SavePreviewPath = string.Empty;
+            device.SavePreviewEnabled = false;
+            await Task.Delay(500);
+            Assert.Equal("NVX-RX-F preview 1", File.ReadAllText(Directory.GetFiles(dir)[0]));
+            foreach (string f in Directory.GetFiles(dir)) File.Delete(f);
+            await Task.Delay(1600);
+            Assert.Empty(Directory.GetFiles(dir));
         }
     }
 }

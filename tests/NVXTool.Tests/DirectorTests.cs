@@ -21,13 +21,20 @@ namespace NVXTool.Tests
         }
 
         [Fact]
-        public async Task LoginFetchesTheLogManifest()
+        public async Task LoginFetchesTheLogManifestAndEachLogItListsIsSaved()
         {
             var director = Director();
             Assert.True(await director.AuthenticateHttps("admin", StandIn.Password));
             await director.GetLogManifest(director.Username, StandIn.Password);
 
-            Assert.Equal(new[] { "messages.log", "audit.log" }, director.LogManifest["Files"].Select(f => (string)f));
+            // As the Logs button saves them, each under the last part of its path.
+            string dir = Path.Combine(Path.GetTempPath(), "nvx-logs");
+            Directory.CreateDirectory(dir);
+            foreach (string log in director.LogManifest["Files"])
+            {
+                Assert.True(await director.DownloadLog(director.Username, StandIn.Password, log, Path.Combine(dir, Path.GetFileName(log))));
+            }
+            Assert.Equal("DIR-J audit", File.ReadAllText(Path.Combine(dir, "audit.log")));
         }
 
         [Fact]

@@ -57,7 +57,8 @@ namespace NVXTool.Tests
                     {
                         ["ip"] = (string)d[0], ["model"] = (string)d[1], ["firmware"] = (string)d[2], ["hostname"] = (string)d[3],
                         ["broadcast"] = (bool)d[4], ["new"] = (bool)d[5], ["username"] = "admin", ["password"] = Password,
-                        ["files"] = new JObject { ["/edid/sink.cedid"] = $"<edid name=\"{d[3]} sink\"/>", ["/preview/1.jpg"] = $"{d[3]} preview 1" },
+                        ["files"] = new JObject { ["/edid/sink.cedid"] = $"<edid name=\"{d[3]} sink\"/>", ["/preview/1.jpg"] = $"{d[3]} preview 1",
+                            ["/logs/messages.log"] = $"{d[3]} messages", ["/logs/audit.log"] = $"{d[3]} audit" },
                         ["tree"] = JObject.Parse(@"{'DeviceInfo':{'DeviceVersion':'" + d[2] + @"','BuildDate':'Jan 10 2024'},
                             'DeviceSpecific':{'DeviceMode':'" + (((string)d[1]).Contains("-E") ? "Transmitter" : "Receiver") + @"','AutoInitiationMode':false},
                             'Ethernet':{'HostName':'" + d[3] + @"','IgmpVersion':'v2','Adapters':[{'IPv4':{'IsDhcpEnabled':false,
@@ -66,7 +67,7 @@ namespace NVXTool.Tests
                             'IpTable':{'MaxEntries':8,'Entries':[{'IpId':'3','Address':'127.0.0.1','Status':'ONLINE','ProgramInstanceId':''}]},
                             'AvioV2':{'Inputs':{'Input1':{'InputInfo':{'Ports':{'Port1':{'IsSyncDetected':true,'HorizontalResolution':1920,'VerticalResolution':1080,'FramesPerSecond':60}}}}},
                                       'Outputs':{'Output1':{'OutputInfo':{'Ports':{'Port1':{'IsSinkConnected':true}}}}}},
-                            'Logs':{'Files':['messages.log','audit.log']},
+                            'Logs':{'Files':['/logs/messages.log','/logs/audit.log']},
                             'Domains':{'0':{'Name':'Lobby','Rooms':2},'4':{'Name':'Board/Room','Rooms':1}}}")
                     });
                 }
