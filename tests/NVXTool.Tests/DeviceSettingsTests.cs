@@ -246,7 +246,7 @@ namespace NVXTool.Tests
             Directory.CreateDirectory(dir);
             device.SavePreviewPath = dir;
             device.SavePreviewEnabled = true;
-            Assert.True(WaitFor(() => Directory.GetFiles(dir, "NVX-RX-F_Preview_*.jpg").Any(f => new FileInfo(f).Length > 0)));
+            Assert.True(WaitFor(() => Directory.GetFiles(dir, device.Hostname + "_Preview_*.jpg").Any(f => new FileInfo(f).Length > 0)));
             device.SavePreviewPath = string.Empty;
             device.SavePreviewEnabled = false;
             await Task.Delay(500);
