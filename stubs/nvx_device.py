@@ -2,8 +2,9 @@
 """NVX device stand-in for the tests: serves one or more devices, each on its own loopback address.
 
 Each device keeps a JSON tree rooted at "Device" (seeded by the test) and changes it only with what
-the program sends, carrying out what a device acts on (see commands): HTTPS on <ip>:443 (login on /userlogin.html, GET /Device[/Section], JSON and
-multipart writes, /Device/Longpoll held until a change), and the UDP discovery reply on 41794.
+the program sends, carrying out what a device acts on (see commands): HTTPS on <ip>:443 (login on
+/userlogin.html, GET /Device[/Section], JSON and multipart writes, /Device/Longpoll held until a
+change), and the UDP discovery reply on 41794.
 A plain-HTTP control port on 127.0.0.1 lets a test read a device's state back or make a change on
 the device's side: GET /state/<ip>, POST /state/<ip> with {"Device": {...}}. The SSH console on
 <ip>:22 comes from nvx_ssh.py and acts on the same state.
