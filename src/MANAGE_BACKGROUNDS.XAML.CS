@@ -185,7 +185,7 @@ namespace NVXTool
             RefreshTimer = new Timer(RefreshAll, null, Timeout.Infinite, Timeout.Infinite);
             uiContext = SynchronizationContext.Current;
 
-            DeviceList = new ObservableCollection<NvxDevice>(GV.DiscoveredNvxDevices.Where(d => d.NvxMode == eNvxMode.Transmitter && d.SupportsBackgroundImage == true));
+            DeviceList = new ObservableCollection<NvxDevice>(GV.DiscoveredNvxDevices.Where(d => d.NvxMode == eNvxMode.Receiver && d.SupportsBackgroundImage == true));
             DeviceGrid.ItemsSource = DeviceList;
 
             DeviceGrid.ContextMenu = Resources["DeviceRowContextMenu"] as ContextMenu;
