@@ -17,8 +17,9 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, unquote, urlparse
 
 DISCOVERY_PORT = 41794
-# What an output port's HdcpSupport puts on the input port: the input's HdcpReceiverCapability.
-HDCP_CAPABILITY = {"Hdcp1x": "HDCP14", "Hdcp2x": "HDCP22", "Auto": "Auto"}
+# What an output port's HdcpSupport puts on the input port: the input's HdcpReceiverCapability, in the
+# AudioVideoInputOutput layout and in the AvioV2 layout's text.
+HDCP_CAPABILITY = {"Hdcp1x": ("HDCP14", "HDCP 1.4 Support"), "Hdcp2x": ("HDCP22", "HDCP 2.x Support"), "Auto": ("Auto", "Auto")}
 # A client that drops a held long-poll is no error worth a trace.
 ThreadingHTTPServer.handle_error = lambda self, request, address: None
 
@@ -77,15 +78,21 @@ def commands(d, change, uploads):
             port["UsbPairing"] = {layer: {"RemoteDevices": {"Id1": port["RemoteDeviceId"]}}}
     av = change.get("AudioVideoInputOutput", {})
     if isinstance(av.get("Outputs"), dict):
-        # An output port's EDID and HDCP choice is carried out on the input port of that number.
+        # An output port's EDID and HDCP choice is carried out on the input port of that number, and on
+        # input <port + 1> of the AvioV2 layout where the device has it.
         d.tree.setdefault("AudioVideoInputOutput", {}).setdefault("Inputs", [])
         for port, state in av.pop("Outputs").get("0", {}).get("OutputPorts", {}).items():
-            state, applied = state.get("State", {}), {}
+            state, applied, avio = state.get("State", {}), {}, {}
             if "EdidPreferredTimingString" in state:
                 applied["Edid"] = {"CurrentEdid": state["EdidPreferredTimingString"]}
+                avio["CurrentEdid"] = state["EdidPreferredTimingString"]
             if "HdcpSupport" in state.get("HdmiOutput", {}):
-                applied["Hdmi"] = {"HdcpReceiverCapability": HDCP_CAPABILITY[state["HdmiOutput"]["HdcpSupport"]]}
+                capability, text = HDCP_CAPABILITY[state["HdmiOutput"]["HdcpSupport"]]
+                applied["Hdmi"] = {"HdcpReceiverCapability": capability}
+                avio["Digital"] = {"HdcpReceiverCapability": text}
             av["Inputs"] = [{} for _ in range(int(port))] + [{"Ports": [applied]}]
+            if "AvioV2" in d.tree:
+                change.setdefault("AvioV2", {}).setdefault("Inputs", {})[f"Input{int(port) + 1}"] = {"InputInfo": {"Ports": {"Port1": avio}}}
     for slot, image in change.get("ImageMgmnt", {}).get("LocalImages", {}).items():
         if "DeleteFile" in image:
             d.tree.get("ImageMgmnt", {}).get("LocalImages", {}).pop(slot, None)
@@ -271,16 +278,17 @@ class Handler(BaseHTTPRequestHandler):
         self.write()
 
     def do_DELETE(self):
+        """Deletes the custom EDID named in .../Edid/<name> (firmware below 5) from the list it is reported
+        in, and reports it gone with an empty entry."""
         if not self.session():
             return self.reply(401, {"Error": "Unauthorized"})
         segments = self.segments()
-        node = self.device.tree
-        for segment in segments[:-1]:
-            node = node[int(segment)] if isinstance(node, list) else node.setdefault(segment, {})
-        removed = node.pop(segments[-1], None) if isinstance(node, dict) else None
+        name = segments[-1] if segments[-2:-1] == ["Edid"] else None
+        removed = self.device.tree.get("EdidMgmnt", {}).get("CustomEdidList", {}).pop(name, None)
+        report = {"EdidMgmnt": {"CustomEdidList": {name: {}}}} if removed is not None else {}
         self.device.change({})
-        self.reply(200 if removed is not None else 404, {"Device": {}, "Actions": [{"Results": [
-            {"Path": "Device." + ".".join(segments[:-1]), "Property": segments[-1], "StatusId": 0 if removed is not None else -1}]}]})
+        self.reply(200 if report else 404, {"Device": report, "Actions": [{"Results": [
+            {"Path": "Device." + ".".join(segments[:-1]), "Property": segments[-1], "StatusId": 0 if report else -1}]}]})
 
     def login(self):
         form = parse_qs(self.body().decode())

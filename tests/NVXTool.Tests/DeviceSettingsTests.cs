@@ -44,17 +44,22 @@ namespace NVXTool.Tests
             Assert.True(await v5.SendEdid(User, Pass, file));
             Assert.True(WaitFor(() => v5.HdmiInputs[0].EdidList.Contains(NvxDevice.Edid.CreateEdid(NvxDevice.Edid.GetNameFromFile(file), eNvxEdidType.Custom))));
             Assert.True(await v5.ApplyEdid(User, Pass, 1, NvxDevice.Edid.CreateEdid("Lobby Wall", eNvxEdidType.Custom)));
-            Assert.True(WaitFor(() => v5.HdmiInputs[1].CurrentEdid.Name == "Lobby Wall"));
+            // Read back by a model that has not seen the write's reply, as Manage EDID refreshes an AvioV2 device.
+            var shown = StandIn.Device("127.0.0.2");
+            shown.QueryPath(User, Pass, "EdidMgmnt");
+            Assert.True(WaitFor(() => shown.HdmiInputs[1].EdidList.Any(e => e.Name == "Lobby Wall")));
+            shown.QueryPath(User, Pass, "AvioV2");
+            Assert.True(WaitFor(() => shown.HdmiInputs[1].CurrentEdid.Name == "Lobby Wall"));
             Assert.True(await v5.DeleteEdid(User, Pass, "Lobby Wall"));
-            Assert.Null(Tree("127.0.0.2")["EdidMgmnt"]["CustomEdidList"]["Lobby Wall"]);
+            Assert.True(WaitFor(() => !v5.HdmiInputs[0].EdidList.Any(e => e.Name == "Lobby Wall")));
 
             var v4 = StandIn.Device("127.0.0.6");
             Assert.True(await v4.SendEdid(User, Pass, TempFile("Wall4.cedid", "<edid name=\"Wall4\"/>")));
             Assert.Equal("<edid name=\"Wall4\"/>", Encoding.UTF8.GetString(Convert.FromBase64String(
                 (string)StandIn.State("127.0.0.6")["files"]["/Wall4.cedid"])));
-            StandIn.Change("127.0.0.6", "{'AudioVideoInputOutput':{'Inputs':[{'Ports':{'Edid':{'Old.cedid':{'Name':'Old.cedid'}}}}]}}");
-            Assert.True(await v4.DeleteEdid(User, Pass, "Old.cedid"));
-            Assert.Null(Tree("127.0.0.6")["AudioVideoInputOutput"]["Inputs"][0]["Ports"]["Edid"]["Old.cedid"]);
+            Assert.True(WaitFor(() => v4.HdmiInputs[0].EdidList.Any(e => e.Name == "Wall4")));
+            Assert.True(await v4.DeleteEdid(User, Pass, "Wall4"));
+            Assert.True(WaitFor(() => !v4.HdmiInputs[0].EdidList.Any(e => e.Name == "Wall4")));
 
             string sink = Path.Combine(Path.GetTempPath(), "sink.cedid");
             Assert.True(await v5.DownloadOutputEdid(User, Pass, sink));
@@ -67,6 +72,10 @@ namespace NVXTool.Tests
             var device = StandIn.Device("127.0.0.2");
             Assert.True(await device.SetHdcpCapability(User, Pass, 0, eNvxHdcpCapability.HDCP22));
             Assert.True(WaitFor(() => device.HdmiInputs[0].HdcpCapability == eNvxHdcpCapability.HDCP22));
+            var shown = StandIn.Device("127.0.0.2");
+            shown.QueryPath(User, Pass, "EdidMgmnt");
+            shown.QueryPath(User, Pass, "AvioV2");
+            Assert.True(WaitFor(() => shown.HdmiInputs[0].HdcpCapability == eNvxHdcpCapability.HDCP22));
         }
 
         [Fact]
