@@ -90,9 +90,10 @@ namespace NVXTool
         public override int GetHashCode()
         {
             int hashCode = -1642173023;
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Address);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(IpId);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(ProgramInstanceId);
+            // Hashed without letter case, as Equals compares.
+            hashCode = hashCode * -1521134295 + StringComparer.InvariantCultureIgnoreCase.GetHashCode(Address ?? String.Empty);
+            hashCode = hashCode * -1521134295 + StringComparer.InvariantCultureIgnoreCase.GetHashCode(IpId ?? String.Empty);
+            hashCode = hashCode * -1521134295 + StringComparer.InvariantCultureIgnoreCase.GetHashCode(ProgramInstanceId ?? String.Empty);
             return hashCode;
         }
 

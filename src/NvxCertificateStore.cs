@@ -165,8 +165,8 @@ namespace NVXTool
                 return null;
 
             if (
-                DateTime.TryParseExact(startdate, DateTimeFormat, null, DateTimeStyles.AllowWhiteSpaces, out startDate) &&
-                DateTime.TryParseExact(expiration, DateTimeFormat, null, DateTimeStyles.AllowWhiteSpaces, out expirationDate))
+                DateTime.TryParseExact(startdate, DateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out startDate) &&
+                DateTime.TryParseExact(expiration, DateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out expirationDate))
             {
                 var newCert = new NvxCertificate(name, startDate, expirationDate, uuid);
                 // Reading back from the cache instead of returning newCert means that if another

@@ -14,7 +14,7 @@ namespace NVXTool
         /// Sends a stop request for the first stream and returns HttpLoggedIn. Modes other than
         /// Transmitter or Receiver send nothing.
         /// </summary>
-        public async Task<bool> GetDeviceStreamingState(string Username, string Password)
+        public async Task<bool> StopStreams(string Username, string Password)
         {
             if (NvxMode == eNvxMode.Transmitter)
             {

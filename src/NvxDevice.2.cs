@@ -17,8 +17,8 @@ namespace NVXTool
         /// <summary>
         /// Applies one status report to this device's model. The "Device" object updates state
         /// section by section, and then the "Actions" array raises events. Every exception is
-        /// swallowed by the catch below, so a failing section ends processing of the rest of the
-        /// report, including Actions. Changes made before the failure are kept.
+        /// caught below and recorded in ErrorLog, so a failing section ends processing of the rest
+        /// of the report, including Actions. Changes made before the failure are kept.
         /// </summary>
         public void ProcessJObject(JObject Json)
         {
@@ -1007,10 +1007,10 @@ namespace NVXTool
 
                             if (StreamTransmit["UUID"]?.ToString() != null)
                             {
-                                // Guid.Parse throws on a malformed UUID. That ends processing
-                                // through the catch, so test patterns, capabilities, routing,
-                                // subscriptions and actions in this report are not applied.
-                                Uuid = Guid.Parse(StreamTransmit["UUID"]?.ToString());
+                                // A malformed UUID keeps the current one, so the rest of the
+                                // report is still applied.
+                                if (Guid.TryParse(StreamTransmit["UUID"]?.ToString(), out Guid NewUuid))
+                                    Uuid = NewUuid;
                             }
                         }
 
@@ -1421,7 +1421,7 @@ namespace NVXTool
                 if (Json["Actions"] is JArray Actions)
                 {
                     // Only the Results of the first action are read. An empty Actions array makes
-                    // the indexer throw, which is swallowed by the catch.
+                    // the indexer throw, which ends processing and is logged by the catch.
                     if ((Actions[0]["Results"] as JArray) is JArray Results)
                     {
                         foreach (JObject ActionResult in Results)
@@ -1441,8 +1441,9 @@ namespace NVXTool
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorLog.Add(ex, "Error Processing Device Report");
             }
         }
     }

@@ -599,6 +599,7 @@ namespace NVXTool
             catch (Exception ex)
             {
                 ErrorLog.Add(ex, "Error Sending EDID");
+                return false;
             }
             finally
             {
@@ -684,6 +685,7 @@ namespace NVXTool
             catch (Exception ex)
             {
                 ErrorLog.Add(ex, "Error Sending EDID");
+                return false;
             }
             finally
             {
@@ -1068,6 +1070,7 @@ namespace NVXTool
             {
                 OnError?.Invoke(this, new ErrorEventArgs(ex, "HTTP Download Output CEDID Error"));
                 ErrorLog.Add(ex, "HTTP Download Output CEDID Error");
+                return false;
             }
             return HttpLoggedIn;
 
@@ -1122,14 +1125,16 @@ namespace NVXTool
                                         }
                                         // DeserializeXNode needs the root object to have a single
                                         // property so it can form one XML root; the reply read
-                                        // above is rooted at "Device". Any failure in this block
-                                        // is discarded by the empty catch. In that case no file is
-                                        // written, and the method still returns the login state.
+                                        // above is rooted at "Device". A failure in this block
+                                        // writes no file, is logged, and returns false.
                                         var xml = JsonConvert.DeserializeXNode(parsedObj.ToString());
                                         File.WriteAllText(Filename, xml.ToString());
                                     }
-                                    catch
-                                    {}
+                                    catch (Exception ex)
+                                    {
+                                        ErrorLog.Add(ex, "HTTP Download Subscription Error");
+                                        return false;
+                                    }
                                 }
                             }
                         }

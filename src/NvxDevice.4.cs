@@ -242,6 +242,7 @@ namespace NVXTool
             catch (Exception ex)
             {
                 ErrorLog.Add(ex, "Error Clearing Local Background Image");
+                return false;
             }
             finally
             {
@@ -338,6 +339,7 @@ namespace NVXTool
             catch (Exception ex)
             {
                 ErrorLog.Add(ex, "Error Sending Local Background Image");
+                return false;
             }
             finally
             {
@@ -427,6 +429,7 @@ namespace NVXTool
             catch (Exception ex)
             {
                 ErrorLog.Add(ex, "Error Sending Local Background Image");
+                return false;
             }
             return HttpLoggedIn;
         }
@@ -458,47 +461,54 @@ namespace NVXTool
             }
             string Url = string.Format("https://{0}/Device", IpAddress);
 
-            using (MultipartFormDataContent Content = new MultipartFormDataContent("----WebKitFormBoundaryYEUWjkmDdyUSRFqx"))
+            try
             {
-                byte[] JsonBytes = System.Text.Encoding.ASCII.GetBytes(jsonstring);
-                MemoryStream ms = new MemoryStream(JsonBytes);
-
-
-                // The JSON goes as a single part with no form name.
-                Content.Add(new StreamContent(ms));
-                Content.Headers.Remove("Content-Type");
-                Content.Headers.TryAddWithoutValidation("Content-Type", "multipart/form-data; boundary=----WebKitFormBoundaryYEUWjkmDdyUSRFqx");
-
-                using (HttpResponseMessage Response = await this.HttpClient.PostAsync(Url, Content))
+                using (MultipartFormDataContent Content = new MultipartFormDataContent("----WebKitFormBoundaryYEUWjkmDdyUSRFqx"))
                 {
-                    if (Response.IsSuccessStatusCode)
+                    byte[] JsonBytes = System.Text.Encoding.ASCII.GetBytes(jsonstring);
+                    MemoryStream ms = new MemoryStream(JsonBytes);
+
+
+                    // The JSON goes as a single part with no form name.
+                    Content.Add(new StreamContent(ms));
+                    Content.Headers.Remove("Content-Type");
+                    Content.Headers.TryAddWithoutValidation("Content-Type", "multipart/form-data; boundary=----WebKitFormBoundaryYEUWjkmDdyUSRFqx");
+
+                    using (HttpResponseMessage Response = await this.HttpClient.PostAsync(Url, Content))
                     {
-                        HttpLoggedIn = true;
-                    }
-                    else
-                    {
-                        HttpLoggedIn = false;
-                    }
-                    // The body is parsed even on a failure status, so whatever the device reports
-                    // still reaches ParseHttpResponse.
-                    if (Response.Content != null)
-                    {
-                        using (Stream data = await Response.Content.ReadAsStreamAsync())
+                        if (Response.IsSuccessStatusCode)
                         {
-                            using (StreamReader sr = new StreamReader(data))
+                            HttpLoggedIn = true;
+                        }
+                        else
+                        {
+                            HttpLoggedIn = false;
+                        }
+                        // The body is parsed even on a failure status, so whatever the device reports
+                        // still reaches ParseHttpResponse.
+                        if (Response.Content != null)
+                        {
+                            using (Stream data = await Response.Content.ReadAsStreamAsync())
                             {
-                                using (JsonTextReader jsonReader = new JsonTextReader(sr))
+                                using (StreamReader sr = new StreamReader(data))
                                 {
-                                    JObject json = JObject.Load(jsonReader, JsonLoadSettings);
-                                    if (json != null)
+                                    using (JsonTextReader jsonReader = new JsonTextReader(sr))
                                     {
-                                        this.ParseHttpResponse(json);
+                                        JObject json = JObject.Load(jsonReader, JsonLoadSettings);
+                                        if (json != null)
+                                        {
+                                            this.ParseHttpResponse(json);
+                                        }
                                     }
                                 }
                             }
                         }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                ErrorLog.Add(ex, "HTTP Reboot Error");
             }
         }
         /// <summary>
@@ -732,46 +742,53 @@ namespace NVXTool
             }
             string Url = string.Format("https://{0}/Device", IpAddress);
 
-            using (MultipartFormDataContent Content = new MultipartFormDataContent("----WebKitFormBoundaryYEUWjkmDdyUSRFqx"))
+            try
             {
-                byte[] JsonBytes = System.Text.Encoding.ASCII.GetBytes(jsonstring);
-                MemoryStream ms = new MemoryStream(JsonBytes);
-
-
-                Content.Add(new StreamContent(ms));
-                Content.Headers.Remove("Content-Type");
-                Content.Headers.TryAddWithoutValidation("Content-Type", "multipart/form-data; boundary=----WebKitFormBoundaryYEUWjkmDdyUSRFqx");
-
-                // The change is sent as PATCH, while reboot is sent as POST to the same URL.
-                using (HttpResponseMessage Response = await this.HttpClient.PatchAsync(Url, Content))
+                using (MultipartFormDataContent Content = new MultipartFormDataContent("----WebKitFormBoundaryYEUWjkmDdyUSRFqx"))
                 {
-                    if (Response.IsSuccessStatusCode)
+                    byte[] JsonBytes = System.Text.Encoding.ASCII.GetBytes(jsonstring);
+                    MemoryStream ms = new MemoryStream(JsonBytes);
+
+
+                    Content.Add(new StreamContent(ms));
+                    Content.Headers.Remove("Content-Type");
+                    Content.Headers.TryAddWithoutValidation("Content-Type", "multipart/form-data; boundary=----WebKitFormBoundaryYEUWjkmDdyUSRFqx");
+
+                    // The change is sent as PATCH, while reboot is sent as POST to the same URL.
+                    using (HttpResponseMessage Response = await this.HttpClient.PatchAsync(Url, Content))
                     {
-                        HttpLoggedIn = true;
-                    }
-                    else
-                    {
-                        HttpLoggedIn = false;
-                    }
-                    if (Response.Content != null)
-                    {
-                        using (Stream data = await Response.Content.ReadAsStreamAsync())
+                        if (Response.IsSuccessStatusCode)
                         {
-                            using (StreamReader sr = new StreamReader(data))
+                            HttpLoggedIn = true;
+                        }
+                        else
+                        {
+                            HttpLoggedIn = false;
+                        }
+                        if (Response.Content != null)
+                        {
+                            using (Stream data = await Response.Content.ReadAsStreamAsync())
                             {
-                                using (JsonTextReader jsonReader = new JsonTextReader(sr))
+                                using (StreamReader sr = new StreamReader(data))
                                 {
-                                    JObject json = JObject.Load(jsonReader, JsonLoadSettings);
-                                    if (json != null)
+                                    using (JsonTextReader jsonReader = new JsonTextReader(sr))
                                     {
-                                        this.ParseHttpResponse(json);
+                                        JObject json = JObject.Load(jsonReader, JsonLoadSettings);
+                                        if (json != null)
+                                        {
+                                            this.ParseHttpResponse(json);
+                                        }
                                     }
                                 }
                             }
                         }
-                    }
 
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                ErrorLog.Add(ex, "HTTP Set IGMP Error");
             }
         }
 
@@ -802,36 +819,41 @@ namespace NVXTool
             }
             string Url = string.Format("https://{0}/Device", IpAddress);
 
-            using (MultipartFormDataContent Content = new MultipartFormDataContent("----WebKitFormBoundaryYEUWjkmDdyUSRFqx")) {
-                byte[] JsonBytes = System.Text.Encoding.ASCII.GetBytes(jsonstring);
-                MemoryStream ms = new MemoryStream(JsonBytes);
+            try {
+                using (MultipartFormDataContent Content = new MultipartFormDataContent("----WebKitFormBoundaryYEUWjkmDdyUSRFqx")) {
+                    byte[] JsonBytes = System.Text.Encoding.ASCII.GetBytes(jsonstring);
+                    MemoryStream ms = new MemoryStream(JsonBytes);
 
 
-                Content.Add(new StreamContent(ms));
-                Content.Headers.Remove("Content-Type");
-                Content.Headers.TryAddWithoutValidation("Content-Type", "multipart/form-data; boundary=----WebKitFormBoundaryYEUWjkmDdyUSRFqx");
+                    Content.Add(new StreamContent(ms));
+                    Content.Headers.Remove("Content-Type");
+                    Content.Headers.TryAddWithoutValidation("Content-Type", "multipart/form-data; boundary=----WebKitFormBoundaryYEUWjkmDdyUSRFqx");
 
-                using (HttpResponseMessage Response = await this.HttpClient.PatchAsync(Url, Content)) {
-                    if (Response.IsSuccessStatusCode) {
-                        HttpLoggedIn = true;
-                    }
-                    else {
-                        HttpLoggedIn = false;
-                    }
-                    if (Response.Content != null) {
-                        using (Stream data = await Response.Content.ReadAsStreamAsync()) {
-                            using (StreamReader sr = new StreamReader(data)) {
-                                using (JsonTextReader jsonReader = new JsonTextReader(sr)) {
-                                    JObject json = JObject.Load(jsonReader, JsonLoadSettings);
-                                    if (json != null) {
-                                        this.ParseHttpResponse(json);
+                    using (HttpResponseMessage Response = await this.HttpClient.PatchAsync(Url, Content)) {
+                        if (Response.IsSuccessStatusCode) {
+                            HttpLoggedIn = true;
+                        }
+                        else {
+                            HttpLoggedIn = false;
+                        }
+                        if (Response.Content != null) {
+                            using (Stream data = await Response.Content.ReadAsStreamAsync()) {
+                                using (StreamReader sr = new StreamReader(data)) {
+                                    using (JsonTextReader jsonReader = new JsonTextReader(sr)) {
+                                        JObject json = JObject.Load(jsonReader, JsonLoadSettings);
+                                        if (json != null) {
+                                            this.ParseHttpResponse(json);
+                                        }
                                     }
                                 }
                             }
                         }
-                    }
 
+                    }
                 }
+            }
+            catch (Exception ex) {
+                ErrorLog.Add(ex, "HTTP Set Password Error");
             }
         }
         #endregion

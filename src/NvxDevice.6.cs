@@ -228,7 +228,7 @@ namespace NVXTool
             unchecked
             {
                int hashCode = -243844509;
-               hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(this.Name);
+               hashCode = hashCode * -1521134295 + StringComparer.InvariantCultureIgnoreCase.GetHashCode(this.Name ?? string.Empty);
                hashCode = hashCode * -1521134295 + this.Type.GetHashCode();
                return hashCode;
             }

@@ -35,11 +35,12 @@ namespace NVXTool
             await HttpNvxSelfLogin(NewEdid.Name, Username, Password);              // Login before updating EDID name list
             dynamic insertJson = new JObject();
             insertJson.Device = new JObject();
-            insertJson.Device.AudioVideoInputOutput = new JArray();
-            insertJson.Device.AudioVideoInputOutput.Add(new JObject());
-            insertJson.Device.AudioVideoInputOutput[0].Outputs = new JArray();
-            insertJson.Device.AudioVideoInputOutput[0].Outputs.Add(new JObject());          // Create a port to write
-            insertJson.Device.AudioVideoInputOutput[0].Outputs[0].Edid = NewEdid.Name;      // By Name
+            insertJson.Device.AudioVideoInputOutput = new JObject();
+            insertJson.Device.AudioVideoInputOutput.Outputs = new JArray();
+            // Outputs are addressed by array position, so empty entries come before the port.
+            for (int i = 0; i <= Port; i++)
+                insertJson.Device.AudioVideoInputOutput.Outputs.Add(new JObject());       // Create a port to write
+            insertJson.Device.AudioVideoInputOutput.Outputs[Port].Edid = NewEdid.Name;      // By Name
             await HttpSetObject(this, Username, Password, insertJson);              // Send it
             NvxDevice.ProgramLog.LogMessageNotBusy();
             // Reflects the session state after both writes.

@@ -854,7 +854,7 @@ namespace NVXTool
 							if (Response.Headers.TryGetValues("Set-Cookie", out var track))
 							{
 								TrackId = track.FirstOrDefault();
-								TrackId = TrackId.Substring(0, TrackId.IndexOf(";"));
+								TrackId = TrackId.Split(';')[0];
 							}
 
 							OnError?.Invoke(this, new ErrorEventArgs(new ArgumentException("HTTP Authentication Error"), "Initial user setup not complete"));

@@ -96,22 +96,23 @@ namespace NVXTool
                 // 10000.
                 Uploader.Filesize = size;
 
-				using (content)
-					while (true)
-					{
-						int length = content.Read(buffer, 0, buffer.Length);
-						if (length <= 0) break;
+				// The source stays open so a resend can rewind it; Dispose closes it.
+				while (true)
+				{
+					int length = content.Read(buffer, 0, buffer.Length);
+					if (length <= 0) break;
 
-                        Uploader.Uploaded = (uploaded += length);
-						try
-						{
-							stream.Write(buffer, 0, length);
-						}
-						catch (Exception)
-						{
-							break;
-						}
+                    Uploader.Uploaded = (uploaded += length);
+					try
+					{
+						stream.Write(buffer, 0, length);
 					}
+					catch (Exception)
+					{
+						// A failed write fails the send instead of ending it as complete.
+						throw;
+					}
+				}
 			});
 		}
 

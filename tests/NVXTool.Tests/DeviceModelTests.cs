@@ -16,6 +16,9 @@ namespace NVXTool.Tests
         [Fact]
         public void DeviceReportReachesTheModelThroughTheConsumer()
         {
+            // A device whose certificate dates are read on a machine set to French.
+            var previous = System.Globalization.CultureInfo.DefaultThreadCurrentCulture;
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("fr-FR");
             var device = TestDevices.Device("127.0.0.2");
             var report = JObject.Parse(@"{'Device':{
                 'DeviceSpecific':{'DeviceMode':'Receiver','AutoInitiationMode':'true'},
@@ -27,14 +30,12 @@ namespace NVXTool.Tests
                 'CertificateStore':{'Root':{'Certificates':{'01':{'Name':'root-ca','StartDate':'Jan 1 00:00:00 2024','Expiration':'Jan 1 00:00:00 2034','Uuid':'u-1'}}}}
             }}");
 
-            var previous = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("en-US");
             try
             {
                 device.ParseHttpResponse(report);
                 Assert.True(TestDevices.WaitFor(() => device.CertificateStore.Root.Count == 1 && device.NaxRxIp != null));
             }
-            finally { Thread.CurrentThread.CurrentCulture = previous; }
+            finally { System.Globalization.CultureInfo.DefaultThreadCurrentCulture = previous; }
 
             Assert.Equal(eNvxMode.Receiver, device.NvxMode);
             Assert.True(device.AutoInitiation);
@@ -48,6 +49,11 @@ namespace NVXTool.Tests
             Assert.Equal(eNvxSteamStatus.Started, device.NaxRxStreamStatus);
             Assert.Equal("239.1.1.1", device.NaxRxIp.ToString());
             Assert.Equal("root-ca", device.CertificateStore.Root[0].Name);
+
+            // A report that cannot be applied is recorded in the device's error log.
+            Assert.False(device.ErrorLog.HasErrors);
+            device.ParseHttpResponse(JObject.Parse("{'Device':{},'Actions':[]}"));
+            Assert.True(TestDevices.WaitFor(() => device.ErrorLog.HasErrors));
         }
 
         [Fact]

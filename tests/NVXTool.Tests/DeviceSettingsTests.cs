@@ -110,6 +110,12 @@ namespace NVXTool.Tests
 
             device.RebootViaHttp(User, Pass);
             Assert.True(WaitFor(() => StandIn.State("127.0.0.9")["operations"].Any(o => (string)o == "Reboot")));
+
+            // A device that went away after its login: the failed reboot is logged, and nothing escapes.
+            var gone = Device("127.0.0.99");
+            gone.HttpLoggedIn = true;
+            gone.RebootViaHttp(User, Pass);
+            Assert.True(WaitFor(() => gone.ErrorLog.HasErrors));
         }
 
         [Fact]
@@ -122,6 +128,7 @@ namespace NVXTool.Tests
 
             Assert.True(await Task.Run(() => device.UploadBackgroundImage(User, Pass, 3, Path.Combine(Path.GetTempPath(), "lobby.jpg"))));
             Assert.True(await Task.Run(() => device.UploadBackgroundImage(User, Pass, 4, "copy.jpg", image)));
+            Assert.False(await Task.Run(() => device.UploadBackgroundImage(User, Pass, 5, Path.Combine(Path.GetTempPath(), "no-such.jpg"))));
             var state = StandIn.State("127.0.0.9");
             Assert.Equal("lobby.jpg", (string)state["Device"]["ImageMgmnt"]["LocalImages"]["Image03"]["Name"]);
             Assert.Equal("copy.jpg", (string)state["Device"]["ImageMgmnt"]["LocalImages"]["Image04"]["Name"]);
@@ -144,6 +151,7 @@ namespace NVXTool.Tests
             string file = Path.Combine(Path.GetTempPath(), "subs.xml");
             Assert.True(await device.DownloadSubscriptions(User, Pass, file));
             Assert.Contains("<Unique-abc>", File.ReadAllText(file));
+            Assert.False(await device.DownloadSubscriptions(User, Pass, Path.Combine(Path.GetTempPath(), "no-such-folder", "subs.xml")));
 
             await device.UploadSubscriptions(User, Pass, JObject.Parse("{'Device':{'XioSubscription':{'Subscriptions':{'def':{'Position':1,'UniqueId':'def'}}}}}"));
             var subs = (JObject)Tree("127.0.0.2")["XioSubscription"]["Subscriptions"];
@@ -163,6 +171,11 @@ namespace NVXTool.Tests
             foreach (var d in devices.Where(a => a.IgmpVersion == eNvxIgmpVersion.v2)) d.HttpSetIgmp(User, Pass, eNvxIgmpVersion.v3);
             Assert.True(WaitFor(() => devices.Count(a => a.IgmpVersion == eNvxIgmpVersion.v3) == 2));
             Assert.All(new[] { "127.0.0.8", "127.0.0.9" }, a => Assert.Contains("Reboot", StandIn.State(a)["operations"].Select(o => (string)o)));
+
+            var gone = Device("127.0.0.99");
+            gone.HttpLoggedIn = true;
+            gone.HttpSetIgmp(User, Pass, eNvxIgmpVersion.v3);
+            Assert.True(WaitFor(() => gone.ErrorLog.HasErrors));
         }
 
         [Fact]
@@ -175,6 +188,11 @@ namespace NVXTool.Tests
             device.HttpSetPassword(User, Pass, "n3w-Passw0rd");
             Assert.True(WaitFor(() => result != null));
             Assert.Equal("n3w-Passw0rd", (string)StandIn.State("127.0.0.11")["conf"]["password"]);
+
+            var gone = Device("127.0.0.99");
+            gone.HttpLoggedIn = true;
+            await gone.HttpSetPassword(User, Pass, "n3w-Passw0rd");
+            Assert.True(gone.ErrorLog.HasErrors);
         }
 
         [Fact]

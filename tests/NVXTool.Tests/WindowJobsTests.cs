@@ -28,6 +28,14 @@ namespace NVXTool.Tests
         }
 
         [Fact]
+        public void IpTableEntriesThatDifferOnlyInLetterCaseAreOneKeyForTheCollisionCheck()
+        {
+            // The main window groups every device's entries in a Dictionary keyed by IpTableEntry.
+            var entries = new System.Collections.Generic.Dictionary<IpTableEntry, int> { [new IpTableEntry("1A", "10.0.0.5")] = 1 };
+            Assert.True(entries.ContainsKey(new IpTableEntry("1a", "10.0.0.5")));
+        }
+
+        [Fact]
         public void FrameUnitsStayReadOnly()
         {
             Assert.True(Device("127.0.0.2", "DMF-CI-8", "5.0.0.1").IsReadOnly);
