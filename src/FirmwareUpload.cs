@@ -202,6 +202,10 @@ namespace NVXTool
                             }
 
                             SftpClient sftpClient = new SftpClient(this.Device.IpAddress.ToString(), 22, Username, Password);
+                            sftpClient.HostKeyReceived += (s, e) =>
+                            {
+                                e.CanTrust = NvxDevice.IsHostKeyTrusted(this.Device.IpAddress.ToString(), e);
+                            };
                             sftpClient.Connect();
 
                             // Clean firmware folder of old firmware files - no potential for dupe.
@@ -248,7 +252,7 @@ namespace NVXTool
                                 SshClient sshClient = new SshClient(this.Device.IpAddress.ToString(), 22, Username, Password);
                                 sshClient.HostKeyReceived += (s, e) =>
                                 {
-                                    e.CanTrust = true;
+                                    e.CanTrust = NvxDevice.IsHostKeyTrusted(this.Device.IpAddress.ToString(), e);
                                 };
                                 sshClient.Connect();
 
@@ -307,7 +311,7 @@ namespace NVXTool
                                             InstallStartTime = System.DateTime.Now;
                                             InstallFinishTime = InstallStartTime.AddMinutes(12);
                                             State = TaskState.InstallStarted;
-                                            FirmwareInstalls++;
+                                            Interlocked.Increment(ref FirmwareInstalls);
                                         }
                                         else
                                         {

@@ -139,7 +139,7 @@ namespace NVXTool
                     {
                         SshClient.HostKeyReceived += (object s, HostKeyEventArgs e) =>
                         {
-                            e.CanTrust = true;
+                            e.CanTrust = IsHostKeyTrusted(this.IpAddress.ToString(), e);
                         };
 
                         SshClient.Connect();
@@ -168,6 +168,9 @@ namespace NVXTool
                                 DelimiterEvent.WaitOne();
 
                                 bool AccountCreated = false;
+                                // A device that keeps asking, as for a password it refuses, is
+                                // answered at most 10 times.
+                                int Answers = 0;
                                 do
                                 {
                                     if (Data.IndexOf("An administrator account was successfully created", StringComparison.InvariantCultureIgnoreCase) >= 0)
@@ -203,7 +206,7 @@ namespace NVXTool
                                         TimeoutTimer = RxTimeout.Start(TimeoutTimer, DelimiterEvent, 1000);
                                         DelimiterEvent.WaitOne();
                                     }
-                                } while (AccountCreated == false);
+                                } while (AccountCreated == false && ++Answers < 10);
                             }
 
                             SshClient.Disconnect();
@@ -214,9 +217,11 @@ namespace NVXTool
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     WasOffline = true;
+                    OnError?.Invoke(this, new ErrorEventArgs(ex, "SSH Set Initial Password Error"));
+                    ErrorLog.Add(ex, "SSH Set Initial Password Error");
                 }
                 finally
                 {

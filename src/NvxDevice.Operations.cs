@@ -22,7 +22,9 @@ namespace NVXTool
             Device.Device.DeviceOperations = new JObject();
             Device.Device.DeviceOperations.Restore = true;
             await HttpSetObject(this, Username, Password, Device);
-            // Runs only after the request completes.
+            // Runs only after the request completes. A restored device may come back with a new
+            // SSH host key, so the one it showed is forgotten.
+            SshHostKeys.TryRemove(this.IpAddress.ToString(), out _);
             this.Deauthenticate();
         }
 

@@ -68,6 +68,9 @@ namespace NVXTool
 		// SSH console
 		public bool WasOffline { get; set; } = true;
 		private Mutex SshClientMutex = new Mutex();
+		// The host key each SSH address showed first in this run: trusted on first use, and a
+		// different key from that address is refused after it.
+		private static ConcurrentDictionary<string, string> SshHostKeys = new ConcurrentDictionary<string, string>();
 		// A semaphore, not a mutex: uploads release it on whichever thread their await resumes.
 		private Semaphore BackgroundImageMutex = new Semaphore(1, 1);
 		private static Regex CmdDelayRegex = new Regex(@"^CMDDELAY=(\d+)$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -682,6 +685,12 @@ namespace NVXTool
 			});
 		}
 
+		public static bool IsHostKeyTrusted(string Host, HostKeyEventArgs e)
+		{
+			string HostKey = Convert.ToBase64String(e.HostKey);
+			return SshHostKeys.GetOrAdd(Host, HostKey) == HostKey;
+		}
+
 		public void SendSshCommands(string Username, string Password, List<String> CommandsToSend, Boolean SuppressErrors, [CallerMemberName] string CallerName = null)
 		{
 			Thread Thread = new Thread(new ThreadStart(() =>
@@ -701,7 +710,7 @@ namespace NVXTool
 					{
 						SshClient.HostKeyReceived += (s, e) =>
 						{
-							e.CanTrust = true;
+							e.CanTrust = IsHostKeyTrusted(this.IpAddress.ToString(), e);
 						};
 
 						SshClient.Connect();

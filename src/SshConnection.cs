@@ -43,7 +43,7 @@ namespace NVXTool
 
         private void myClient_HostKeyReceived(object sender, HostKeyEventArgs e)
         {
-            e.CanTrust = true;
+            e.CanTrust = NvxDevice.IsHostKeyTrusted(myClient.ConnectionInfo.Host, e);
         }
 
         public async void Connect()
@@ -129,9 +129,13 @@ namespace NVXTool
 
                 try
                 {
+                    myShellStream?.Dispose();
                     myClient.Dispose();
                 }
                 catch (Exception e) { MessageBox.Show(e.Message); }
+                // A disposed connection is not disposed again, by a later call or the finalizer.
+                myClient = null;
+                GC.SuppressFinalize(this);
             }
         }
     }

@@ -3,7 +3,8 @@
 Each device gets a console on <ip>:22: password login with the device's account, a prompt ending in
 '>', and the commands the program sends acting on the same device state the HTTPS side serves. A
 device marked "new" instead runs the first-boot dialogue that creates the administrator account,
-for the fixed first-boot user with an empty password.
+for the fixed first-boot user with an empty password; it asks again for a password shorter than 8
+characters.
 """
 import socket, threading
 
@@ -62,6 +63,9 @@ def first_boot(device, channel):
     username = next(answers)
     channel.send(b"Password: ")
     password = next(answers)
+    while len(password) < 8:
+        channel.send(b"Password must be at least 8 characters\r\nPassword: ")
+        password = next(answers)
     channel.send(b"Verify password: ")
     if next(answers) != password:
         channel.send(b"Passwords do not match\r\n")

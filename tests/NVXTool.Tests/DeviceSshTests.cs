@@ -47,6 +47,10 @@ namespace NVXTool.Tests
         public void FirstBootAccountIsCreatedThroughTheConsoleDialogue()
         {
             var device = StandIn.Device("127.0.0.13");
+            // A password the device refuses: it asks again until the program stops answering,
+            // and the console is free for the next attempt.
+            device.SshSetInitialPassword("installer", "short");
+            System.Threading.Thread.Sleep(1000);
             device.SshSetInitialPassword("installer", "F1rst-Passw0rd");
 
             Assert.True(WaitFor(() => device.HttpLoggedIn, 30000));
