@@ -56,7 +56,7 @@ namespace NVXTool
 
 			// verify the file's raw contents before we decrypt it, using the HMAC
 			using (var cryptoStream = new CryptoStream(Stream.Null, HMACAlg, CryptoStreamMode.Write))
-				using (var fsSource = new FileStream(sourceFilename, FileMode.Open, FileAccess.ReadWrite, FileShare.Read, FileBufferSize))
+				using (var fsSource = new FileStream(sourceFilename, FileMode.Open, FileAccess.Read, FileShare.Read, FileBufferSize))
 			{
 				var buffer = new byte[0x8000];
 				int count;

@@ -293,14 +293,16 @@ namespace NVXTool
                     RedirectStandardOutput = true,
                     WorkingDirectory = "C:\\"
                 };
-                var process = Process.Start(processStartInfo);
-                // The handler is attached before BeginOutputReadLine so no line is missed. At end
-                // of stream args.Data is null, which appends an empty line.
-                process.OutputDataReceived += (sender, args) => sb.AppendLine(args.Data);
-                process.BeginOutputReadLine();
-                // The parameterless overload also waits for the asynchronous output reader to
-                // finish, so sb is complete afterwards.
-                process.WaitForExit();
+                using (var process = Process.Start(processStartInfo))
+                {
+                    // The handler is attached before BeginOutputReadLine so no line is missed. At
+                    // end of stream args.Data is null, which appends an empty line.
+                    process.OutputDataReceived += (sender, args) => sb.AppendLine(args.Data);
+                    process.BeginOutputReadLine();
+                    // The parameterless overload also waits for the asynchronous output reader to
+                    // finish, so sb is complete afterwards.
+                    process.WaitForExit();
+                }
                 Console.WriteLine(sb.ToString());
             }
             catch (Exception ex)
@@ -388,10 +390,11 @@ namespace NVXTool
                     lock (ArchivedEvents)
                     {
                         ArchivedEvents.Add(new ArchivedEvent(GetUserId(), GetSessionId(), eventType, eventName, properties, analytics));
+                        // Rewrites the whole queue each time, so the file grows with every event
+                        // raised while offline. Under the lock, so no other event changes the
+                        // queue or the file meanwhile.
+                        WriteArchivedEvents();
                     }
-                    // Rewrites the whole queue each time, so the file grows with every event
-                    // raised while offline.
-                    WriteArchivedEvents();
                 }
             } catch (Exception ex)
             {

@@ -82,7 +82,7 @@ namespace NVXTool
             // Several records may match within one datagram. Hostname takes word characters and
             // dashes, description runs through a closing ']' in printable ASCII, and the text
             // after '@' is optional, so devid may be empty.
-            DiscoveryRegex = new Regex(@"\x15\x00\x00\x00\x01(?:[\x84|\x8A])(.)(.)(.)(.)(?<hostname>[\w-]*)\x00+(?<description>[\x20-\x7E]*\])(\s*\@(?<devid>[\x20-\x7E]*))?",RegexOptions.Compiled);
+            DiscoveryRegex = new Regex(@"\x15\x00\x00\x00\x01(?:[\x84|\x8A])(.)(.)(.)(.)(?<hostname>[\w-]*)\x00+(?<description>[\x20-\x7E]*\])(\s*\@(?<devid>[\x20-\x7E]*))?",RegexOptions.Compiled | RegexOptions.Singleline);
             BroadcastEP = new IPEndPoint(IPAddress.Broadcast, 41794);
             AutoDiscoverPacket = new List<Byte>();
             UdpClients = new List<UdpClient>();
@@ -141,7 +141,17 @@ namespace NVXTool
                 U.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 // Binding to each adapter's own address makes the broadcast leave through that
                 // adapter, and replies arrive on the socket for that network.
-                U.Client.Bind(new IPEndPoint(EP, 41794));
+                try
+                {
+                    U.Client.Bind(new IPEndPoint(EP, 41794));
+                }
+                catch (SocketException)
+                {
+                    // Another program holds the port on this adapter exclusively; discovery goes
+                    // on through the other adapters.
+                    U.Close();
+                    continue;
+                }
 
                 // The receive loop starts before the socket is stored, so replies can arrive while
                 // later adapters are still being set up.
@@ -184,7 +194,8 @@ namespace NVXTool
                 AutoDiscovery.AutoStop.Change(10000, -1);
             }
 
-            foreach (UdpClient Client in UdpClients)
+            // A copy, as StopDiscover may clear the list meanwhile; a closed client fails its send.
+            foreach (UdpClient Client in UdpClients.ToList())
             {
                 try
                 {
@@ -219,7 +230,8 @@ namespace NVXTool
                 AutoDiscovery.AutoStop.Change(10000, -1);
             }
 
-            foreach (UdpClient Client in UdpClients)
+            // A copy, as StopDiscover may clear the list meanwhile; a closed client fails its send.
+            foreach (UdpClient Client in UdpClients.ToList())
             {
                 try
                 {

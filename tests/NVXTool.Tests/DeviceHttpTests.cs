@@ -20,6 +20,19 @@ namespace NVXTool.Tests
         public void BroadcastDiscoveryFindsDevicesAndTheyJoinTheDeviceList()
         {
             StandIn.Start();
+            // While another program holds the discovery port on the test interface, discovery runs
+            // without that interface and stops cleanly.
+            var address = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback)
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses).First(u => u.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Address;
+            using (var holder = new System.Net.Sockets.UdpClient { ExclusiveAddressUse = true })
+            {
+                holder.Client.Bind(new IPEndPoint(address, 41794));
+                AutoDiscovery.Discover();
+                AutoDiscovery.StopDiscover();
+            }
+            Assert.False(AutoDiscovery.IsDiscovering);
+
             var found = new ConcurrentDictionary<string, DiscoveredDevice>();
             EventHandler<DiscoveredDeviceEventArgs> handler = (s, e) => found[e.Device.IpAddress.ToString()] = e.Device;
             AutoDiscovery.OnDeviceDiscovered += handler;
