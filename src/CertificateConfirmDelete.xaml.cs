@@ -30,8 +30,8 @@ namespace NVXTool
         private void Yes_OnClick(object sender, RoutedEventArgs e)
         {
             // For web-server certificates the reboot choice is always stored, even without "Don't
-            // ask again". For other types the box is hidden and unchecked, so false is stored.
-            if (DontAsk_CheckBox.IsChecked == true || certType == eNvxCertificateType.WebServer)
+            // ask again". Other types hide the box, so they leave the stored choice alone.
+            if (certType == eNvxCertificateType.WebServer)
             {
                 GV.RebootOnWebCertDelete = (Reboot_Checkbox.IsChecked == true);
             }

@@ -57,8 +57,8 @@ namespace NVXTool
 
         private void AddDeviceButton_OnClick(object sender, RoutedEventArgs e)
         {
-            // The text may expand to several entries. Each one is kept if it is new, and the batch
-            // is added only after all entries are checked.
+            // The text may expand to several entries. Each one is kept if neither the list nor the
+            // batch holds it yet, and the batch is added only after all entries are checked.
             var            expandedRange = StaticUtils.ExpandRange(this.AddIpTextbox.Text);
             int            successCount  = 0;
             List<string>   toAdd         = new List<string>();
@@ -68,7 +68,7 @@ namespace NVXTool
                 // address is kept in one form.
                 if (IPAddress.TryParse(AddIp, out var Ip))
                 {
-                    if (this.ManualDevices.Where(d => d == Ip.ToString()).Count() == 0)
+                    if (this.ManualDevices.Concat(toAdd).Where(d => d == Ip.ToString()).Count() == 0)
                     {
                         toAdd.Add(Ip.ToString());
                         successCount++;
@@ -81,7 +81,7 @@ namespace NVXTool
                 {
                     // Hostnames are deduplicated case-insensitively, while addresses are compared
                     // by exact text.
-                    if (this.ManualDevices.Where(d => String.Equals(d, AddIp, StringComparison.InvariantCultureIgnoreCase))
+                    if (this.ManualDevices.Concat(toAdd).Where(d => String.Equals(d, AddIp, StringComparison.InvariantCultureIgnoreCase))
                             .Count() == 0)
                     {
                         toAdd.Add(AddIp);
@@ -116,7 +116,7 @@ namespace NVXTool
                 {
                     if (IPAddress.TryParse(AddIp, out var Ip))
                     {
-                        if (this.ManualDevices.Where(d => d == Ip.ToString()).Count() == 0)
+                        if (this.ManualDevices.Concat(toAdd).Where(d => d == Ip.ToString()).Count() == 0)
                         {
                             toAdd.Add(Ip.ToString());
                             successCount++;
@@ -126,7 +126,7 @@ namespace NVXTool
 
                     if (StaticUtils.ValidateHostname(AddIp))
                     {
-                        if (this.ManualDevices.Where(d => String.Equals(d, AddIp, StringComparison.InvariantCultureIgnoreCase))
+                        if (this.ManualDevices.Concat(toAdd).Where(d => String.Equals(d, AddIp, StringComparison.InvariantCultureIgnoreCase))
                                 .Count() == 0)
                         {
                             toAdd.Add(AddIp);
@@ -211,7 +211,14 @@ namespace NVXTool
                 // Save document
                 string filename = dialog.FileName;
                 // Overwrites an existing file of the same name.
-                System.IO.File.WriteAllText(filename, ipAddresses);
+                try
+                {
+                    System.IO.File.WriteAllText(filename, ipAddresses);
+                }
+                catch (Exception Ex)
+                {
+                    MessageBox.Show(Ex.Message, "Unable to save the list");
+                }
             }
         }
 

@@ -116,6 +116,14 @@ namespace NVXTool
                 }
             }
         }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            // The devices outlive this window, so it stops handling their results.
+            foreach (PasswordTask T in PasswordTasks)
+                T.Device.OnActionResult -= Device_OnActionResult;
+            base.OnClosed(e);
+        }
         
     }
 }

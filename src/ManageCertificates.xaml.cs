@@ -188,21 +188,25 @@ namespace NVXTool
             var ToAdd = second.Except(first).ToList();
             var ToDelete = first.Except(second).ToList();
 
-            //Do this in the dispatcher so the UI updates properly
-            lock (first)
+            //Do this in the dispatcher so the UI updates properly. The lock is taken there, so a
+            //timer thread never holds it while it waits for the window thread.
+            Application.Current.Dispatcher.Invoke(() =>
             {
-                foreach (var Item in ToAdd)
+                lock (first)
                 {
-                    if (Item != null)
-                        Application.Current.Dispatcher.Invoke(() => first.Add(Item));
-                }
+                    foreach (var Item in ToAdd)
+                    {
+                        if (Item != null)
+                            first.Add(Item);
+                    }
 
-                foreach (var Item in ToDelete)
-                {
-                    if (Item != null)
-                        Application.Current.Dispatcher.Invoke(() => first.Remove(Item));
+                    foreach (var Item in ToDelete)
+                    {
+                        if (Item != null)
+                            first.Remove(Item);
+                    }
                 }
-            }
+            });
         }
 
         private void ManageCertificates_OnClosing(object sender, CancelEventArgs e)
@@ -210,6 +214,8 @@ namespace NVXTool
             //Prevents timer from repeating, then destroys it.
             UpdateTimer?.Change(Timeout.Infinite, Timeout.Infinite);
             UpdateTimer?.Dispose();
+            // A refresh still running then finds no timer to restart.
+            UpdateTimer = null;
 
             //Disable collection synchronization, as cleanup
             BindingOperations.DisableCollectionSynchronization(RootCerts);
