@@ -407,7 +407,8 @@ namespace NVXTool
         private void CheckForDuplicateMacs(object O)
         {
             // Timer callbacks run on pool threads, so this mutex keeps scans from overlapping.
-            // WaitOne and ReleaseMutex must stay on the same thread.
+            // WaitOne and ReleaseMutex must stay on the same thread. The device list is read
+            // from snapshots, as the window thread may change it meanwhile.
             DuplicateMacMutex.WaitOne();
             Dictionary<PhysicalAddress, int> Occurances = new Dictionary<PhysicalAddress, int>();
             // Well-known multicast MACs are counted first. A device using one of them then reaches
@@ -423,7 +424,7 @@ namespace NVXTool
                     Occurances.Add(addr, 1);
                 }
             }
-            foreach (var d in GV.DiscoveredNvxDevices)
+            foreach (var d in GV.DiscoveredNvxDevices.ToList())
             {
                 // The primary multicast MAC is counted only for transmitters. NaxTxMac is counted
                 // in any mode.
@@ -454,7 +455,7 @@ namespace NVXTool
             // give 1.
             NumberOfMacCollisions = Occurances.Where(x => x.Value > 1).Count();
             HaveMacCollisions = NumberOfMacCollisions > 0;
-            foreach (var d in GV.DiscoveredNvxDevices)
+            foreach (var d in GV.DiscoveredNvxDevices.ToList())
             {
                 if (d.NvxMode == eNvxMode.Transmitter && d.PrimaryMulticastMac != null)
                 {
@@ -492,9 +493,10 @@ namespace NVXTool
         //This process scans the device iptable look for two devices listing the same IP address
         private void CheckForIptCollisions(object O)
         {
-            //Count the table entries, grouping the devices which report the same address
+            //Count the table entries, grouping the devices which report the same address (from
+            //snapshots of the list, which the window thread may change meanwhile)
             Dictionary<IpTableEntry, List<NvxDevice>> IpOccurances = new Dictionary<IpTableEntry, List<NvxDevice>>();
-            foreach(var d in GV.DiscoveredNvxDevices)
+            foreach(var d in GV.DiscoveredNvxDevices.ToList())
             {
                 foreach(var entry in d.IpTable)
                 {
@@ -511,7 +513,7 @@ namespace NVXTool
             //Get the list of duplicate entities.
             var DuplicateEntries = IpOccurances.Where(x => x.Value.Count() > 1).Select(x=>x.Key).ToList();
             //Distribute the duplicate table entries to the devices
-            foreach(var d in GV.DiscoveredNvxDevices)
+            foreach(var d in GV.DiscoveredNvxDevices.ToList())
             {
                 // Every device is re-evaluated, so earlier flags are reset when no duplicate
                 // remains.

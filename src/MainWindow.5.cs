@@ -166,7 +166,7 @@ namespace NVXTool
                 {
                     string streamLocation = ((TextBox)e.EditingElement).Text;
 
-                    if (new Regex("rtsp:\\/\\/(.*)\\/live\\.sdp", RegexOptions.IgnoreCase).Match(streamLocation).Success)
+                    if (new Regex("^rtsp:\\/\\/(.*)\\/live\\.sdp$", RegexOptions.IgnoreCase).Match(streamLocation).Success)
                     {
                         dynamic JRoot = new JObject();
                         JRoot.Device = new JObject();

@@ -39,12 +39,11 @@ namespace NVXTool
                 if (Device != null)
                 {
                     var Value = txt.Text;
-                    // Only plain digit strings pass, so a sign, spaces, decimals or an empty box
-                    // take the rejection path below.
+                    // Only plain digit strings that fit an int pass, so a sign, spaces, decimals,
+                    // an empty box or too many digits take the rejection path below.
                     Regex regex = new Regex(@"^(\d+)$");
-                    if (regex.Match(Value).Success)
+                    if (regex.Match(Value).Success && int.TryParse(Value, out var b))
                     {
-                        var b = int.Parse(Value);
                         // The accepted range is 200 to 950 inclusive. A rejected value puts the
                         // device's current bitrate back in the box.
                         if (b < 200 || b > 950)

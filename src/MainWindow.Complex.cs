@@ -34,8 +34,8 @@ namespace NVXTool
             var root = NewObj();
             root.Parameters = new ExpandoObject();
 
-            ((IDictionary<String, Object>)root.Parameters)[((string[])((dynamic)o).choices.path)[1]] =
-                ((dynamic)device).Parameters[((string[])((dynamic)o).choices.path)[1]];
+            ((IDictionary<String, Object>)root.Parameters)[o["choices"]["path"].ToObject<string[]>()[1]] =
+                ((dynamic)device).Parameters[o["choices"]["path"].ToObject<string[]>()[1]];
 
             await D.HttpSetObject(art.GV.Username, art.GV.Password, (dynamic)root);
         }
@@ -76,7 +76,7 @@ namespace NVXTool
             var o = JObject.Parse(Uri.UnescapeDataString(((string)((dynamic)sender).ToolTip)));
             var root = NewObj();
             root.Parameters = new ExpandoObject();
-            ((IDictionary<String, Object>)root.Parameters)[((string[])((dynamic)o).choices.path)[1]] = ((CheckBox)sender).IsChecked == true ? "enabled" : "disabled";
+            ((IDictionary<String, Object>)root.Parameters)[o["choices"]["path"].ToObject<string[]>()[1]] = ((CheckBox)sender).IsChecked == true ? "enabled" : "disabled";
             await D.HttpSetObject(art.GV.Username, art.GV.Password, (dynamic)root);
         }
 
@@ -120,27 +120,31 @@ namespace NVXTool
 
         private void BCCrosspointComplex_Click(object sender, RoutedEventArgs e)
         {
+            // Each mode is read from its control here, on the window thread, not in the task.
             if (BCMode.IsChecked == true)
             {
+                string Mode = BCMode.Content.ToString().ToLower();
                 System.Threading.Tasks.Task.Run(delegate ()
                 {
-                    BCSetCrosspointComplex(BCMode.Content.ToString().ToLower());
+                    BCSetCrosspointComplex(Mode);
 
                 });
             }
             if (TxMode.IsChecked == true)
             {
+                string Mode = TxMode.Content.ToString().ToLower();
                 System.Threading.Tasks.Task.Run(delegate ()
                 {
-                    BCSetCrosspointComplex(TxMode.Content.ToString().ToLower());
+                    BCSetCrosspointComplex(Mode);
 
                 });
             }
             if (RxMode.IsChecked == true)
             {
+                string Mode = RxMode.Content.ToString().ToLower();
                 System.Threading.Tasks.Task.Run(delegate ()
                 {
-                    BCSetCrosspointComplex(RxMode.Content.ToString().ToLower());
+                    BCSetCrosspointComplex(Mode);
 
                 });
             }
@@ -214,7 +218,7 @@ namespace NVXTool
             byte[] bytes = new byte[MultipleCommands.Length * sizeof(char)];
             System.Buffer.BlockCopy(MultipleCommands.ToCharArray(), 0, bytes, 0, bytes.Length);
             await D.WebSocketSend(device, "{\"hello\":\"tool\"}");
-            await D.WebSocketSend(device, "{\"parameters\":{\"device\":{\"network\":{\"protocols\":{\"http\":{\"decoder\":{\"display\":{\"session\":\"" + Encoding.UTF8.GetString(bytes) + "\"}}}}}},\"id\":1001}}");
+            await D.WebSocketSend(device, "{\"parameters\":{\"device\":{\"network\":{\"protocols\":{\"http\":{\"decoder\":{\"display\":{\"session\":\"" + Encoding.Unicode.GetString(bytes) + "\"}}}}}},\"id\":1001}}");
         }
 
 
