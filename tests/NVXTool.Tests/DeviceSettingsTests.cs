@@ -141,6 +141,12 @@ namespace NVXTool.Tests
 
             Assert.True(await Task.Run(() => device.ClearBackgroundImage(User, Pass, 3)));
             Assert.Null(Tree("127.0.0.9")["ImageMgmnt"]["LocalImages"]["Image03"]);
+
+            // A device that went away after its login: neither the clear nor the upload of bytes claims success.
+            var gone = Device("127.0.0.99");
+            gone.HttpLoggedIn = true;
+            Assert.False(await Task.Run(() => gone.ClearBackgroundImage(User, Pass, 3)));
+            Assert.False(await Task.Run(() => gone.UploadBackgroundImage(User, Pass, 4, "copy.jpg", image)));
         }
 
         [Fact]
