@@ -15,7 +15,7 @@ namespace NVXTool
     public partial class MainWindow
     {
 
-        private async void ModeChanged(object sender, SelectionChangedEventArgs e)
+        private async void ApplyNvxModeChange(object sender, SelectionChangedEventArgs e)
         {
             // Works from the stored NvxModeArgs, not the e parameter, and only while they are set.
             if (NvxModeArgs != null)

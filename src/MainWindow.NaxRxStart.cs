@@ -7,7 +7,7 @@ namespace NVXTool
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        private async void NvxInitFromDiscover(object sender, RoutedEventArgs e)
+        private async void StartNaxRxInitiation(object sender, RoutedEventArgs e)
         {
             NvxDevice device = (sender as Button).DataContext as NvxDevice;
             // Only devices that don't auto-start their receive stream get the request; a
@@ -22,8 +22,7 @@ namespace NVXTool
                 jObj.Device.NaxAudio.NaxRx.NaxRxStreams = new JObject(new JProperty(device.NaxStreamId, new JObject(
                     new JProperty("StartRequested", true))));
 
-                dynamic resp = device.HttpSetObject(GV.Username, GV.Password, jObj);
-                await resp;
+                await device.HttpSetObject(GV.Username, GV.Password, jObj);
 
             }
 

@@ -159,7 +159,7 @@ namespace NVXTool
         /// </summary>
         private void NvxXioRoute_DropDownClosed(object sender, EventArgs e)
         {
-            TxComboBox_SelectionChanged(sender, null);
+            ApplyNvxXioRouteChange(sender, null);
         }
 
         private void NvxTestPattern_DropDownOpened(object sender, EventArgs e)
@@ -185,7 +185,7 @@ namespace NVXTool
 
         private void NvxTestResolution_DropDownClosed(object sender, EventArgs e)
         {
-            TestPageResolution_CBO_SelectionChanged(sender, null);
+            ApplyNvxTestResolutionChange(sender, null);
         }
 
         private void NvxBitrateMode_DropDownOpened(object sender, EventArgs e)

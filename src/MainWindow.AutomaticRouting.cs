@@ -17,7 +17,7 @@ using System.Windows.Markup;
 
 namespace NVXTool
 {
-	public partial class MainWindow : Window, INotifyPropertyChanged, IComponentConnector, IStyleConnector
+	public partial class MainWindow : Window, INotifyPropertyChanged
 	{
 		private async void OnAutomaticCheckboxChanged(object sender, RoutedEventArgs e)
 		{

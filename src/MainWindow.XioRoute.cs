@@ -15,7 +15,7 @@ namespace NVXTool
     /// </summary>
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        private async void TxComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private async void ApplyNvxXioRouteChange(object sender, SelectionChangedEventArgs e)
         {
             if (NvxXioRouteArgs != null)
             {
@@ -27,9 +27,7 @@ namespace NVXTool
                 {
                     XioSubscription removed = NvxXioRouteArgs.Value.e.RemovedItems[0] as XioSubscription;
                     XioSubscription added = NvxXioRouteArgs.Value.e.AddedItems[0] as XioSubscription;
-                    // Casting to object compares references, bypassing any == overload on
-                    // XioSubscription.
-                    if ((object)removed != (object)added)
+                    if (removed != added)
                     {
                         dynamic avSet = new JObject();
                         avSet.Device = new JObject();

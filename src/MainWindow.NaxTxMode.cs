@@ -42,7 +42,7 @@ namespace NVXTool
     /// </summary>
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        async void Nax_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        async void ApplyNaxTxModeChange(object sender, SelectionChangedEventArgs e)
         {
             // Works only from the stored event in NaxTxModeArgs, not from e. The field is cleared
             // below, so each stored event is acted on at most once.

@@ -16,7 +16,7 @@ namespace NVXTool
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        private async void CheckBox_Click(object sender, RoutedEventArgs e)
+        private async void AutoInitiation_Click(object sender, RoutedEventArgs e)
         {
             NvxDevice device = (sender as CheckBox).DataContext as NvxDevice;
             if (device != null)

@@ -24,7 +24,7 @@ using System.Security.Policy;
 
 namespace NVXTool
 {
-    public partial class MainWindow : Window, INotifyPropertyChanged, IComponentConnector, IStyleConnector
+    public partial class MainWindow : Window, INotifyPropertyChanged
     {  
         /// <summary>
         /// Toggles auto-initiation on the bound audio receiver and sends only that setting to the

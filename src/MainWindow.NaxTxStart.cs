@@ -32,7 +32,7 @@ namespace NVXTool
 
 	public partial class MainWindow : Window, INotifyPropertyChanged
 	{
-		private async void BrowseButton_Click(object sender, RoutedEventArgs e)
+		private async void StartNaxTxInitiation(object sender, RoutedEventArgs e)
 		{
 			NvxDevice device = (sender as Button).DataContext as NvxDevice;
 			// Devices that start their transmit stream themselves get no request, and a button

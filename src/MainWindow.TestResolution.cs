@@ -19,9 +19,9 @@ using Renci.SshNet;
 
 namespace NVXTool
 {
-	public partial class MainWindow : Window, INotifyPropertyChanged, IComponentConnector, IStyleConnector
+	public partial class MainWindow : Window, INotifyPropertyChanged
 	{
-		private async void TestPageResolution_CBO_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		private async void ApplyNvxTestResolutionChange(object sender, SelectionChangedEventArgs e)
 		{
 			if (this.NvxTestResolutionArgs != null)
 			{

@@ -84,7 +84,7 @@ namespace NVXTool
 
         private void NaxTxMode_DropDownClosed(object sender, EventArgs e)
         {
-            Nax_SelectionChanged(sender, null);
+            ApplyNaxTxModeChange(sender, null);
         }
         #endregion
 
@@ -102,7 +102,7 @@ namespace NVXTool
 
         private void NaxRxMode_DropDownClosed(object sender, EventArgs e)
         {
-            ComboBoxSecondaryStreamModeChanged(sender);
+            ApplyNaxRxModeChange(sender);
         }
         #endregion
 

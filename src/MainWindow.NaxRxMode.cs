@@ -14,7 +14,7 @@ namespace NVXTool
     {
         #region Event handlers
 
-        private async void ComboBoxSecondaryStreamModeChanged (object sender)
+        private async void ApplyNaxRxModeChange(object sender)
         {
             if (this.NaxRxModeArgs != null)
             {

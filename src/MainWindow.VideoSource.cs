@@ -15,8 +15,8 @@ namespace NVXTool
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        #region Single Board Test
-        private async void SetVideoSourceV7Async(object sender)
+        #region Video source
+        private async void ApplyNvxVideoSourceChange(object sender)
         {
             if (NvxVideoSourceArgs != null)
             {
@@ -49,7 +49,6 @@ namespace NVXTool
                         NvxVideoSourceArgs = null;
                         return;
                     }
-                    eNvxVideoSource newVideoSource = newKey;
 
                     dynamic json = new JObject();
                     json.Device = new JObject();

@@ -11,9 +11,9 @@ using System.Runtime.CompilerServices;
 
 namespace NVXTool
 {
-    public partial class MainWindow: Window, System.ComponentModel.INotifyPropertyChanged, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class MainWindow: Window, System.ComponentModel.INotifyPropertyChanged
     {
-        private async void View_Button_Click_1(object sender, RoutedEventArgs e)
+        private async void StopNaxRxInitiation(object sender, RoutedEventArgs e)
         {
             var dd = (sender as Button).DataContext as NvxDevice;
             // Only decoders with auto-initiation turned off get a stop request; otherwise, or when

@@ -441,7 +441,7 @@ namespace NVXTool
 		/// <param name="e"></param>
 		private void NvxMode_DropDownClosed(object sender, EventArgs e)
 		{
-			ModeChanged(sender, null);
+			ApplyNvxModeChange(sender, null);
 		}
 
 		/// <summary>
@@ -551,7 +551,7 @@ namespace NVXTool
 		/// <param name="e"></param>
 		private void NvxVideoSource_DropDownClosed(object sender, EventArgs e)
 		{
-			SetVideoSourceV7Async(sender);
+			ApplyNvxVideoSourceChange(sender);
 		}
 
 		/// <summary>
@@ -581,7 +581,7 @@ namespace NVXTool
 		/// <param name="e"></param>
 		private void NvxAudioSourceMode_DropDownClosed(object sender, EventArgs e)
 		{
-			Combo_NvxAudioSource_SelectionChanged(sender, null);
+			ApplyNvxAudioSourceModeChange(sender, null);
 		}
 
 		/// <summary>

@@ -30,7 +30,7 @@ namespace NVXTool
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        private async void Combo_NvxAudioSource_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private async void ApplyNvxAudioSourceModeChange(object sender, SelectionChangedEventArgs e)
         {
             // Acts only on the selection args stored in NvxAudioSourceModeArgs, not on e; they are
             // cleared at the end, so later events are ignored until new args are stored.
