@@ -68,11 +68,11 @@ namespace NVXTool
             // Only a one-for-one swap is reapplied; a cleared selection or an empty initial one
             // leaves the box as it is.
             if ((this.AspectRatioModeArgs is not null)
-                && (this.AspectRatioModeArgs.Value.SelectionChangedArgs.AddedItems.Count == 1 & this.AspectRatioModeArgs.Value.SelectionChangedArgs.RemovedItems.Count == 1))
+                && (this.AspectRatioModeArgs.Value.e.AddedItems.Count == 1 & this.AspectRatioModeArgs.Value.e.RemovedItems.Count == 1))
             {
-                (this.AspectRatioModeArgs.Value.Sender as ComboBox).SelectedItem = this.AspectRatioModeArgs.Value.SelectionChangedArgs.AddedItems[0];
+                (this.AspectRatioModeArgs.Value.sender as ComboBox).SelectedItem = this.AspectRatioModeArgs.Value.e.AddedItems[0];
             }
-            AspectRatioMode_OnSelectionChanged(sender, null);
+            ApplyAspectRatioModeChange(sender, null);
         }
         #endregion
 
@@ -95,11 +95,11 @@ namespace NVXTool
         {
             await System.Threading.Tasks.Task.Delay(25);
             if ((this.BackgroundSourceModeArgs is not null)
-                && (this.BackgroundSourceModeArgs.Value.SelectionChangedArgs.AddedItems.Count == 1 & this.BackgroundSourceModeArgs.Value.SelectionChangedArgs.RemovedItems.Count == 1))
+                && (this.BackgroundSourceModeArgs.Value.e.AddedItems.Count == 1 & this.BackgroundSourceModeArgs.Value.e.RemovedItems.Count == 1))
             {
-                (this.BackgroundSourceModeArgs.Value.Sender as ComboBox).SelectedItem = this.BackgroundSourceModeArgs.Value.SelectionChangedArgs.AddedItems[0];
+                (this.BackgroundSourceModeArgs.Value.sender as ComboBox).SelectedItem = this.BackgroundSourceModeArgs.Value.e.AddedItems[0];
             }
-            BackgroundSourceMode_OnSelectionChanged(sender, null);
+            ApplyBackgroundSourceModeChange(sender, null);
         }
         #endregion
 

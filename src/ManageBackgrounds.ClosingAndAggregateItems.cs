@@ -135,9 +135,6 @@ namespace NVXTool
         {
             public object sender;
             public SelectionChangedEventArgs e;
-            public object source => sender;
-            public object Sender => sender;
-            public SelectionChangedEventArgs SelectionChangedArgs => e;
 
             public SelectionChangedArgsPair(object sender, SelectionChangedEventArgs e)
             {

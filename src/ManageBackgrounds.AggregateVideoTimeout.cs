@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 
 namespace NVXTool
 {
-    public partial class ManageBackgrounds : Window, INotifyPropertyChanged, IComponentConnector
+    public partial class ManageBackgrounds : Window, INotifyPropertyChanged
     {
         private void AggregateVideoTimeout_LostFocus(object sender, KeyboardFocusChangedEventArgs e)
         {

@@ -166,7 +166,7 @@ namespace NVXTool
             if (AggregateAspectRatioModeArgs != null)
             {
                 // The stored sender is cast to ComboBox.
-                ComboBox b = (ComboBox)AggregateAspectRatioModeArgs.Value.source;
+                ComboBox b = (ComboBox)AggregateAspectRatioModeArgs.Value.sender;
                 // Set Message value.
                 if (b.SelectedIndex != -1)
                     await SetAspectRatioModeAsync((eNvxBackgroundAspect)((KeyValuePair<Enum, string>)b.SelectedItem).Key, true);
@@ -202,7 +202,7 @@ namespace NVXTool
             // If the combobox has a value changed event..
             if (AggregateBackgroundSourceModeArgs != null)
             {
-                ComboBox b = (ComboBox)AggregateBackgroundSourceModeArgs.Value.source;
+                ComboBox b = (ComboBox)AggregateBackgroundSourceModeArgs.Value.sender;
                 // Set Message value.
                 if (b.SelectedIndex != -1)
                     await BackgroundSourceChanged_UIHandler((eNvxBackgroundSource)((KeyValuePair<Enum, string>)b.SelectedItem).Key, true);
@@ -238,7 +238,7 @@ namespace NVXTool
             // If the combobox has a value changed event..
             if (AggregateLocalImageArgs != null)
             {
-                ComboBox b = (ComboBox)AggregateLocalImageArgs.Value.source;
+                ComboBox b = (ComboBox)AggregateLocalImageArgs.Value.sender;
                 // Set Message value.
                 if (b.SelectedIndex != -1)
                     await SetBackgroundLocalImageAsync(b.SelectedItem.ToString(), true);
@@ -262,7 +262,7 @@ namespace NVXTool
         /// </summary>
         private Task SetAspectRatioModeAsync(eNvxBackgroundAspect Aspect, bool AllSelected)
         {
-            AggregateAspectBox_SelectionChanged(AggregateAspectRatioModeArgs?.sender, null);
+            ApplyAggregateAspectRatioModeChange(AggregateAspectRatioModeArgs?.sender, null);
             return Task.CompletedTask;
         }
 

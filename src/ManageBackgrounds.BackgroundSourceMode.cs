@@ -6,8 +6,8 @@ namespace NVXTool {
     using System.Windows.Controls;
     using System.Windows.Markup;
 
-    public partial class ManageBackgrounds : Window, INotifyPropertyChanged, IComponentConnector, IStyleConnector {
-        private async void BackgroundSourceMode_OnSelectionChanged(
+    public partial class ManageBackgrounds : Window, INotifyPropertyChanged {
+        private async void ApplyBackgroundSourceModeChange(
           object sender,
           SelectionChangedEventArgs e) {
             // Works only from the stored selection args, not the parameter e, and returns unless

@@ -12,7 +12,7 @@ namespace NVXTool
     public partial class ManageBackgrounds : Window, INotifyPropertyChanged
     {
 
-        private async void AggregateAspectBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private async void ApplyAggregateAspectRatioModeChange(object sender, SelectionChangedEventArgs e)
         {
             if (AggregateAspectRatioModeArgs is SelectionChangedArgsPair pair)
             {
@@ -35,8 +35,6 @@ namespace NVXTool
                         }
                         else
                         {
-                            int intifiedAspect = (int)added;
-
                             // Builds
                             // {"Device":{"BackgroundImage":{"Outputs":{"Output1":{"ImageDisplayMode":n}}}}},
                             // where n is the enum's integer value.
@@ -45,7 +43,7 @@ namespace NVXTool
                             httpData.Device.BackgroundImage = new JObject();
                             httpData.Device.BackgroundImage.Outputs = new JObject();
                             httpData.Device.BackgroundImage.Outputs.Output1 = new JObject();
-                            httpData.Device.BackgroundImage.Outputs.Output1.ImageDisplayMode = intifiedAspect; // per call-guarantee, is not Unknown or Multiple
+                            httpData.Device.BackgroundImage.Outputs.Output1.ImageDisplayMode = (int)added;
 
                             // Devices are updated one at a time, and an exception stops the
                             // devices after it.

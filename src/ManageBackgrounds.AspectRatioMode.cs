@@ -16,7 +16,7 @@ namespace NVXTool {
     /// </summary>
     public partial class ManageBackgrounds : Window, System.ComponentModel.INotifyPropertyChanged {
 
-        private async void AspectRatioMode_OnSelectionChanged(object sender, SelectionChangedEventArgs e) {
+        private async void ApplyAspectRatioModeChange(object sender, SelectionChangedEventArgs e) {
             // Works from the stored AspectRatioModeArgs, not e; with nothing stored the handler
             // does nothing.
             if (AspectRatioModeArgs == null) { return; }
@@ -44,15 +44,13 @@ namespace NVXTool {
                     return;
                 }
 
-                int intVal = (int)newVal;
-
                 dynamic body = new JObject();
                 body.Device = new JObject();
                 body.Device.BackgroundImage = new JObject();
                 body.Device.BackgroundImage.Outputs = new JObject();
                 body.Device.BackgroundImage.Outputs.Output1 = new JObject();
                 // The device gets the enum's integer value.
-                body.Device.BackgroundImage.Outputs.Output1.ImageDisplayMode = intVal;
+                body.Device.BackgroundImage.Outputs.Output1.ImageDisplayMode = (int)newVal;
                 await device.HttpSetObject(GV.Username, GV.Password, body);
             }
 

@@ -2,7 +2,7 @@ using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json.Linq;
 
 namespace NVXTool {
-    public partial class ManageBackgrounds : System.Windows.Window, System.ComponentModel.INotifyPropertyChanged, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+    public partial class ManageBackgrounds : System.Windows.Window, System.ComponentModel.INotifyPropertyChanged {
         private void BackgroundTimeout_LostFocus(object sender, System.Windows.RoutedEventArgs e) {
             var _textBox = sender as System.Windows.Controls.TextBox;
             // Skips the send while binding validation reports an error, so rejected input never
