@@ -11,7 +11,7 @@ namespace NVXTool
 
     public partial class NvxDevice : DiscoveredDevice, IErrorLog
     {
-        public async void restore(string Username = null, string Password = null)
+        public async void RestoreViaHttp(string Username = null, string Password = null)
         {
             // Polling stops before the command is sent, so no status request runs alongside it.
             this.StopLongpoll();

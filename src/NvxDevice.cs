@@ -658,7 +658,7 @@ namespace NVXTool
 			});
 		}
 
-		public async void Restore(String Username, String Password)
+		public async void RestoreViaSsh(String Username, String Password)
 		{
 			await Task.Run(() =>
 			{

@@ -126,7 +126,7 @@ namespace NVXTool
                     {
                         if (t.Device.HttpLoggedIn)
                         {
-                            t.Device.restore("", "");
+                            t.Device.RestoreViaHttp("", "");
                         }
                         else t.Enable = false;
                     }

@@ -231,7 +231,7 @@ namespace NVXTool.Tests
             Assert.True(await device.QueryAll(User, Pass));
 
             // As the Reboot/Restore dialog calls it: on a logged-in device, with no credentials.
-            device.restore("", "");
+            device.RestoreViaHttp("", "");
             Assert.True(WaitFor(() => StandIn.State("127.0.0.7")["operations"].Any(o => (string)o == "Restore")));
             Assert.True(WaitFor(() => !device.HttpLoggedIn));
         }

@@ -39,7 +39,7 @@ namespace NVXTool.Tests
         public void RestoreSendsTheModelsCommandOverSsh()
         {
             var device = StandIn.Device("127.0.0.14");
-            device.Restore(User, Pass);
+            device.RestoreViaSsh(User, Pass);
             Assert.True(WaitFor(() => Operations("127.0.0.14").Contains("Restore all sdcard"), 20000));
         }
 

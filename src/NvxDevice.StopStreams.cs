@@ -41,8 +41,7 @@ namespace NVXTool
                 QueryPath(Username, Password, "StreamReceive");
             }
             // Read after the requests so it reflects their outcome.
-            bool httpLoggedIn = HttpLoggedIn;
-            return httpLoggedIn;
+            return HttpLoggedIn;
         }
     }
 }

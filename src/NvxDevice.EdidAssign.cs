@@ -16,7 +16,7 @@ namespace NVXTool
         /// Registers EdidName as a key with an empty body under Device.EdidMgmnt.CustomEdidList, so
         /// the device knows the name before an output refers to it.
         /// </summary>
-        public async Task<bool> HttpNvxSelfLogin(string EdidName, string Username, string Password)
+        public async Task<bool> HttpRegisterEdidName(string EdidName, string Username, string Password)
         {
             dynamic EmptyData = new JObject();
             EmptyData.Device = new JObject();
@@ -32,7 +32,7 @@ namespace NVXTool
             NvxDevice.ProgramLog.LogMessageBusy("Assigning EDID at Port " + Port.ToString() + ".");
             // The name must be in the custom list before the output below points at it; this
             // result is ignored and only HttpLoggedIn is returned.
-            await HttpNvxSelfLogin(NewEdid.Name, Username, Password);              // Login before updating EDID name list
+            await HttpRegisterEdidName(NewEdid.Name, Username, Password);            
             dynamic insertJson = new JObject();
             insertJson.Device = new JObject();
             insertJson.Device.AudioVideoInputOutput = new JObject();

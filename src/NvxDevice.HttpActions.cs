@@ -53,7 +53,7 @@ namespace NVXTool
                 // logged by the catch.
                 using (FileStream fs = new FileStream(Filename, FileMode.Open, FileAccess.Read))
                 {
-                    using (MultipartFormDataContent Content = new MultipartFormDataContent(string.Format("----WebKitFormBoundaryYEUWjkmDdyUSRFqx")))
+                    using (MultipartFormDataContent Content = new MultipartFormDataContent("----WebKitFormBoundaryYEUWjkmDdyUSRFqx"))
                     {
                         UploadProgress progress = new UploadProgress();                                               
                         
@@ -194,7 +194,7 @@ namespace NVXTool
                 if (!HttpLoggedIn)
                     return HttpLoggedIn;
                 
-                using (MultipartFormDataContent Content = new MultipartFormDataContent(string.Format("----WebKitFormBoundaryYEUWjkmDdyUSRFqx")))
+                using (MultipartFormDataContent Content = new MultipartFormDataContent("----WebKitFormBoundaryYEUWjkmDdyUSRFqx"))
                 {
                     UploadProgress progress = new UploadProgress();
 
@@ -281,7 +281,7 @@ namespace NVXTool
 
                 using (FileStream fs = new FileStream(Filename, FileMode.Open, FileAccess.Read))
                 {
-                    using (MultipartFormDataContent Content = new MultipartFormDataContent(string.Format("----WebKitFormBoundaryYEUWjkmDdyUSRFqx")))
+                    using (MultipartFormDataContent Content = new MultipartFormDataContent("----WebKitFormBoundaryYEUWjkmDdyUSRFqx"))
                     {
                         UploadProgress progress = new UploadProgress();
 
@@ -377,22 +377,21 @@ namespace NVXTool
                 // the payload entry. Nothing is read from disk.
                 using (MemoryStream fs = new MemoryStream(ImageBytes))
                 {
-                    using (MultipartFormDataContent Content = new MultipartFormDataContent(string.Format("----WebKitFormBoundaryYEUWjkmDdyUSRFqx")))
+                    using (MultipartFormDataContent Content = new MultipartFormDataContent("----WebKitFormBoundaryYEUWjkmDdyUSRFqx"))
                     {
                         UploadProgress progress = new UploadProgress();
                         Content.Add(new StringContent("/data/web/tmp/Images/Local"), "\"UploadFilePath\"");
 
-                        string filename = Filename;
-                        string payload = string.Format("{{\"Device\":{{\"ImageMgmnt\":{{\"LocalImages\":{{\"Image{0:D2}\":{{\"UploadFile\":\"{1}\",\"UploadFilePath\":\"/data/web/tmp/Images/Local\"}}}}}}}}}}", Index, filename);
+                        string payload = string.Format("{{\"Device\":{{\"ImageMgmnt\":{{\"LocalImages\":{{\"Image{0:D2}\":{{\"UploadFile\":\"{1}\",\"UploadFilePath\":\"/data/web/tmp/Images/Local\"}}}}}}}}}}", Index, Filename);
                         Content.Add(new StringContent(payload), "\"RequestPayload\"");
                         var content = new StreamContent(fs);
-                        Content.Add(content, "filename", filename);
+                        Content.Add(content, "filename", Filename);
 
                         Content.Headers.Remove("Content-Type");
                         Content.Headers.TryAddWithoutValidation("Content-Type", "multipart/form-data; boundary=----WebKitFormBoundaryYEUWjkmDdyUSRFqx");
 
                         content.Headers.ContentDisposition.Name = "\"UploadImage\"";
-                        content.Headers.ContentDisposition.FileName = "\"" + filename + "\"";
+                        content.Headers.ContentDisposition.FileName = "\"" + Filename + "\"";
                         content.Headers.ContentDisposition.FileNameStar = null;
 
                         content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/" + Path.GetExtension(Filename).TrimStart('.'));

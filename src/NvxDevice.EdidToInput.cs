@@ -13,9 +13,8 @@ namespace NVXTool
 		/// Sends the profile held in NewEdid to one video input in whichever JSON layout the device
 		/// uses, and returns whether HttpSetObject reports it accepted. Port is zero-based.
 		/// </summary>
-		private async Task<bool> UpdateHttpFailover(string Username, string Password, int Port, Edid NewEdid)
+		private async Task<bool> SendEdidToInput(string Username, string Password, int Port, Edid NewEdid)
 		{
-			bool result;
 			dynamic obj;
 			if (UsesAvioV2)
 			{
@@ -87,9 +86,7 @@ namespace NVXTool
 				obj.Device.AudioVideoInputOutput.Inputs[Port].Ports[0].Edid.ApplyEdid.Name = NewEdid.Name;
 				obj.Device.AudioVideoInputOutput.Inputs[Port].Ports[0].Edid.ApplyEdid.Type = NewEdid.Type.ToString();
 			}
-			bool flag = await HttpSetObject(Username, Password, obj);
-			result = flag;
-			return result;
+			return await HttpSetObject(Username, Password, obj);
 		}
 
 	}
