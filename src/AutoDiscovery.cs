@@ -155,7 +155,7 @@ namespace NVXTool
 
                 // The receive loop starts before the socket is stored, so replies can arrive while
                 // later adapters are still being set up.
-                AutoDiscovery.ReceiveDataAsync(U, AutoDiscovery.ReceiveDataCallback); ;
+                AutoDiscovery.ReceiveDataAsync(U, AutoDiscovery.ReceiveDataCallback);
 
                 UdpClients.Add(U);
                 if (UdpClientBuffer.ContainsKey(U))
@@ -356,7 +356,7 @@ namespace NVXTool
         {
             // Each byte maps to one char of the same value, so the regex byte escapes match raw
             // bytes. A text decoder such as UTF-8 would change bytes of 0x80 and above.
-            String DataStr = new String(Result.Buffer.Take(Result.Buffer.Length).Select(b => (Char)b).ToArray());
+            String DataStr = new String(Result.Buffer.Select(b => (Char)b).ToArray());
 
             AutoDiscovery.ResponsePacket P = new AutoDiscovery.ResponsePacket(Result.RemoteEndPoint, DataStr);
 

@@ -267,7 +267,7 @@ namespace NVXTool
                                     {
                                         termStream.DataReceived += (s, e) =>
                                         {
-                                            string receivedText = new string(e.Data.Take(e.Data.Length).Select(b => (char)b).ToArray());
+                                            string receivedText = new string(e.Data.Select(b => (char)b).ToArray());
                                             Data += receivedText;
                                             if (Data.EndsWith(">"))
                                                 RxTimeout.Cancel(new RxTimeout.TimerEventPair(TimeoutTimer, DelimiterEvent));

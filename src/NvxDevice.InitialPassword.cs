@@ -153,7 +153,7 @@ namespace NVXTool
                             {
                                 ShellStream.DataReceived += (object s, ShellDataEventArgs e) =>
                                 {
-                                    string DataString = new string(e.Data.Take(e.Data.Length).Select(b => (char)b).ToArray());
+                                    string DataString = new string(e.Data.Select(b => (char)b).ToArray());
                                     Data += DataString;
 
                                     if (Data.EndsWith(">"))

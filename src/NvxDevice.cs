@@ -725,7 +725,7 @@ namespace NVXTool
 							{
 								ShellStream.DataReceived += (s, e) =>
 								{
-									String str = new string(e.Data.Take(e.Data.Length).Select(b => (char)b).ToArray());
+									String str = new string(e.Data.Select(b => (char)b).ToArray());
 
 									RxData += str;
 

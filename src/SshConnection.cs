@@ -88,7 +88,7 @@ namespace NVXTool
 
         void myShellStream_DataReceived(object sender, ShellDataEventArgs e)
         {
-            char[] chars = e.Data.Take(e.Data.Length).Select(b => (char)b).ToArray();
+            char[] chars = e.Data.Select(b => (char)b).ToArray();
             string s = new string(chars);
             OnDataReceived(this, new DataEventArgs(s));
         }
