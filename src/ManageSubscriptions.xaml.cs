@@ -54,12 +54,12 @@ namespace NVXTool
             }
         }
 
-        public ObservableCollection<XioSubscription> SubsciptionList
+        public ObservableCollection<XioSubscription> SubscriptionList
         {
-            get { return _SubsciptionList; }
+            get { return _SubscriptionList; }
             set
             {
-                _SubsciptionList = value;
+                _SubscriptionList = value;
                 RaisePropertyChanged();
             }
         }
@@ -84,7 +84,7 @@ namespace NVXTool
 
         private ObservableCollection<NvxDevice> _RxList = new ObservableCollection<NvxDevice>();
 
-        private ObservableCollection<XioSubscription> _SubsciptionList = new ObservableCollection<XioSubscription>();
+        private ObservableCollection<XioSubscription> _SubscriptionList = new ObservableCollection<XioSubscription>();
 
         public ManageSubscriptions(List<NvxDevice> DeviceList)
         {
@@ -96,7 +96,7 @@ namespace NVXTool
             this.TxList = new ObservableCollection<NvxDevice>(this.DeviceList.Where(x => x.NvxMode == eNvxMode.Transmitter));
             this.RxList = new ObservableCollection<NvxDevice>(this.DeviceList.Where(x => x.NvxMode == eNvxMode.Receiver));
 
-            SubscriptionListView = CollectionViewSource.GetDefaultView(SubsciptionList);
+            SubscriptionListView = CollectionViewSource.GetDefaultView(SubscriptionList);
             // The grid shows entries in Position order, not in the order they were added. Column
             // sorting is turned off so that this order stays.
             SubscriptionListView.SortDescriptions.Add(new SortDescription("Position", ListSortDirection.Ascending));
@@ -217,11 +217,11 @@ namespace NVXTool
             // and the list stops at 64 entries.
             foreach (var Device in TxDeviceGrid.SelectedItems.Cast<NvxDevice>().Where(d => d.Uuid != Guid.Empty))
             {
-                if (!SubsciptionList.Any(x => x.UniqueId == Device.Uuid.ToString()) && SubsciptionList.Count < 64)
+                if (!SubscriptionList.Any(x => x.UniqueId == Device.Uuid.ToString()) && SubscriptionList.Count < 64)
                 {
                     // Count + 1 puts the new entry last, as long as positions are already
                     // contiguous.
-                    SubsciptionList.Add(new XioSubscription(Device, SubsciptionList.Count + 1, ""));
+                    SubscriptionList.Add(new XioSubscription(Device, SubscriptionList.Count + 1, ""));
                 }
             }
         }
@@ -230,13 +230,13 @@ namespace NVXTool
         {
             foreach (var sub in XioGrid.SelectedItems.OfType<XioSubscription>().ToList())
             {
-                SubsciptionList.Remove(sub);
+                SubscriptionList.Remove(sub);
             }
 
             // Positions are renumbered to run 1..n so that Add and the move buttons can find
             // neighbours at Position ± 1. For example, 1,2,3,4 with 2 removed becomes 1,3,4 and
             // then 1,2,3.
-            var results = SubsciptionList.OrderBy(x => x.Position).ToList();
+            var results = SubscriptionList.OrderBy(x => x.Position).ToList();
             var i = 1;
             foreach (var result in results)
             {
@@ -260,7 +260,7 @@ namespace NVXTool
 
                 // The list is cleared before the file is read, so a rejected or unreadable file
                 // leaves it empty.
-                SubsciptionList.Clear();
+                SubscriptionList.Clear();
                 try
                 {
                     var xmlData = File.ReadAllText(file);
@@ -282,7 +282,7 @@ namespace NVXTool
                                 JsonConvert.PopulateObject(property.Value.ToString(), subscription);
                                 // Positions are taken from the file as they are and are not
                                 // renumbered.
-                                SubsciptionList.Add(subscription);
+                                SubscriptionList.Add(subscription);
                             }
                         }
                         else
@@ -319,7 +319,7 @@ namespace NVXTool
                 json.Device.XioSubscription.Subscriptions = new JObject();
                 var subs = (JObject)json.Device.XioSubscription.Subscriptions;
 
-                foreach (var sub in SubsciptionList)
+                foreach (var sub in SubscriptionList)
                 {
                     // JObject.Add throws on a repeated name, so an entry without a UniqueId gets a
                     // fresh Guid key on each save.
@@ -349,7 +349,7 @@ namespace NVXTool
             {
                 // The neighbour is found by position and not by index in the list. A selected
                 // neighbour is not swapped, so two selected items never trade places.
-                var subOneAbove = SubsciptionList.Where(x => x.Position == Sub.Position - 1).FirstOrDefault();
+                var subOneAbove = SubscriptionList.Where(x => x.Position == Sub.Position - 1).FirstOrDefault();
                 if (subOneAbove != null && !selected.Contains(subOneAbove))
                 {
                     XioSubscription.SwapPositions(Sub, subOneAbove);
@@ -369,7 +369,7 @@ namespace NVXTool
             selected.Reverse();
             foreach (var Sub in selected)
             {
-                var subOneBelow = SubsciptionList.Where(x => x.Position == Sub.Position + 1).FirstOrDefault();
+                var subOneBelow = SubscriptionList.Where(x => x.Position == Sub.Position + 1).FirstOrDefault();
                 if (subOneBelow != null && !selected.Contains(subOneBelow))
                 {
                     XioSubscription.SwapPositions(Sub, subOneBelow);
