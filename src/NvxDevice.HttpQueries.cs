@@ -1085,8 +1085,8 @@ namespace NVXTool
             try
             {
                 if (!HttpLoggedIn) return HttpLoggedIn;
-                // Only an OK reply produces a file; the parsed reply is also queued like any other
-                // response.
+                // Only an OK reply produces a file; a copy of the parsed reply is also queued like
+                // any other response, so the renaming below touches only what goes to the file.
                 string uri = string.Format("https://{0}/Device/XioSubscription", IpAddress);
                using (HttpResponseMessage Response = await HttpClient.GetAsync(uri))
                 {
@@ -1102,7 +1102,7 @@ namespace NVXTool
                                 JObject parsedObj = JObject.Load(reader, JsonLoadSettings);
                                 if (parsedObj != null)
                                 {
-                                    this.ParseHttpResponse(parsedObj);
+                                    this.ParseHttpResponse((JObject)parsedObj.DeepClone());
                                     try
                                     {
                                         JObject subs = parsedObj["Device"]?["XioSubscription"]?["Subscriptions"] as JObject;

@@ -154,8 +154,13 @@ namespace NVXTool.Tests
         {
             var device = StandIn.Device("127.0.0.2");
             StandIn.Change("127.0.0.2", "{'XioSubscription':{'Subscriptions':{'abc':{'Position':1,'UniqueId':'abc','Address':'127.0.0.3'}}}}");
+            Assert.True(await device.QueryAll(User, Pass));
+            // A download of the changed subscription updates the receiver's one entry in place.
+            StandIn.Change("127.0.0.2", "{'XioSubscription':{'Subscriptions':{'abc':{'Address':'127.0.0.4'}}}}");
             string file = Path.Combine(Path.GetTempPath(), "subs.xml");
             Assert.True(await device.DownloadSubscriptions(User, Pass, file));
+            Assert.True(WaitFor(() => device.XioSubscriptions.Any(s => s.Address == "127.0.0.4")));
+            Assert.Single(device.XioSubscriptions, s => s.UniqueId == "abc");
             Assert.Contains("<Unique-abc>", File.ReadAllText(file));
             Assert.False(await device.DownloadSubscriptions(User, Pass, Path.Combine(Path.GetTempPath(), "no-such-folder", "subs.xml")));
 
